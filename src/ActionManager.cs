@@ -3439,7 +3439,7 @@ public class ActionManager : MonoBehaviour
 
         cp.ReferenceText?.SetActive(hasText);
         cp.Borders?.SetActive(false);
-        cp.textProperties?.ResizeRectTransform(forceRebuild: true);
+        cp.textProperties?.ResizeRectTransform(waitForEndOfFrame: true);
         cp.textProperties?.UpdateReferenceLeader();
     }
 
@@ -3488,7 +3488,7 @@ public class ActionManager : MonoBehaviour
 
         cp.ReferenceText?.SetActive(hasText);
         cp.Borders?.SetActive(false);
-        cp.textProperties?.ResizeRectTransform(forceRebuild: true);
+        cp.textProperties?.ResizeRectTransform(waitForEndOfFrame: true);
         cp.textProperties?.UpdateReferenceLeader();
     }
 
@@ -3770,7 +3770,7 @@ public class ActionManager : MonoBehaviour
             }
             ps.prevHighlightColor = p.prevHighlightColor;
 
-            ps.ResizeRectTransform(forceRebuild: false);
+            ps.ResizeRectTransform(waitForEndOfFrame: false);
         }
     }
 
@@ -3825,7 +3825,7 @@ public class ActionManager : MonoBehaviour
             }
             ps.prevHighlightColor = p.newHighlightColor;
 
-            ps.ResizeRectTransform(forceRebuild: false);
+            ps.ResizeRectTransform(waitForEndOfFrame: false);
         }
     }
     #endregion

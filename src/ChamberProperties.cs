@@ -8,7 +8,7 @@ using UnityEngine.EventSystems;
 using SaveBuildManagerNamespace;
 using System.Linq;
 using DataModels;
-using static DrainPlan;
+using DrainPlan;
 using static ActionManager;
 
 public class ChamberProperties : MonoBehaviour
@@ -782,7 +782,7 @@ public class ChamberProperties : MonoBehaviour
 
             if (isdragging) return;
 
-            if (gameObject == drainTool.currentNode && isSelected)
+            if (this == drainTool.currentNode && isSelected)
             {
                 app.helpText.AddHelpText(new[]
                 {
@@ -3401,9 +3401,9 @@ public class ChamberProperties : MonoBehaviour
         return indexOnLine;
     }
 
-    public void NotifyConnectedLineGeometry(bool refreshVisuals = false)
+    public void NotifyConnectedLineGeometry(bool forceHardRebuild = false)
     {
-        lineCoordinator?.NotifyPositionChanged(refreshVisuals);
+        lineCoordinator?.NotifyPositionChanged(forceHardRebuild);
     }
 
     /// <summary>

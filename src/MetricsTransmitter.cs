@@ -99,7 +99,10 @@ public sealed class MetricsTransmitter : MonoBehaviour
             SaveMetricsFile();
         }
 
-        bool heartbeatDue = heartbeatTimer >= heartbeatIntervalSeconds;
+        // A heartbeat starts a sync only on the frame it falls due; while it stays unsent, the
+        // retry interval paces the attempts.
+        bool heartbeatDue = heartbeatTimer >= heartbeatIntervalSeconds
+            && heartbeatTimer - frameSeconds < heartbeatIntervalSeconds;
         bool retryDue = retryTimer >= retryIntervalSeconds;
 
         // Only one sync runs at a time. SynchroniseMetrics resets retryTimer when it starts, so a

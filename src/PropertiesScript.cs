@@ -235,7 +235,7 @@ public class PropertiesScript : MonoBehaviour
         if (isDragging)
         {
             // Outside Select mode the drag freezes in place and isDragging stays set.
-            if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+            if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
                 return;
 
             if (Input.GetMouseButtonUp(0))
@@ -327,7 +327,7 @@ public class PropertiesScript : MonoBehaviour
     {
         if (suppressReferenceSelection)
             return;
-        if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+        if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
             return;
 
         bool hasContent = !string.IsNullOrWhiteSpace(RefInputField.text);
@@ -426,7 +426,7 @@ public class PropertiesScript : MonoBehaviour
     {
         if (suppressReferenceSelection)
             return;
-        if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+        if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
             return;
 
         bool hasContent = !string.IsNullOrWhiteSpace(ILInputField.text);
@@ -548,7 +548,7 @@ public class PropertiesScript : MonoBehaviour
     {
         if (suppressReferenceSelection)
             return;
-        if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+        if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
             return;
 
         TMP_InputField targetField = null;
@@ -717,7 +717,7 @@ public class PropertiesScript : MonoBehaviour
     {
         if (suppressReferenceSelection)
             return;
-        if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+        if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
             return;
 
         bool hasText = !string.IsNullOrWhiteSpace(RefInputField.text) ||
@@ -782,7 +782,7 @@ public class PropertiesScript : MonoBehaviour
     /// </summary>
     public void Drag()
     {
-        if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+        if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
             return;
         // Cleared only by FinishReferenceDrag.
         suppressReferenceSelection = true;
@@ -945,7 +945,7 @@ public class PropertiesScript : MonoBehaviour
     {
         if (isDragging)
             return;
-        if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+        if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
             return;
         
         isHovering = true;
@@ -1002,7 +1002,7 @@ public class PropertiesScript : MonoBehaviour
     /// </summary>
     public void PotentialDragEvent()
     {
-        if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+        if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
             return;
         if (panScript == null || cmproperties == null) return;
         panScript.InteractingObj = cmproperties.gameObject;
@@ -1607,7 +1607,7 @@ public class PropertiesScript : MonoBehaviour
 
     public void SentToPM()
     {
-        if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+        if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
             return;
 
         if (propertiesManager != null)
@@ -1622,7 +1622,7 @@ public class PropertiesScript : MonoBehaviour
 
     public void SendTextToEditor(TMP_InputField inputfield)
     {
-        if (selectionManager != null && selectionManager.currentMode != SelectionManager.SelectionMode.Select)
+        if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
             return;
 
         if (textscript == null)

@@ -1142,7 +1142,8 @@ public class SaveManager : MonoBehaviour
         HashSet<LineInfo> used = new HashSet<LineInfo>();
 
         LineInfo current = start;
-        string lastDotCode = null;
+        // The walk enters the first line through its open endpoint, so it heads along the chain.
+        string lastDotCode = dotUsage[start.dotCodes[0]] == 1 ? start.dotCodes[0] : null;
 
         // The walk ends when no unused line touches the next dot, so it always terminates within
         // chain.Count steps.
@@ -1151,9 +1152,7 @@ public class SaveManager : MonoBehaviour
             ordered.Add(current);
             used.Add(current);
 
-            // Leaves each line by the dot it did not enter through. On the first line lastDotCode
-            // is null, so the walk heads for dotCodes[0], which may walk away from the open
-            // endpoint when the endpoint is dotCodes[1].
+            // Leaves each line by the dot it did not enter through.
             string nextDotCode = (current.dotCodes[0] == lastDotCode)
                 ? current.dotCodes[1]
                 : current.dotCodes[0];
@@ -1161,7 +1160,7 @@ public class SaveManager : MonoBehaviour
             LineInfo next = null;
 
             // First unused line that shares the next dot wins. At a branch the other arms are
-            // never reached, so lines off the walked path are left out of the result.
+            // not walked; they are added after the walk.
             foreach (LineInfo candidate in chain)
             {
                 if (used.Contains(candidate))
@@ -1178,6 +1177,7 @@ public class SaveManager : MonoBehaviour
             current = next;
         }
 
+        ordered.AddRange(chain.Where(line => !used.Contains(line)));
         return ordered;
     }
 
@@ -1908,16 +1908,12 @@ public class SaveManager : MonoBehaviour
 
         if (LineParent != null)
         {
-            foreach (Transform line in LineParent)
+            // Pipes sit inside run containers, so they are searched below LineParent's children.
+            foreach (lineController lc in LineParent.GetComponentsInChildren<lineController>(true))
             {
-                if (line == null)
-                    continue;
-
-                lineController lc = line.GetComponent<lineController>();
-
-                if (lc != null && lc.dots.Count == 0)
+                if (lc.dots.Count == 0)
                 {
-                    linesForRemoval.Add(line.gameObject);
+                    linesForRemoval.Add(lc.gameObject);
                 }
             }
 

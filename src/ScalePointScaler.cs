@@ -158,7 +158,7 @@ public class ScalePointScaler : MonoBehaviour
 
 
         //Shows cursor when scaling
-        if (cursorManager != null && cursorManager.currentMode == CursorManager.Mode.Default && !dimensiontool.isDimensionTool)
+        if (cursorManager != null && cursorManager.currentMode == CursorManager.Mode.None && !dimensiontool.isDimensionTool)
         {
             cursorManager.ScaleCursor(currentangle);
         }
@@ -268,11 +268,12 @@ public class ScalePointScaler : MonoBehaviour
                 // Preserve chamber aspect ratio during resize interaction.
                 float ratio = lastrectx / lastrecty;
                 // The axis the mouse moved furthest along drives the size, and the other axis
-                // follows the ratio. For example, with ratio 2 and pickedSize 20, the result is 20
-                // by 10.
-                float pickedSize = Mathf.Abs(localDelta.x) > Mathf.Abs(localDelta.y) ? newX : newY;
-                newX = Mathf.Max(pickedSize, minScale);
-                newY = Mathf.Max(pickedSize / ratio, minScale);
+                // follows the ratio. For example, with ratio 2 and a width of 20, the result is 20
+                // by 10; with a height of 10, the same.
+                if (Mathf.Abs(localDelta.x) > Mathf.Abs(localDelta.y))
+                    newY = Mathf.Max(newX / ratio, minScale);
+                else
+                    newX = Mathf.Max(newY * ratio, minScale);
             }
             rect.sizeDelta = new Vector2(newX, newY);
         }
@@ -295,7 +296,7 @@ public class ScalePointScaler : MonoBehaviour
     /// </summary>
     public void OnTopLeftDrag()
     {
-        if (selectionmanager.currentMode != SelectionManager.Mode.Default)
+        if (selectionmanager.currentMode != SelectionManager.Mode.drag)
         {
             return;
         }
@@ -315,7 +316,7 @@ public class ScalePointScaler : MonoBehaviour
 
     public void OnTopDrag()
     {
-        if (selectionmanager.currentMode != SelectionManager.Mode.Default)
+        if (selectionmanager.currentMode != SelectionManager.Mode.drag)
         {
             return;
         }
@@ -332,7 +333,7 @@ public class ScalePointScaler : MonoBehaviour
 
     public void OnTopRightDrag()
     {
-        if (selectionmanager.currentMode != SelectionManager.Mode.Default)
+        if (selectionmanager.currentMode != SelectionManager.Mode.drag)
         {
             return;
         }
@@ -349,7 +350,7 @@ public class ScalePointScaler : MonoBehaviour
 
     public void OnRightDrag()
     {
-        if (selectionmanager.currentMode != SelectionManager.Mode.Default)
+        if (selectionmanager.currentMode != SelectionManager.Mode.drag)
         {
             return;
         }
@@ -366,7 +367,7 @@ public class ScalePointScaler : MonoBehaviour
 
     public void OnBottomRightDrag()
     {
-        if (selectionmanager.currentMode != SelectionManager.Mode.Default)
+        if (selectionmanager.currentMode != SelectionManager.Mode.drag)
         {
             return;
         }
@@ -383,7 +384,7 @@ public class ScalePointScaler : MonoBehaviour
 
     public void OnBottomDrag()
     {
-        if (selectionmanager.currentMode != SelectionManager.Mode.Default)
+        if (selectionmanager.currentMode != SelectionManager.Mode.drag)
         {
             return;
         }
@@ -400,7 +401,7 @@ public class ScalePointScaler : MonoBehaviour
 
     public void OnBottomLeftDrag()
     {
-        if (selectionmanager.currentMode != SelectionManager.Mode.Default)
+        if (selectionmanager.currentMode != SelectionManager.Mode.drag)
         {
             return;
         }
@@ -417,7 +418,7 @@ public class ScalePointScaler : MonoBehaviour
 
     public void OnLeftDrag()
     {
-        if (selectionmanager.currentMode != SelectionManager.Mode.Default)
+        if (selectionmanager.currentMode != SelectionManager.Mode.drag)
         {
             return;
         }

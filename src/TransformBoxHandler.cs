@@ -127,7 +127,7 @@ public class TransformBoxHandler : MonoBehaviour
         if (app == null)
             return true;
 
-        if (app.selectionManager == null || app.selectionManager.currentMode != SelectionManager.SelectionMode.SELECTION)
+        if (app.selectionManager == null || app.selectionManager.currentMode != SelectionManager.Mode.drag)
             return true;
 
         if (app.shapeTool != null && app.shapeTool.IsCanvasDrawingTool)
@@ -1084,7 +1084,7 @@ public class TransformBoxHandler : MonoBehaviour
             // The chamber reads its size back from the rect after the drop.
             chamber.SyncChamberSizeFromRect();    // picks up snaps
             chamber.PopulateOverlays();
-            chamber.populateOverlaysAfterFrame();
+            chamber.StartCoroutine(chamber.populateOverlaysAfterFrame());
             // Chambers, channels and text boxes record an undo step only when the size actually
             // changed. Shapes, roads and images below always record one.
             if (prevSize != targetRect.sizeDelta)
@@ -1099,7 +1099,7 @@ public class TransformBoxHandler : MonoBehaviour
 
             _pt.SyncChamberSizeFromRect();    // picks up snaps
             _pt.PopulateOverlays();
-            _pt.populateOverlaysAfterFrame();
+            _pt.StartCoroutine(_pt.populateOverlaysAfterFrame());
             if (prevSize != targetRect.sizeDelta)
                 _pt.RecordRunAwareEdit("[Channel] Resize");
 

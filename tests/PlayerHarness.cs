@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Starts the player's scene afresh for a test, in its own persistentDataPath, and answers the file
+/// dialog stand-in from the test's lines.
+/// </summary>
+public static class PlayerHarness
+{
+    public static string DataPath { get; private set; }
+
+    public static void Start()
+    {
+        Engine.Reset();
+        DataPath = Path.Combine(Path.GetTempPath(), "drainplan-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(DataPath);
+        Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", DataPath);
+        SceneBuilder.Build();
+        Engine.Frame();
+    }
+
+    /// <summary>The lines the file dialog reads next.</summary>
+    public static void Answer(params string[] lines)
+    {
+        Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
+    }
+
+    public static string TempFile(string name) => Path.Combine(DataPath, name);
+
+    /// <summary>Runs frames until the condition holds (coroutines waiting on I/O), at most a few seconds.</summary>
+    public static void FramesUntil(Func<bool> condition)
+    {
+        var until = DateTime.UtcNow.AddSeconds(5);
+        while (!condition() && DateTime.UtcNow < until)
+        {
+            Engine.Frame();
+            System.Threading.Thread.Sleep(5);
+        }
+    }
+}
