@@ -1,0 +1,122 @@
+// Stand-in for Unity's Application, QualitySettings and SystemInfo: paths, version, platform, reachability, device id.
+using System;
+using System.IO;
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform
+    {
+        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
+        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17
+    }
+
+    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+
+    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
+    public static partial class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        internal static bool s_IsFocused = true;
+
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+
+        internal static void RaiseLog(string condition, string stackTrace, LogType type)
+        {
+            logMessageReceived?.Invoke(condition, stackTrace, type);
+            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
+        }
+
+        public static string persistentDataPath
+        {
+            get
+            {
+                string path = Environment.GetEnvironmentVariable("PERSISTENT_DATA_PATH");
+                if (string.IsNullOrEmpty(path))
+                    path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "DrainPlan");
+                Directory.CreateDirectory(path);
+                return path;
+            }
+        }
+
+        public static string dataPath => Path.Combine(AppContext.BaseDirectory, "DrainPlan_Data");
+
+        public static string version
+        {
+            get
+            {
+                string v = Environment.GetEnvironmentVariable("APP_VERSION");
+                return string.IsNullOrEmpty(v) ? "1.0.0" : v;
+            }
+        }
+
+        public static string unityVersion => "2022.3.20f1";
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isFocused => s_IsFocused;
+        public static int targetFrameRate { get; set; } = -1;
+        public static bool runInBackground { get; set; }
+
+        public static RuntimePlatform platform =>
+            RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer
+            : RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
+            : RuntimePlatform.LinuxPlayer;
+
+        public static NetworkReachability internetReachability
+        {
+            get
+            {
+                if (Environment.GetEnvironmentVariable("OFFLINE") == "1") return NetworkReachability.NotReachable;
+                try
+                {
+                    foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
+                        if (n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                            return NetworkReachability.ReachableViaLocalAreaNetwork;
+                }
+                catch (NetworkInformationException) { }
+                return NetworkReachability.NotReachable;
+            }
+        }
+
+        public static void Quit() => Engine.Quit();
+        public static void Quit(int exitCode) => Engine.Quit();
+
+        public static void OpenURL(string url) => Engine.OnLog?.Invoke("OpenURL: " + url);
+    }
+
+    public static partial class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
+    }
+
+    public static partial class SystemInfo
+    {
+        private static string s_DeviceId;
+
+        public static string deviceUniqueIdentifier
+        {
+            get
+            {
+                if (s_DeviceId != null) return s_DeviceId;
+                string seed = null;
+                try { if (File.Exists("/etc/machine-id")) seed = File.ReadAllText("/etc/machine-id").Trim(); }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+                if (string.IsNullOrEmpty(seed)) seed = Environment.MachineName;
+                byte[] hash = SHA1.HashData(Encoding.UTF8.GetBytes(seed));
+                s_DeviceId = Convert.ToHexString(hash).ToLowerInvariant();
+                return s_DeviceId;
+            }
+        }
+
+        public static string operatingSystem => RuntimeInformation.OSDescription;
+        public static string deviceName => Environment.MachineName;
+        public static string deviceModel => "PC";
+    }
+}

@@ -1,0 +1,44 @@
+// Stand-in for Unity's Time: advanced by Engine.Frame(dt); realtimeSinceStartup follows the frames too (deterministic).
+namespace UnityEngine
+{
+    public static partial class Time
+    {
+        private static float s_Time, s_UnscaledTime, s_Delta, s_UnscaledDelta;
+        private static double s_Realtime;
+        private static int s_FrameCount;
+
+        public static float time => s_Time;
+        public static double timeAsDouble => s_Time;
+        public static float unscaledTime => s_UnscaledTime;
+        public static double unscaledTimeAsDouble => s_UnscaledTime;
+        public static float deltaTime => s_Delta;
+        public static float unscaledDeltaTime => s_UnscaledDelta;
+        public static float smoothDeltaTime => s_Delta;
+        public static float timeSinceLevelLoad => s_Time;
+        public static float realtimeSinceStartup => (float)s_Realtime;
+        public static double realtimeSinceStartupAsDouble => s_Realtime;
+        public static int frameCount => s_FrameCount;
+        public static float timeScale { get; set; } = 1f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedTime => s_Time;
+        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+
+        internal static void Advance(float dt)
+        {
+            s_FrameCount++;
+            s_UnscaledDelta = dt;
+            s_Delta = dt * timeScale;
+            s_Time += s_Delta;
+            s_UnscaledTime += dt;
+            s_Realtime += dt;
+        }
+
+        internal static void Reset()
+        {
+            s_Time = s_UnscaledTime = s_Delta = s_UnscaledDelta = 0f;
+            s_Realtime = 0;
+            s_FrameCount = 0;
+            timeScale = 1f;
+        }
+    }
+}
