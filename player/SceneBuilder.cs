@@ -34,13 +34,72 @@ public static class SceneBuilder
 
         new GameObject("AppManager").AddComponent<AppManager>();
 
+        GameObject app = BuildApp(Canvas);
         BuildFileBrowserSamples(Canvas);
+
+        // As a scene loads: the hub wakes first (UIServiceHub.Awake fills GlobalRefs), then every
+        // tool, panel and manager under it, each with its fields already wired.
+        app.SetActive(true);
+    }
+
+    /// <summary>
+    /// The hub object "App": a UI root stretched over the canvas, built inactive, holding UIServiceHub
+    /// and every tool, panel and manager, with the program's UI under it. Prefabs are inactive
+    /// templates under "Templates".
+    /// </summary>
+    static GameObject BuildApp(RectTransform canvas)
+    {
+        RectTransform root = ScenePrefabs.Rect("App", null, Vector2.zero, Vector2.zero);
+        GameObject app = root.gameObject;
+        app.SetActive(false);
+        root.SetParent(canvas, false);
+        ScenePrefabs.UiStretch(root);
+        UIServiceHub hub = app.AddComponent<UIServiceHub>();
+
+        var templates = new GameObject("Templates");
+        templates.SetActive(false);
+        Transform templatesRoot = templates.transform;
+
+        DrainPlan.StyleLibrary styleLibrary = ScenePrefabs.LoadStyleLibrary();
+
+        // The drawing, top bar, side panels and file/view managers.
+        ManagerSceneParts managers = ScenePrefabs.BuildManagers(app, root, templatesRoot);
+
+        // The drawing's input surface goes under the drawing before the element parents.
+        hub.penCanvas = ScenePrefabs.BuildPenCanvas(managers.Drawing, ScenePrefabs.DrawingSize);
+        SaveManager saveManager = ScenePrefabs.BuildSaveManager(hub, managers.Drawing);
+        // The title block (with its fields) sits above the drawing's elements.
+        managers.TitleBlock.SetAsLastSibling();
+
+        // Tools, panels and chamber services.
+        ScenePrefabs.ToolsParts tools = ScenePrefabs.BuildTools(hub, root, styleLibrary);
+        ScenePrefabs.BuildChamberServices(hub, root, templatesRoot, styleLibrary);
+
+        // Prefabs and the serialiser.
+        GameObject chamberPrefab = ScenePrefabs.BuildChamberPrefab(templatesRoot);
+        saveManager.DotPrefab = chamberPrefab;
+        saveManager.LinePrefab = ScenePrefabs.BuildPipePrefab(templatesRoot);
+        saveManager.refprefab = ScenePrefabs.BuildOverlayPrefab(templatesRoot);
+        var saveBuildManager = app.AddComponent<SaveBuildManagerNamespace.SaveBuildManager>();
+        saveBuildManager.styleLibrary = styleLibrary;
+        ScenePrefabs.WireElementPrefabs(saveManager, saveBuildManager, templatesRoot, chamberPrefab);
+
+        // The first commit's interface classes.
+        ScenePrefabs.BuildWorldCursor(hub, managers.Drawing);
+        InterfaceManager interfaceManager = ScenePrefabs.BuildInterfaceManager(hub, root, managers, tools);
+        ScenePrefabs.BuildActionManager(hub);
+        ScenePrefabs.BuildLicenceAndMetrics(hub, interfaceManager.LicensePillContainer);
+        ScenePrefabs.BuildPlotManager(hub, tools.ActionBar);
+
+        return app;
     }
 
     /// <summary>The file-browser samples' panel: four buttons, each with its output text.</summary>
     static void BuildFileBrowserSamples(Transform canvas)
     {
-        var panel = ScenePrefabs.Rect("FileBrowserSamples", canvas, new Vector2(-760, 400), new Vector2(360, 240));
+        // Over the drawing's bottom-left corner, clear of the menus, tabs and side panels; built last,
+        // so it stays on top.
+        var panel = ScenePrefabs.Rect("FileBrowserSamples", canvas, new Vector2(-530, -350), new Vector2(360, 240));
         AddSample<CanvasSampleOpenFileText>(panel, "OpenTextButton", "Open Text", 90);
         AddSample<CanvasSampleOpenFileTextMultiple>(panel, "OpenTextMultipleButton", "Open Texts", 30);
         AddSample<CanvasSampleSaveFileImage>(panel, "SaveImageButton", "Save Image", -30);

@@ -114,8 +114,12 @@ public class InsertedImageScript : MonoBehaviour, IPointerClickHandler
         };
     }
 
+    /// <summary>Restores an undo state; an image rebuilt from an (inactive) template is shown.</summary>
     public void LoadFromUndoInfo(InsertedImageUndoInfo info)
     {
+        if (!gameObject.activeSelf)
+            gameObject.SetActive(true);
+
         string base64 = ActionManager.ImageUndoCache.Get(info.imageAssetId);
         if (base64 != imageBase64 || image == null || image.texture == null)
             SetImageData(info.imageName, base64);

@@ -6,7 +6,8 @@ using UnityEngine.EventSystems;
 /// The drawing view. Sits on the drawing canvas and moves (pan) and scales (zoom) it inside its
 /// parent, the viewport. A left drag on an empty part of the drawing pans it, unless an object has
 /// claimed the press (InteractingObj) or a tool uses the canvas; a middle drag pans anywhere in
-/// the viewport; the mouse wheel zooms about the mouse. Zoom is in percent: 100 is scale 1.
+/// the viewport; the mouse wheel zooms about the mouse. Interface panels over the viewport keep
+/// their presses and scrolls. Zoom is in percent: 100 is scale 1.
 /// </summary>
 public class PanScript : MonoBehaviour
 {
@@ -62,10 +63,10 @@ public class PanScript : MonoBehaviour
 
     void Update()
     {
-        // A middle press anywhere over the viewport starts a pan; a left press on the drawing's
+        // A middle press over the viewport starts a pan; a left press on the drawing's
         // empty surface does too. Input events have run by now, so an object that took the
         // press has already claimed it (InteractingObj).
-        if (!pressActive && Input.GetMouseButtonDown(2) && IsMouseOverViewport())
+        if (!pressActive && Input.GetMouseButtonDown(2) && IsMouseOverViewport() && !IsMouseOverInterface())
             BeginPress(2);
         else if (!pressActive && Input.GetMouseButtonDown(0) && CanPanWithLeftButton())
             BeginPress(0);
@@ -74,7 +75,7 @@ public class PanScript : MonoBehaviour
             UpdatePress();
 
         float scroll = Input.mouseScrollDelta.y;
-        if (!Mathf.Approximately(scroll, 0f) && !isObjectDragging && IsMouseOverViewport())
+        if (!Mathf.Approximately(scroll, 0f) && !isObjectDragging && IsMouseOverViewport() && !IsMouseOverInterface())
             ZoomAt(Input.mousePosition, currentZoom * Mathf.Pow(wheelZoomFactor, scroll));
     }
 
@@ -102,11 +103,11 @@ public class PanScript : MonoBehaviour
         // The press must land on the drawing's empty surface: nothing under the pointer, the
         // drawing itself, or an element under it that neither takes the press nor drags itself.
         // Interface panels over the viewport keep their presses.
+        if (IsMouseOverInterface())
+            return false;
         GameObject top = TopObjectUnderMouse();
         if (top == null)
             return true;
-        if (top != gameObject && !top.transform.IsChildOf(transform))
-            return false;
 
         GameObject downHandler = ExecuteEvents.GetEventHandler<IPointerDownHandler>(top);
         if (downHandler != null && downHandler != gameObject && downHandler.GetComponent<PenCanvas>() == null)
@@ -114,6 +115,13 @@ public class PanScript : MonoBehaviour
 
         GameObject dragHandler = ExecuteEvents.GetEventHandler<IDragHandler>(top);
         return dragHandler == null || dragHandler == gameObject;
+    }
+
+    /// <summary>The pointer is over an interface panel rather than the drawing.</summary>
+    bool IsMouseOverInterface()
+    {
+        GameObject top = TopObjectUnderMouse();
+        return top != null && top != gameObject && !top.transform.IsChildOf(transform);
     }
 
     static GameObject TopObjectUnderMouse()

@@ -65,11 +65,9 @@ public class PreviewWindowManager : MonoBehaviour
 
     private void OnDestroy()
     {
+        // Destroying the render texture also frees its memory.
         if (renderTexture != null)
-        {
-            renderTexture.Release();
             Destroy(renderTexture);
-        }
     }
 
     /// <summary>

@@ -74,6 +74,15 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
         PipeReference.onSelect.AddListener(_ => OnReferenceSelected());
         PipeReference.onDeselect.AddListener(_ => recordLineRefStyleAction());
 
+        // The text field fills the box and takes drags itself (for text selection), so its drags
+        // are passed on here as well; drags on the box's border reach this object directly.
+        EventTrigger trigger = PipeReference.GetComponent<EventTrigger>();
+        if (trigger == null)
+            trigger = PipeReference.gameObject.AddComponent<EventTrigger>();
+        AddTrigger(trigger, EventTriggerType.BeginDrag, data => OnBeginDrag((PointerEventData)data));
+        AddTrigger(trigger, EventTriggerType.Drag, data => OnDrag((PointerEventData)data));
+        AddTrigger(trigger, EventTriggerType.EndDrag, data => OnEndDrag((PointerEventData)data));
+
         UpdateReferences(liveUpdateUndoAction: false);
 
         prevSize = Size;
@@ -259,8 +268,11 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
         isDragging = true;
         prevBoxPosition = ReferenceBox.transform.localPosition;
 
-        Vector3 pointer = GetPointerWorld(eventData);
-        dragOffset = ReferenceBox.transform.position - pointer;
+        // The grab offset is taken from where the button went down: the drag only begins once
+        // the pointer has moved past the drag threshold.
+        Vector3 pressPoint = Camera.main.ScreenToWorldPoint(eventData.pressPosition);
+        pressPoint.z = 0f;
+        dragOffset = ReferenceBox.transform.position - pressPoint;
 
         if (app.panScript != null)
         {
@@ -321,6 +333,13 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
 
         prevBoxPosition = newPosition;
         MarkUnsaved();
+    }
+
+    private static void AddTrigger(EventTrigger trigger, EventTriggerType type, UnityEngine.Events.UnityAction<BaseEventData> action)
+    {
+        EventTrigger.Entry entry = new EventTrigger.Entry { eventID = type };
+        entry.callback.AddListener(action);
+        trigger.triggers.Add(entry);
     }
 
     private static Vector3 GetPointerWorld(PointerEventData eventData)

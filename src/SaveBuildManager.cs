@@ -41,8 +41,6 @@ namespace SaveBuildManagerNamespace
         private readonly Dictionary<lineController, List<RefOverlayInfo>> pendingOverlays =
             new Dictionary<lineController, List<RefOverlayInfo>>();
 
-        public bool IsBatchLoading => isBatchLoading;
-
         private void Awake()
         {
             Instance = this;

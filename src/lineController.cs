@@ -678,7 +678,7 @@ public class lineController : MonoBehaviour
     /// Length of the centre line in metres, at 14.4 drawing units per metre. World distances are
     /// divided by the pipe's world scale so the drawing's zoom does not change the result.
     /// </summary>
-    public float GetLengthMeters()
+    private float GetLengthMeters()
     {
         CollectPathPoints(pathPoints);
 

@@ -13,10 +13,12 @@ public static class PlayerHarness
 {
     public static string DataPath { get; private set; }
 
-    public static void Start()
+    /// <summary>Starts the scene; keepData starts it again on the last run's persistentDataPath.</summary>
+    public static void Start(bool keepData = false)
     {
         Engine.Reset();
-        DataPath = Path.Combine(Path.GetTempPath(), "drainplan-tests", Guid.NewGuid().ToString("N"));
+        if (!keepData || DataPath == null)
+            DataPath = Path.Combine(Path.GetTempPath(), "drainplan-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(DataPath);
         Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", DataPath);
         SceneBuilder.Build();

@@ -428,7 +428,6 @@ public static partial class ScenePrefabs
         RectTransform box = StretchedChild("TransformBox", target);
         box.gameObject.SetActive(false);
 
-        RectTransform points = StretchedChild("ScalePoints", box);
         RectTransform Pad(string name, Transform parent, Vector2 anchor, Color colour)
         {
             Image pad = Panel(name, parent, Vector2.zero, new Vector2(2.5f, 2.5f));
@@ -446,13 +445,16 @@ public static partial class ScenePrefabs
         handler.objectType = type;
         handler.targetRect = target;
         handler.rotationPivot = target;
-        handler.scalePointsParent = points;
 
-        // Rotation pads first, so the scale pads draw (and take the pointer) above them.
+        // Rotation pads first, so the scale pads (under ScalePoints, after them) draw and take the
+        // pointer above them where they overlap.
         handler.rotTL = Pad("RotTL", box, new Vector2(0f, 1f), rotateColour);
         handler.rotTR = Pad("RotTR", box, new Vector2(1f, 1f), rotateColour);
         handler.rotBR = Pad("RotBR", box, new Vector2(1f, 0f), rotateColour);
         handler.rotBL = Pad("RotBL", box, new Vector2(0f, 0f), rotateColour);
+
+        RectTransform points = StretchedChild("ScalePoints", box);
+        handler.scalePointsParent = points;
 
         handler.TL = Pad("TL", points, new Vector2(0f, 1f), scaleColour);
         handler.T = Pad("T", points, new Vector2(0.5f, 1f), scaleColour);

@@ -47,14 +47,8 @@ namespace UnityEngine
 
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "DrainPlan_Data");
 
-        public static string version
-        {
-            get
-            {
-                string v = Environment.GetEnvironmentVariable("APP_VERSION");
-                return string.IsNullOrEmpty(v) ? "1.0.0" : v;
-            }
-        }
+        // The project's bundle version: the newest save layout the program's code knows (2.0.8).
+        public static string version => "2.0.8";
 
         public static string unityVersion => "2022.3.20f1";
         public static bool isPlaying => true;

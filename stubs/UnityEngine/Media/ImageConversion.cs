@@ -1,4 +1,4 @@
-// Stand-in for Unity's ImageConversion (EncodeToPNG, EncodeToJPG, LoadImage) through StbImageSharp and StbImageWriteSharp.
+// Stand-in for Unity's ImageConversion (EncodeToPNG, LoadImage) through StbImageSharp and StbImageWriteSharp.
 using System;
 using System.IO;
 using StbImageSharp;
@@ -20,38 +20,6 @@ namespace UnityEngine
             }
         }
 
-        // JPEG holds no alpha, so the image is written as RGB.
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality)
-        {
-            Color[] pixels = tex.pixels;
-            int w = tex.width;
-            int h = tex.height;
-            byte[] data = new byte[w * h * 3];
-
-            for (int y = 0; y < h; y++)
-            {
-                for (int x = 0; x < w; x++)
-                {
-                    Color32 c = Texture2D.ToColor32(pixels[(h - 1 - y) * w + x]);
-                    int o = (y * w + x) * 3;
-                    data[o] = c.r;
-                    data[o + 1] = c.g;
-                    data[o + 2] = c.b;
-                }
-            }
-
-            using (MemoryStream stream = new MemoryStream())
-            {
-                new ImageWriter().WriteJpg(data, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlue, stream, quality);
-                return stream.ToArray();
-            }
-        }
-
-        public static byte[] EncodeToJPG(this Texture2D tex)
-        {
-            return EncodeToJPG(tex, 75);
-        }
-
         // Replaces the texture's size, format and pixels with the decoded image (PNG becomes RGBA32,
         // JPEG RGB24). Data that is not an image leaves the texture as it was and returns false.
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
@@ -59,11 +27,6 @@ namespace UnityEngine
             if (tex == null)
             {
                 throw new ArgumentNullException(nameof(tex));
-            }
-
-            if (data == null || data.Length == 0)
-            {
-                return false;
             }
 
             int w;

@@ -73,20 +73,6 @@ namespace UnityEngine
             set { AllocatePixels(pixelWidth, value); }
         }
 
-        public bool Create()
-        {
-            return true;
-        }
-
-        public bool IsCreated()
-        {
-            return true;
-        }
-
-        public void Release()
-        {
-        }
-
         // Hands out a free pooled texture of the same size and format, or a new one; its content is
         // undefined in Unity and cleared here.
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)

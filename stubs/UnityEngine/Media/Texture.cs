@@ -122,16 +122,6 @@ namespace UnityEngine
     {
         public TextureFormat format { get; private set; }
 
-        public bool isReadable
-        {
-            get { return true; }
-        }
-
-        public int mipmapCount
-        {
-            get { return 1; }
-        }
-
         public Texture2D(int width, int height)
             : this(width, height, TextureFormat.RGBA32, true)
         {
@@ -153,11 +143,6 @@ namespace UnityEngine
             return ReadPixel(x, y);
         }
 
-        public Color GetPixel(int x, int y, int mipLevel)
-        {
-            return ReadPixel(x, y);
-        }
-
         // Pixels outside the texture are ignored.
         public void SetPixel(int x, int y, Color color)
         {
@@ -169,19 +154,9 @@ namespace UnityEngine
             pixels[y * pixelWidth + x] = ToFormat(color);
         }
 
-        public void SetPixel(int x, int y, Color color, int mipLevel)
-        {
-            SetPixel(x, y, color);
-        }
-
         public Color[] GetPixels()
         {
             return (Color[])pixels.Clone();
-        }
-
-        public Color[] GetPixels(int miplevel)
-        {
-            return GetPixels();
         }
 
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
@@ -200,11 +175,6 @@ namespace UnityEngine
         public void SetPixels(Color[] colors)
         {
             SetPixels(0, 0, pixelWidth, pixelHeight, colors);
-        }
-
-        public void SetPixels(Color[] colors, int miplevel)
-        {
-            SetPixels(colors);
         }
 
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
@@ -237,11 +207,6 @@ namespace UnityEngine
             return result;
         }
 
-        public Color32[] GetPixels32(int miplevel)
-        {
-            return GetPixels32();
-        }
-
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length < pixels.Length)
@@ -255,40 +220,13 @@ namespace UnityEngine
             }
         }
 
-        public void SetPixels32(Color32[] colors, int miplevel)
+        // SetPixel and the others change the pixels directly, so there is nothing to upload.
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
-            SetPixels32(colors);
-        }
-
-        // Pixels are kept in memory only, so there is nothing to upload.
-        public void Apply()
-        {
-        }
-
-        public void Apply(bool updateMipmaps)
-        {
-        }
-
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
-        {
-        }
-
-        // Like Unity, the new pixels are undefined: here they are cleared.
-        public bool Reinitialize(int width, int height)
-        {
-            AllocatePixels(width, height);
-            return true;
-        }
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            this.format = format;
-            AllocatePixels(width, height);
-            return true;
         }
 
         // Copies a rectangle of the active RenderTexture (bottom-left origin) to (destX, destY).
-        public void ReadPixels(Rect source, int destX, int destY)
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
             RenderTexture active = RenderTexture.active;
 
@@ -326,11 +264,6 @@ namespace UnityEngine
                     pixels[toY * pixelWidth + toX] = ToFormat(active.pixels[fromY * active.pixelWidth + fromX]);
                 }
             }
-        }
-
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
-        {
-            ReadPixels(source, destX, destY);
         }
 
         internal bool HasAlpha

@@ -75,25 +75,6 @@ namespace UnityEngine.Networking
             get { return done; }
         }
 
-        public bool isModifiable
-        {
-            get { return operation == null; }
-        }
-
-        public float downloadProgress
-        {
-            get { return done ? 1f : 0f; }
-        }
-
-        public float uploadProgress
-        {
-            get { return done ? 1f : 0f; }
-        }
-
-        public ulong downloadedBytes { get; private set; }
-
-        public ulong uploadedBytes { get; private set; }
-
         public UnityWebRequest()
         {
         }
@@ -135,19 +116,6 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Get(Uri uri)
         {
             return Get(uri.AbsoluteUri);
-        }
-
-        // Sends postData as a form body (application/x-www-form-urlencoded), as Unity does.
-        public static UnityWebRequest Post(string uri, string postData)
-        {
-            return Post(uri, postData, "application/x-www-form-urlencoded");
-        }
-
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            UploadHandlerRaw upload = new UploadHandlerRaw(string.IsNullOrEmpty(postData) ? null : Encoding.UTF8.GetBytes(postData));
-            upload.contentType = contentType;
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), upload);
         }
 
         public void SetRequestHeader(string name, string value)
@@ -283,7 +251,6 @@ namespace UnityEngine.Networking
                         ByteArrayContent content = new ByteArrayContent(uploadHandler.data);
                         content.Headers.ContentType = MediaTypeHeaderValue.Parse(uploadHandler.contentType ?? "application/octet-stream");
                         message.Content = content;
-                        uploadedBytes = (ulong)uploadHandler.data.Length;
                     }
 
                     foreach (KeyValuePair<string, string> header in requestHeaders)
@@ -353,13 +320,9 @@ namespace UnityEngine.Networking
         // errors with Unity's "HTTP/1.1 <code> <reason>" text.
         private void Deliver(long code, byte[] body, string reason = null)
         {
-            downloadedBytes = (ulong)body.Length;
-            string handlerError = null;
-
             if (downloadHandler != null && method != kHttpVerbHEAD)
             {
-                handlerError = downloadHandler.ReceiveAll(body);
-                downloadHandler.error = handlerError;
+                downloadHandler.ReceiveAll(body);
                 downloadHandler.isDone = true;
             }
 
@@ -367,10 +330,6 @@ namespace UnityEngine.Networking
             {
                 string phrase = string.IsNullOrEmpty(reason) ? ((HttpStatusCode)code).ToString() : reason;
                 Finish(Result.ProtocolError, code, "HTTP/1.1 " + code + " " + phrase);
-            }
-            else if (handlerError != null)
-            {
-                Finish(Result.DataProcessingError, code, handlerError);
             }
             else
             {
@@ -439,19 +398,6 @@ namespace UnityEngine.Networking
 
                 return m_IsDone;
             }
-        }
-    }
-
-    public static partial class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri)
-        {
-            return new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null);
-        }
-
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable)
-        {
-            return GetTexture(uri);
         }
     }
 }

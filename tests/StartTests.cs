@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+public class StartTests
+{
+    [Fact]
+    public void TheSceneStartsWithoutErrorsAndFillsGlobalRefs()
+    {
+        var lines = new List<string>();
+        System.Action<string> previous = Engine.OnLog;
+        Engine.OnLog = line => { lines.Add(line); previous?.Invoke(line); };
+        try
+        {
+            PlayerHarness.Start();
+            Engine.Frames(5);
+        }
+        finally
+        {
+            Engine.OnLog = previous;
+        }
+
+        Assert.DoesNotContain(lines, l => l.StartsWith("Exception") || l.StartsWith("Error"));
+        Assert.True(GlobalRefs.IsReady);
+        Assert.Equal(Object.FindFirstObjectByType<UIServiceHub>(), GlobalRefs.App);
+        foreach (FieldInfo field in typeof(GlobalRefs).GetFields(BindingFlags.Public | BindingFlags.Static))
+            Assert.True((Object)field.GetValue(null) != null, "GlobalRefs." + field.Name + " is empty");
+    }
+}
