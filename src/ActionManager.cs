@@ -3749,6 +3749,7 @@ public class ActionManager : MonoBehaviour
         tmp.fontSize = p.prevFontSize;
         tmp.color = p.prevFontColor;
 
+        highlightImg.enabled = p.prevHighlightEnabled;
         highlightImg.color = p.prevHighlightColor;
 
         // Sync the "PropertiesScript" memory, so that if the user
@@ -3806,6 +3807,7 @@ public class ActionManager : MonoBehaviour
         tmp.fontSize = p.newFontSize;
         tmp.color = p.newFontColor;
 
+        highlightImg.enabled = p.newHighlightEnabled;
         highlightImg.color = p.newHighlightColor;
 
         PropertiesScript ps = reference.transform.parent.parent.GetComponent<PropertiesScript>();

@@ -1923,15 +1923,14 @@ public class ChamberProperties : MonoBehaviour
     }
 
     /// <summary>
-    /// Uses the world (lossy) scale, while ApplyNormalChamberSize divides by the local scale. The
-    /// two give the same result only when the parents are unscaled.
+    /// The reverse of ApplyNormalChamberSize, by the same local scale (the drawing's zoom stays out).
     /// </summary>
     void SyncFromNormalChamber()
     {
         RectTransform rect = GetComponent<RectTransform>();
         if (rect == null) return;
 
-        float scale = rect.lossyScale.x;
+        float scale = rect.localScale.x;
         float widthMM = (rect.sizeDelta.x * scale / 14.4f) * 1000f;
         float heightMM = (rect.sizeDelta.y * scale / 14.4f) * 1000f;
 

@@ -1047,9 +1047,8 @@ public class InterfaceManager : MonoBehaviour
     public void OnHotkeyButtonClicked(GameObject sender)
     {
         if (sender == null) return;
-        // Enum.TryParse is case-sensitive here, so after upper-casing only names whose KeyCode
-        // member is already all capitals, such as single letters, parse. LEFTSHIFT is mapped back
-        // to its member spelling by hand, and any other name logs a warning.
+        // The upper-cased name is parsed ignoring case, so "SPACE" gives KeyCode.Space; a name
+        // that is no KeyCode member logs a warning.
         string key = sender.name.Trim().ToUpper();
 
         // Convert "LEFTSHIFT" to "LeftShift" for proper KeyCode parsing
@@ -1058,7 +1057,7 @@ public class InterfaceManager : MonoBehaviour
             key = "LeftShift";
         }
 
-        if (System.Enum.TryParse(key, out KeyCode kc))
+        if (System.Enum.TryParse(key, true, out KeyCode kc))
         {
             app.drainageTool?.HandleHotkeyFromUI(kc);
         }

@@ -144,9 +144,11 @@ public class MapManager : MonoBehaviour
             App.overlayManager.SetOverlayViewer(map.GetMapAsTexture());
     }
 
-    /// <summary>Offers the reconnect button, which fetches the map again.</summary>
+    /// <summary>Offers the reconnect button (on the map tab, shown with it), which fetches the map again.</summary>
     public void SetReconnectButton()
     {
+        if (googleMapsTab != null)
+            googleMapsTab.SetActive(true);
         if (reconnectButton != null)
             reconnectButton.gameObject.SetActive(true);
     }

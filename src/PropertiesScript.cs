@@ -129,9 +129,8 @@ public class PropertiesScript : MonoBehaviour
     /// </summary>
     private Coroutine tabCoroutine;
     /// <summary>
-    /// True while focus is moving between the two fields. The deselect handlers and undo recording
-    /// return early while it is set, so a Tab hop neither tears down editing nor records a text
-    /// action.
+    /// True while focus is moving between the two fields. The deselect handlers return early while
+    /// it is set, so a Tab hop does not tear down editing.
     /// </summary>
     private bool switchingInputField = false;
     private Coroutine resizeCoroutine;
@@ -1051,9 +1050,9 @@ public class PropertiesScript : MonoBehaviour
     #region Action Manager
     public void recordReferenceValueAction(TMP_InputField input)
     {
-        // Gate: suppress-flag (our own edits) AND switch-in-flight (Tab focus hop).
+        // Gate: suppress-flag (our own edits). A Tab hop ends the field's edit, so it is recorded
+        // here: the next select moves the baseline on, and an edit skipped now would be lost.
         if (cmproperties != null && cmproperties.suppressRefChangeRecording) return;
-        if (switchingInputField) return;
 
         if (input == RefInputField)
         {
@@ -1095,6 +1094,7 @@ public class PropertiesScript : MonoBehaviour
             // Keep the legacy mirror in sync for other readers (DB writes on save).
             previousIL = input.text;
             editStartIL = input.text; // so a follow-up edit has the right prev
+            cmproperties?.MarkUnsaved();
         }
     }
 

@@ -525,12 +525,13 @@ namespace SaveBuildManagerNamespace
 
             List<string> dotCodes = new List<string>();
             List<int> dotIndices = new List<int>();
-            foreach (ChamberProperties dot in lc.dots)
+            for (int i = 0; i < lc.dots.Count; i++)
             {
-                if (dot == null)
+                if (lc.dots[i] == null)
                     continue;
-                dotCodes.Add(dot.code);
-                dotIndices.Add(dot.index);
+                dotCodes.Add(lc.dots[i].code);
+                // The position on this pipe: a pass-through chamber's own index belongs to its primary line.
+                dotIndices.Add(i);
             }
 
             ArrowLineRenderer arrows = lc.arrowlinerenderer;
@@ -686,12 +687,14 @@ namespace SaveBuildManagerNamespace
                     continue;
 
                 lc.dots.Add(cp);
-                if (info.dotIndices != null && i < info.dotIndices.Count)
-                    cp.index = info.dotIndices[i];
                 if (!cp.LineControllers.Contains(lc))
                     cp.LineControllers.Add(lc);
-                if (cp.linecode == lc.code)
-                    cp.line = lc;
+                if (cp.linecode != lc.code)
+                    continue;
+                // A chamber's index is its place on its own line (the pair DotInfo saves), not on every pipe through it.
+                cp.line = lc;
+                if (info.dotIndices != null && i < info.dotIndices.Count)
+                    cp.index = info.dotIndices[i];
             }
         }
 

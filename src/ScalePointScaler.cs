@@ -178,8 +178,8 @@ public class ScalePointScaler : MonoBehaviour
 
         // Calculate the offset to maintain visual position
         Vector3 offset = new Vector3(
-            newPivot.x * rect.rect.width * transform.localScale.x,
-            newPivot.y * rect.rect.height * transform.localScale.y,
+            newPivot.x * rect.rect.width * transform.lossyScale.x,
+            newPivot.y * rect.rect.height * transform.lossyScale.y,
             0f
         );
 
@@ -197,10 +197,10 @@ public class ScalePointScaler : MonoBehaviour
         Vector3 localDelta = (grid.GetMouseWorldPos(false, true)) - initialLocalPosition;
 
 
-        // Dividing by localScale turns world travel into sizeDelta units. A zero scale axis would
-        // divide by zero.
-        localDelta.x /= transform.localScale.x;
-        localDelta.y /= transform.localScale.y;
+        // Dividing by the world (lossy) scale turns world travel into sizeDelta units. A zero scale
+        // axis would divide by zero.
+        localDelta.x /= transform.lossyScale.x;
+        localDelta.y /= transform.lossyScale.y;
 
         // Rotates the delta into the object's own axes so a rotated box grows along its sides
         // rather than along the screen.
@@ -584,8 +584,8 @@ public class ScalePointScaler : MonoBehaviour
         // Calculate the offset that the pivot change would introduce
         Vector2 pivotOffset = new Vector2(0.5f, 0.5f) - new Vector2(anchorX, anchorY);
         Vector3 offset = new Vector3(
-            pivotOffset.x * rect.rect.width * transform.localScale.x,
-            pivotOffset.y * rect.rect.height * transform.localScale.y,
+            pivotOffset.x * rect.rect.width * transform.lossyScale.x,
+            pivotOffset.y * rect.rect.height * transform.lossyScale.y,
             0
         );
 

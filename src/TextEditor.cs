@@ -142,7 +142,8 @@ public class TextEditor : MonoBehaviour
     }
 
     /// <summary>
-    /// The box holding the field is refitted to the restyled text, and the drawing is marked unsaved.
+    /// The box holding the field is refitted to the restyled text (a chamber reference's restyle is
+    /// one undo step), and the drawing is marked unsaved.
     /// </summary>
     private void MarkEdited()
     {
@@ -150,6 +151,7 @@ public class TextEditor : MonoBehaviour
         if (reference != null)
         {
             reference.ResizeRectTransform(true);
+            reference.recordChamberRefStyleAction(currentField);
         }
         else
         {

@@ -585,6 +585,8 @@ public class TransformBoxHandler : MonoBehaviour
             insertedImage.prevImageData = insertedImage.SaveUndoData();
             lastValidImageSize = targetRect.sizeDelta;
         }
+        if (shape) shape.prevShapeData = shape.SaveShapeData();
+        if (road) road.prevRoadState = road.saveRoadData();
 
         // hide scale points while rotating
         scalePointsParent?.gameObject.SetActive(false);
@@ -734,6 +736,10 @@ public class TransformBoxHandler : MonoBehaviour
         {
             insertedImage.RecordImageEditAction("[Image] Rotate");
         }
+        if (objectType == ObjectType.Shape && shape != null)
+            shape.RecordShapeEditAction("[Shape] Rotate");
+        if (objectType == ObjectType.Road && road != null)
+            road.recordRoadEditAction("[Road] Rotate");
 
         // Scale handles are hidden at the start of rotation. This call shows them again, subject
         // to the current lock and scale-mode rules.
@@ -823,8 +829,8 @@ public class TransformBoxHandler : MonoBehaviour
         activeAnchorY = anchorY;
         activeIsCorner = isCorner;
 
-        /* record world-space mouse point */
-        dragStartWorld = grid.GetMouseWorldPos(objectType == ObjectType.InsertedImage, true);
+        /* record world-space mouse point, unsnapped as the grid-snapped update reads it */
+        dragStartWorld = grid.GetMouseWorldPos(objectType == ObjectType.InsertedImage || scaleMode == UpdateScaleMode.GridSnapped, true);
         lastW = targetRect.sizeDelta.x;
         lastH = targetRect.sizeDelta.y;
         prevSize = targetRect.sizeDelta;
@@ -835,8 +841,8 @@ public class TransformBoxHandler : MonoBehaviour
                                      anchorY - targetRect.pivot.y);
 
         Vector3 shift = new Vector3(
-            offset.x * targetRect.rect.width * targetRect.localScale.x,
-            offset.y * targetRect.rect.height * targetRect.localScale.y,
+            offset.x * targetRect.rect.width * targetRect.lossyScale.x,
+            offset.y * targetRect.rect.height * targetRect.lossyScale.y,
             0f);
         shift = Quaternion.Euler(0, 0,
                   targetRect.eulerAngles.z) * shift;
@@ -895,6 +901,8 @@ public class TransformBoxHandler : MonoBehaviour
             if (Input.GetKey(KeyCode.LeftControl)) snapAmount = grid.SquareSize * .25f;
             /* if alt down - snap at a tenth of a grid square */
             if (Input.GetKey(KeyCode.LeftAlt)) snapAmount = grid.SquareSize * .1f;
+            /* squares are in drawing units, the delta in world units (the drawing's zoom) */
+            snapAmount *= targetRect.lossyScale.x / targetRect.localScale.x;
             /* snap the deltas as needed */
             worldDelta.x = Mathf.Round(worldDelta.x / snapAmount) * (snapAmount);
             worldDelta.y = Mathf.Round(worldDelta.y / snapAmount) * (snapAmount);
@@ -902,8 +910,8 @@ public class TransformBoxHandler : MonoBehaviour
         }
         // convert into UI local space and compensate rotation/scale
         Vector3 localDelta = worldDelta;
-        localDelta.x /= targetRect.localScale.x;
-        localDelta.y /= targetRect.localScale.y;
+        localDelta.x /= targetRect.lossyScale.x;
+        localDelta.y /= targetRect.lossyScale.y;
         localDelta = Quaternion.Euler(0, 0, -targetRect.eulerAngles.z) * localDelta;
 
         // base sizes taken at drag-start
@@ -972,8 +980,8 @@ public class TransformBoxHandler : MonoBehaviour
         Vector3 worldDelta = grid.GetMouseWorldPos(rawMouse, true) - dragStartWorld;
 
         // convert into UI local space and compensate rotation/scale
-        worldDelta.x /= targetRect.localScale.x;
-        worldDelta.y /= targetRect.localScale.y;
+        worldDelta.x /= targetRect.lossyScale.x;
+        worldDelta.y /= targetRect.lossyScale.y;
         Vector3 drag = Quaternion.Euler(0, 0, -targetRect.eulerAngles.z) * worldDelta;
 
         // base sizes taken when edit began
@@ -1181,8 +1189,8 @@ public class TransformBoxHandler : MonoBehaviour
 
         // shift so that the object visually stays put
         Vector3 shift = new Vector3(
-            offset.x * targetRect.rect.width * targetRect.localScale.x,
-            offset.y * targetRect.rect.height * targetRect.localScale.y,
+            offset.x * targetRect.rect.width * targetRect.lossyScale.x,
+            offset.y * targetRect.rect.height * targetRect.lossyScale.y,
             0f);
 
         shift = Quaternion.Euler(0, 0, targetRect.eulerAngles.z) * shift;

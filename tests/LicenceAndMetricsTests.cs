@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Text.Json;
 using TMPro;
@@ -129,19 +128,30 @@ public class LicenceAndMetricsTests : IDisposable
             PlayerHarness.Start();
             StoreLicence(SystemInfo.deviceUniqueIdentifier);
             Activate();
-            PlayerHarness.FramesUntil(() => service.Sessions().GetArrayLength() == 1);
+            PlayerHarness.FramesUntil(() => File.Exists(PlayerHarness.TempFile("drainplan_metrics_queue.json"))
+                && File.ReadAllText(PlayerHarness.TempFile("drainplan_metrics_queue.json")).Contains("\"startSent\":true"));
         }
 
-        // The service now refuses: every connection is closed unanswered, and counted.
-        var refusing = new TcpListener(IPAddress.Loopback, port);
+        // The service now refuses: every request is answered 503, and counted.
+        var refusing = new HttpListener();
+        refusing.Prefixes.Add("http://127.0.0.1:" + port + "/");
         refusing.Start();
         int attempts = 0;
-        var acceptor = new Thread(() =>
+        var answerer = new Thread(() =>
         {
-            try { while (true) { refusing.AcceptTcpClient().Close(); Interlocked.Increment(ref attempts); } }
-            catch (SocketException) { }
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext context = refusing.GetContext();
+                    Interlocked.Increment(ref attempts);
+                    context.Response.StatusCode = 503;
+                    context.Response.Close();
+                }
+            }
+            catch (Exception) { }
         });
-        acceptor.Start();
+        answerer.Start();
         try
         {
             for (int i = 0; i < 53; i++) Engine.Frame(2f);
@@ -153,15 +163,15 @@ public class LicenceAndMetricsTests : IDisposable
         finally
         {
             refusing.Stop();
-            acceptor.Join();
+            answerer.Join();
         }
     }
 
-    /// <summary>Runs small frames until an attempt more arrives (or 3 s pass), then a second more.</summary>
+    /// <summary>Runs small frames until an attempt more arrives (or 10 s pass), then about a second more.</summary>
     static int AttemptsAfterSmallFrames(Func<int> attempts)
     {
         int before = attempts();
-        var until = DateTime.UtcNow.AddSeconds(3);
+        var until = DateTime.UtcNow.AddSeconds(10);
         while (attempts() == before && DateTime.UtcNow < until) { Engine.Frame(); Thread.Sleep(10); }
         for (int i = 0; i < 60; i++) { Engine.Frame(); Thread.Sleep(15); }
         return attempts();

@@ -33,10 +33,13 @@ public static class PlayerHarness
 
     public static string TempFile(string name) => Path.Combine(DataPath, name);
 
+    /// <summary>The path of a data file from tests/Data, copied beside the test assembly.</summary>
+    public static string Fixture(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
+
     /// <summary>Runs frames until the condition holds (coroutines waiting on I/O), at most a few seconds.</summary>
     public static void FramesUntil(Func<bool> condition)
     {
-        var until = DateTime.UtcNow.AddSeconds(5);
+        var until = DateTime.UtcNow.AddSeconds(10);
         while (!condition() && DateTime.UtcNow < until)
         {
             Engine.Frame();

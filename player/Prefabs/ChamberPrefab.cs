@@ -10,7 +10,7 @@ using UnityEngine.UI;
 /// EventTrigger, ScalePointScaler. Children: ChamberImage (Image), ShapeRenderer (ShapeOutline,
 /// off), Node (Image, off; SmartDraggable over the chamber; the centre port), AttachPointA / B
 /// (Images, off; the end ports), TransformBox (the selection box) and ReferenceText (PropertiesScript:
-/// HighlightBackground, Borders, ReferenceLeader, RefInputField and ILInputField).
+/// HighlightBackground, Borders, ReferenceLeader, Fields holding RefInputField and ILInputField).
 /// </summary>
 public static partial class ScenePrefabs
 {
@@ -81,7 +81,7 @@ public static partial class ScenePrefabs
     /// <summary>
     /// The reference label: ReferenceText (pivot bottom centre, so it sits above the point it is
     /// placed at) with PropertiesScript; children HighlightBackground (Image, off), Borders (outline,
-    /// hidden), ReferenceLeader (LineRenderer) and the Ref and IL fields stacked from the top.
+    /// hidden), ReferenceLeader (LineRenderer) and Fields, the Ref and IL fields stacked from the top.
     /// </summary>
     private static void BuildChamberLabel(ChamberProperties chamber, RectTransform chamberRoot)
     {
@@ -112,8 +112,11 @@ public static partial class ScenePrefabs
         properties.currentReference = properties.previousRef = "";
         properties.currentInvertLevel = properties.previousIL = "";
         SetField(properties, "referenceLeader", leader);
-        properties.RefInputField = LabelField("RefInputField", label, properties, 20f, "Ref");
-        properties.ILInputField = LabelField("ILInputField", label, properties, 16f, "IL");
+        // The fields sit in a stretched "Fields" holder: ActionManager finds the label's
+        // PropertiesScript two parents up from a field.
+        RectTransform fields = StretchedChild("Fields", label);
+        properties.RefInputField = LabelField("RefInputField", fields, properties, 20f, "Ref");
+        properties.ILInputField = LabelField("ILInputField", fields, properties, 16f, "IL");
 
         // Hover over any part of the label (events rise from the fields to here).
         EventTrigger trigger = label.gameObject.AddComponent<EventTrigger>();

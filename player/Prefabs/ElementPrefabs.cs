@@ -216,6 +216,7 @@ public static partial class ScenePrefabs
         textRect.offsetMax = Vector2.zero;
         text.fontSize = 8f;
         text.color = Color.black;
+        text.raycastTarget = true; // the highlight is off, so a click on the box lands on its text
 
         TMP_InputField field = fieldRect.gameObject.AddComponent<TMP_InputField>();
         field.textComponent = text;
@@ -464,7 +465,43 @@ public static partial class ScenePrefabs
         handler.B = Pad("B", points, new Vector2(0.5f, 0f), scaleColour);
         handler.BL = Pad("BL", points, new Vector2(0f, 0f), scaleColour);
         handler.L = Pad("L", points, new Vector2(0f, 0.5f), scaleColour);
+
+        ScalePointScaler scaler = target.GetComponent<ScalePointScaler>();
+        if (scaler != null)
+            BuildScaleHandles(box, scaler);
         return handler;
+    }
+
+    /// <summary>
+    /// ScalePointScaler's eight handles, shown with the box 4 units outside its edges (drawn under the
+    /// box's own pads): press starts that handle's drag, release stops it, hover shows the scale cursor.
+    /// </summary>
+    private static void BuildScaleHandles(RectTransform box, ScalePointScaler scaler)
+    {
+        RectTransform handles = StretchedChild("ScaleHandles", box);
+        handles.SetAsFirstSibling();
+        scaler.TopleftPoint = ScaleHandle(handles, "ScaleTL", new Vector2(0f, 1f), -45, scaler, s => s.OnTopLeftDrag());
+        ScaleHandle(handles, "ScaleT", new Vector2(0.5f, 1f), 90, scaler, s => s.OnTopDrag());
+        scaler.TopRightPoint = ScaleHandle(handles, "ScaleTR", new Vector2(1f, 1f), 45, scaler, s => s.OnTopRightDrag());
+        ScaleHandle(handles, "ScaleR", new Vector2(1f, 0.5f), 0, scaler, s => s.OnRightDrag());
+        scaler.BottomRightPoint = ScaleHandle(handles, "ScaleBR", new Vector2(1f, 0f), -45, scaler, s => s.OnBottomRightDrag());
+        ScaleHandle(handles, "ScaleB", new Vector2(0.5f, 0f), 90, scaler, s => s.OnBottomDrag());
+        scaler.BottomLeftPoint = ScaleHandle(handles, "ScaleBL", new Vector2(0f, 0f), 45, scaler, s => s.OnBottomLeftDrag());
+        ScaleHandle(handles, "ScaleL", new Vector2(0f, 0.5f), 0, scaler, s => s.OnLeftDrag());
+        scaler.CenterPoint = handles;
+    }
+
+    private static Transform ScaleHandle(RectTransform parent, string name, Vector2 anchor, int angle, ScalePointScaler scaler, System.Action<ScalePointScaler> drag)
+    {
+        RectTransform rect = Panel(name, parent, Vector2.zero, new Vector2(2.5f, 2.5f)).rectTransform;
+        rect.anchorMin = rect.anchorMax = anchor;
+        rect.anchoredPosition = (anchor - new Vector2(0.5f, 0.5f)) * 8f;
+        UnityEngine.EventSystems.EventTrigger trigger = rect.gameObject.AddComponent<UnityEngine.EventSystems.EventTrigger>();
+        On(trigger, UnityEngine.EventSystems.EventTriggerType.PointerDown, _ => drag(scaler));
+        On(trigger, UnityEngine.EventSystems.EventTriggerType.PointerUp, _ => scaler.StopDrag());
+        On(trigger, UnityEngine.EventSystems.EventTriggerType.PointerEnter, _ => scaler.Hover(angle));
+        On(trigger, UnityEngine.EventSystems.EventTriggerType.PointerExit, _ => scaler.ExitHover());
+        return rect;
     }
 
     #endregion

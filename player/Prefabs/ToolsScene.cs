@@ -246,8 +246,10 @@ public static partial class ScenePrefabs
     static TabsHandler BuildTabs(GameObject hubObject, Transform canvas, out GameObject defaultTabs, out GameObject compactTabs)
     {
         var handler = hubObject.AddComponent<TabsHandler>();
-        RectTransform full = Rect("DefaultTabs", canvas, new Vector2(-900, 200), new Vector2(110, 260));
-        RectTransform compact = Rect("CompactTabs", canvas, new Vector2(-925, 200), new Vector2(60, 260));
+        // Both bars hang from the window's left edge, so a narrower window keeps them on screen.
+        RectTransform full = Rect("DefaultTabs", canvas, new Vector2(60, 200), new Vector2(110, 260));
+        RectTransform compact = Rect("CompactTabs", canvas, new Vector2(35, 200), new Vector2(60, 260));
+        full.anchorMin = full.anchorMax = compact.anchorMin = compact.anchorMax = new Vector2(0f, 0.5f);
 
         var names = new[]
         {

@@ -1,0 +1,216 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Job 10: undo and redo on the fixture drawing (chambers A-B-C, pipes P1 A-B and P2 B-C in "Run 1"),
+/// driven through Ctrl+Z / Ctrl+Y and the Undo/Redo buttons.
+/// </summary>
+public class UndoRedoTests
+{
+    const string Undo = "key LeftControl Z", Redo = "key LeftControl Y";
+    static ActionManager Am => ActionManager.Instance;
+    static ChamberProperties Ch(string code) => Am.FindChamberByCode(code);
+    static string Pipe(string code)
+    {
+        lineController l = Am.FindLineByCode(code);
+        return l == null ? null : l.transform.parent.name + ":" + string.Join(",", l.dots.Select(d => d.code));
+    }
+    static Vector3 At(Component c)
+    {
+        var k = new Vector3[4];
+        c.GetComponent<RectTransform>().GetWorldCorners(k);
+        return (k[0] + k[2]) * 0.5f;
+    }
+    static void Click(Component c) { Vector3 p = At(c); Commands.Click(p.x, p.y); }
+    static void Drag(Component c, float dx) { Vector3 p = At(c); Commands.Drag(p.x, p.y, p.x + dx, p.y + dx / 2); }
+    static void Run(params string[] lines) { foreach (string line in lines) Commands.Run(line); Engine.Frames(2); }
+    static bool Interactable(string name) => GameObject.Find(name).GetComponent<Button>().interactable;
+    static T Element<T>(Transform parent) where T : Component => parent.GetComponentInChildren<T>();
+
+    static void Open()
+    {
+        PlayerHarness.Start();
+        PlayerHarness.Answer(PlayerHarness.Fixture("drawing.json"));
+        Run("press FileButton", "press OpenButton");
+        PlayerHarness.FramesUntil(() => Ch("C") != null);
+        Engine.Frames(3);
+    }
+
+    static void EditReference(string code, string typed)
+    {
+        Click(Ch(code));
+        Click(Ch(code).ReferenceInputField);
+        Run("type " + typed, "key Return");
+    }
+
+    [Fact]
+    public void AGroupIsOneStepAndANewActionClearsRedo()
+    {
+        Open();
+        EditReference("B", "X9");
+        Click(Ch("B"));
+        Run("key Delete");
+        Assert.Null(Ch("B"));
+
+        // The reference edit joins the delete's group: one step brings B back with its old text.
+        Run(Undo);
+        Assert.Equal("MH2", Ch("B").ReferenceInputField.text);
+        Assert.False(Am.CanUndo);
+        Run(Redo);
+        Assert.Null(Ch("B"));
+        Run(Undo);
+
+        Drag(Ch("B"), 60f);
+        Vector3 moved = Ch("B").transform.localPosition;
+        Assert.False(Am.CanRedo);
+        Run(Redo);
+        Assert.NotNull(Ch("B"));
+        Assert.Equal(moved, Ch("B").transform.localPosition);
+    }
+
+    [Fact]
+    public void TheButtonsFollowTheHistoryAndNothingHappensInEditMode()
+    {
+        Open();
+        Assert.False(Interactable("UndoButton") || Interactable("RedoButton"));
+        Drag(Ch("B"), 60f);
+        Vector3 moved = Ch("B").transform.localPosition;
+        Assert.True(Interactable("UndoButton") && !Interactable("RedoButton"));
+
+        Run("press UndoButton");
+        Assert.Equal(new Vector3(-200, 200, 0), Ch("B").transform.localPosition);
+        Assert.True(!Interactable("UndoButton") && Interactable("RedoButton"));
+        Run("press RedoButton");
+        Assert.Equal(moved, Ch("B").transform.localPosition);
+
+        Click(Ch("B"));
+        Run("press EditConnectionsButton");
+        Assert.True(GlobalRefs.App.interfaceManager.editModeUI.activeSelf);
+        Run(Undo, "press UndoButton");
+        Assert.Equal(moved, Ch("B").transform.localPosition);
+        Run("key Return", Undo);
+        Assert.Equal(new Vector3(-200, 200, 0), Ch("B").transform.localPosition);
+    }
+
+    [Fact]
+    public void ADeletedPassThroughChamberComesBackWithBothPipesInTheirRun()
+    {
+        Open();
+        Click(Ch("B"));
+        Run("key Delete");
+        Assert.Null(Ch("B"));
+        Assert.Equal("Run 1:A,C", Pipe("P1"));
+        Assert.Null(Pipe("P2"));
+
+        Run(Undo);
+        Assert.Equal("Run 1:A,B", Pipe("P1"));
+        Assert.Equal("Run 1:B,C", Pipe("P2"));
+        Assert.Equal(new[] { "P1", "P2" }, Ch("B").LineControllers.Select(l => l.code).OrderBy(c => c));
+        LineRenderer drawn = Am.FindLineByCode("P2").lineRenderer;
+        Assert.True(Vector3.Distance(At(Ch("B")), drawn.GetPosition(0)) < 0.5f);
+
+        Run(Redo);
+        Assert.Null(Ch("B"));
+        Assert.Equal("Run 1:A,C", Pipe("P1"));
+        Assert.Null(Pipe("P2"));
+    }
+
+    [Fact]
+    public void AChamberMoveGoesBackWithItsPipes()
+    {
+        Open();
+        Drag(Ch("B"), 60f);
+        Vector3 moved = Ch("B").transform.localPosition;
+        Assert.NotEqual(new Vector3(-200, 200, 0), moved);
+
+        Run(Undo);
+        Assert.Equal(new Vector3(-200, 200, 0), Ch("B").transform.localPosition);
+        Assert.True(Vector3.Distance(At(Ch("B")), Am.FindLineByCode("P1").lineRenderer.GetPosition(1)) < 0.5f);
+        Run(Redo);
+        Assert.Equal(moved, Ch("B").transform.localPosition);
+        Assert.True(Vector3.Distance(At(Ch("B")), Am.FindLineByCode("P2").lineRenderer.GetPosition(0)) < 0.5f);
+    }
+
+    [Fact]
+    public void AReferenceTextEditIsOneStep()
+    {
+        Open();
+        EditReference("B", "X9");
+        Assert.Equal("MH2X9", Ch("B").ReferenceInputField.text);
+        Run(Undo);
+        Assert.Equal("MH2", Ch("B").ReferenceInputField.text);
+        Run(Redo);
+        Assert.Equal("MH2X9", Ch("B").ReferenceInputField.text);
+    }
+
+    [Fact]
+    public void AReferenceRestyleAndItsHighlightGoBack()
+    {
+        Open();
+        ChamberProperties b = Ch("B");
+        RectTransform box = b.ReferenceText.GetComponent<RectTransform>();
+        Click(b);
+        Click(b.ReferenceInputField);
+        Vector2 before = box.sizeDelta;
+        Run("press FontSizeUpButton");
+        Assert.Equal(14f, b.ReferenceInputField.textComponent.fontSize);
+        Assert.NotEqual(before, box.sizeDelta);
+
+        Run(Undo);
+        Assert.Equal(12f, b.ReferenceInputField.textComponent.fontSize);
+        Assert.Equal(before, box.sizeDelta);
+
+        // No panel of this scene turns the highlight on: the label's own recorder is called.
+        Image highlight = b.TextSelected.GetComponent<Image>();
+        highlight.enabled = true;
+        b.textProperties.recordChamberRefStyleAction(b.ReferenceInputField);
+        Run(Undo);
+        Assert.False(highlight.enabled);
+        Run(Redo);
+        Assert.True(highlight.enabled);
+    }
+
+    [Fact]
+    public void AShapeResizeGoesBack()
+    {
+        Open();
+        ShapeScript square = Element<ShapeScript>(GlobalRefs.App.saveManager.SquareParent);
+        Click(square);
+        Drag(square.GetComponentInChildren<TransformBoxHandler>().R, 30f);
+        Vector2 resized = square.GetComponent<RectTransform>().sizeDelta;
+        Assert.NotEqual(new Vector2(100, 60), resized);
+
+        Run(Undo);
+        square = Element<ShapeScript>(GlobalRefs.App.saveManager.SquareParent);
+        Assert.Equal(new Vector2(100, 60), square.GetComponent<RectTransform>().sizeDelta);
+        Assert.Equal(new Vector3(200, 200, 0), square.transform.localPosition);
+        Run(Redo);
+        Assert.Equal(resized, Element<ShapeScript>(GlobalRefs.App.saveManager.SquareParent).GetComponent<RectTransform>().sizeDelta);
+    }
+
+    [Fact]
+    public void ATextBoxTextEditAndResizeGoBackOneAtATime()
+    {
+        Open();
+        Transform parent = GlobalRefs.App.saveManager.TextBoxParent;
+        Click(Element<TextBoxScript>(parent).TextBoxField.textComponent);
+        Run("type More notes", "click 1400 300");
+        TextBoxScript box = Element<TextBoxScript>(parent);
+        Assert.Equal("More notes", box.TextBoxField.text);
+        Drag(box.GetComponentInChildren<TransformBoxHandler>().R, 30f);
+        Vector2 resized = Element<TextBoxScript>(parent).GetComponent<RectTransform>().sizeDelta;
+
+        Run(Undo);
+        box = Element<TextBoxScript>(parent);
+        Assert.NotEqual(resized, box.GetComponent<RectTransform>().sizeDelta);
+        Assert.Equal("More notes", box.TextBoxField.text);
+        Run(Undo);
+        Assert.Equal("Site notes", Element<TextBoxScript>(parent).TextBoxField.text);
+        Run(Redo, Redo);
+        box = Element<TextBoxScript>(parent);
+        Assert.Equal("More notes", box.TextBoxField.text);
+        Assert.Equal(resized, box.GetComponent<RectTransform>().sizeDelta);
+    }
+}
