@@ -29,20 +29,10 @@ public class ChamberTests
     static void Key(string keys) => Commands.Run("key " + keys);
     static void Undo() => Key("LeftControl Z");
 
-    static void Open()
-    {
-        PlayerHarness.Start();
-        PlayerHarness.Answer(PlayerHarness.Fixture("drawing.json"));
-        Commands.Run("press FileButton");
-        Commands.Run("press OpenButton");
-        PlayerHarness.FramesUntil(() => Ch("C") != null);
-        Engine.Frames(5);
-    }
-
     [Fact]
     public void ClickSelectsAndACanvasClickDeselects()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties b = Ch("B");
         Click(At(b));
         Assert.True(b.isSelected && App.chamberPropertiesManager.CurrentChamber == b && App.chamberPropertiesManager.ChamberPropertiesUI.activeSelf);
@@ -57,7 +47,7 @@ public class ChamberTests
     [Fact]
     public void HoverFollowsTheToolMode()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties a = Ch("A");
         DrainageTool tool = App.drainageTool;
         Vector3 away = At(a) + new Vector3(0, -60);
@@ -86,7 +76,7 @@ public class ChamberTests
     [Fact]
     public void DragMovesTheChamberAndItsPipesAsOneStep()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties b = Ch("B");
         Vector3 from = At(b);
         int steps = Steps;
@@ -103,7 +93,7 @@ public class ChamberTests
     [Fact]
     public void CombineNodesInsideTheTurnedChamberMoveWithIt()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties a = Ch("A"), b = Ch("B"), c = Ch("C");
         b.ApplyChamberSize(new Vector2(2000, 2000)); // 28.8 units square
         b.SetRotationPreserveReference(45f);
@@ -122,7 +112,7 @@ public class ChamberTests
     [Fact]
     public void DeleteMergesAPassThroughsPipesAndOtherwiseRemovesThem()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties a = Ch("A"), c = Ch("C");
         int steps = Steps;
         Click(At(Ch("B")));
@@ -145,7 +135,7 @@ public class ChamberTests
     [Fact]
     public void ThePanelSetsStyleSizeAndColourEachAsOneStep()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties b = Ch("B");
         Click(At(b));
         int steps = Steps;
@@ -169,7 +159,7 @@ public class ChamberTests
     [Fact]
     public void RotatingKeepsTheLabelWhereItWas()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties b = Ch("B");
         Click(At(b));
         Engine.Frames(2);
@@ -183,7 +173,7 @@ public class ChamberTests
     [Fact]
     public void ConnectingPipesOffersThePortsOfALinearPortChamber()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties a = Ch("A"), c = Ch("C");
         foreach (ChamberProperties ch in new[] { a, c })
             ch.SetChamberStyle(App.chamberPropertiesManager.styleLibrary.GetStyle(DrainStyle.Channel));
@@ -203,7 +193,7 @@ public class ChamberTests
     [Fact]
     public void TheNodeDragsInsideItsChamberSnappingToTheCentre()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties b = Ch("B");
         b.ApplyChamberSize(new Vector2(5000, 5000)); // 72 units across: room beyond the 25-unit snap
         Click(At(b));
@@ -227,7 +217,7 @@ public class ChamberTests
     [Fact]
     public void TheDimensionToolMeasuresBetweenChambers()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties a = Ch("A"), c = Ch("C");
         DimensionTool dim = App.dimTool;
         dim.isDimensionTool = true;
@@ -245,7 +235,7 @@ public class ChamberTests
     [Fact]
     public void TypingALabelRecordsEachFinishedEdit()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         PropertiesScript label = Ch("B").textProperties;
         App.saveManager.hasUnsavedChanges = false;
         int steps = Steps;
@@ -254,9 +244,10 @@ public class ChamberTests
         Key("Tab");
         Assert.True(label.ILInputField.isFocused);
         Assert.Equal(("Edit Chamber Reference Text", steps + 1, true), (Last, Steps, App.saveManager.hasUnsavedChanges));
+        App.saveManager.hasUnsavedChanges = false;
         Commands.Run("type 5");
         Key("Return");
-        Assert.Equal(("Edit IL Text", steps + 2, false), (Last, Steps, label.ILInputField.isFocused));
+        Assert.Equal(("Edit IL Text", steps + 2, true, false), (Last, Steps, App.saveManager.hasUnsavedChanges, label.ILInputField.isFocused));
         Engine.Frames(2);
         float fit = label.RefInputField.textComponent.GetPreferredValues().x + 25;
         Assert.Equal(("MH27", "5", fit), (label.RefInputField.text, label.ILInputField.text, ((RectTransform)label.transform).rect.width));
@@ -268,7 +259,7 @@ public class ChamberTests
     [Fact]
     public void TheLabelDragsWithinReachAndItsLeaderShowsPast18AndHidesUnder14()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties b = Ch("B");
         Transform label = b.ReferenceText.transform;
         LineRenderer leader = label.GetComponentInChildren<LineRenderer>();

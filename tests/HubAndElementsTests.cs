@@ -12,17 +12,6 @@ public class HubAndElementsTests
     static Serializablelist Fixture() =>
         JsonUtility.FromJson<Serializablelist>(File.ReadAllText(PlayerHarness.Fixture("drawing.json")));
 
-    /// <summary>Opens tests/Data/drawing.json through File › Open, as a user would.</summary>
-    static void OpenFixture()
-    {
-        PlayerHarness.Start();
-        Commands.Run("press FileButton");
-        PlayerHarness.Answer(PlayerHarness.Fixture("drawing.json"));
-        Commands.Run("press OpenButton");
-        PlayerHarness.FramesUntil(() => GlobalRefs.App.saveManager.DotParent.childCount == 3 && !GlobalRefs.App.saveManager.isLoading);
-        Commands.Run("frames 5");
-    }
-
     static ChamberProperties Chamber(string code) =>
         GlobalRefs.App.saveManager.DotParent.GetComponentsInChildren<ChamberProperties>().Single(c => c.code == code);
 
@@ -70,7 +59,7 @@ public class HubAndElementsTests
     [Fact]
     public void ChambersWithinAnAreaCountItsEdgesFollowItsRotationAndLeaveOutTheExcluded()
     {
-        OpenFixture();
+        PlayerHarness.OpenFixture();
         var area = new GameObject("Area", typeof(RectTransform)).GetComponent<RectTransform>();
         area.SetParent(GlobalRefs.App.saveManager.DotParent, false);
         area.localPosition = new Vector3(-300f, 200f, 0f);
@@ -90,7 +79,7 @@ public class HubAndElementsTests
     [Fact]
     public void FileOpenBuildsTheDrawingsObjectsWithTheirFields()
     {
-        OpenFixture();
+        PlayerHarness.OpenFixture();
         SaveManager save = GlobalRefs.App.saveManager;
         string dump = Commands.Dump("DrawingArea");
         foreach (string name in new[] { "Chamber A", "Chamber B", "Chamber C", "Run 1", "Pipe 1", "Pipe 2", "Square",
@@ -135,7 +124,7 @@ public class HubAndElementsTests
     [Fact]
     public void EachOpenedElementSavesBackTheInfoItWasBuiltFrom()
     {
-        OpenFixture();
+        PlayerHarness.OpenFixture();
         Serializablelist file = Fixture();
         SaveManager save = GlobalRefs.App.saveManager;
         SaveBuildManager sb = SaveBuildManager.Instance;

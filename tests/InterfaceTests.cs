@@ -30,16 +30,6 @@ public class InterfaceTests
 
     static void Click(Component c) => Commands.Click(At(c).x, At(c).y);
 
-    static void Open()
-    {
-        PlayerHarness.Start();
-        PlayerHarness.Answer(PlayerHarness.Fixture("drawing.json"));
-        Commands.Run("press FileButton");
-        Commands.Run("press OpenButton");
-        PlayerHarness.FramesUntil(() => Road != null);
-        Engine.Frames(5);
-    }
-
     static List<string> Logged(Action action)
     {
         var lines = new List<string>();
@@ -86,7 +76,7 @@ public class InterfaceTests
     [Fact]
     public void StatusBarShowsTheRunAndThePipeConnection()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         StartRun(PlacementType.Line);
         UI.EnterEditMode("Drainage");
         Assert.True(On("RunHotkeys") && On("FinishHotkey") && !On("ConnectPipeHotkey"));
@@ -179,7 +169,7 @@ public class InterfaceTests
     [Fact]
     public void ExportViewFileMenusAndCentreAndFocus()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         float nameX = UI.drawingNameContainer.anchoredPosition.x;
         Commands.Run("press ExportButton");
         Assert.True(On("ContextTitle") && !UI.fileMenuContainer.gameObject.activeSelf && !App.tb.ToolsUI.activeSelf);
@@ -210,7 +200,7 @@ public class InterfaceTests
     [Fact]
     public void CursorFollowsTheMouseAndHidesTheSystemCursorOnlyWhenItShould()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         CursorManager cursor = App.cursor;
         RectTransform world = cursor.worldCursor;
         Click(Road);
@@ -252,7 +242,7 @@ public class InterfaceTests
     [Fact]
     public void RoadPanelReplacesTheRoadWithItsStyledPieceThenAChamberClickClosesIt()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         Vector3 place = Road.transform.position;
         Click(Road);
         Assert.Same(Icons.straightTarmacIcon, Panel.tarmacIcon.sprite);
@@ -280,7 +270,7 @@ public class InterfaceTests
     [Fact]
     public void RoadPanelReadsTheShapeFromTheNameWithoutItsStyleSuffix()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         Click(Road);
         RoadToolSelector i = Icons;
         var shapes = new (string name, Sprite tarmac)[]

@@ -34,6 +34,17 @@ public static class PlayerHarness
     public static string TempFile(string name) => Path.Combine(DataPath, name);
 
     /// <summary>The path of a data file from tests/Data, copied beside the test assembly.</summary>
+    /// <summary>Starts the scene and opens tests/Data/drawing.json through File › Open, as a user would.</summary>
+    public static void OpenFixture()
+    {
+        Start();
+        Commands.Run("press FileButton");
+        Answer(Fixture("drawing.json"));
+        Commands.Run("press OpenButton");
+        FramesUntil(() => GlobalRefs.App.saveManager.DotParent.childCount == 3 && !GlobalRefs.App.saveManager.isLoading);
+        Engine.Frames(5);
+    }
+
     public static string Fixture(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
 
     /// <summary>Runs frames until the condition holds (coroutines waiting on I/O), at most a few seconds.</summary>

@@ -14,12 +14,7 @@ public class TransformTests : IDisposable
     public TransformTests()
     {
         Engine.OnLog = line => { log.Add(line); previous?.Invoke(line); };
-        PlayerHarness.Start();
-        Commands.Run("press FileButton");
-        PlayerHarness.Answer(PlayerHarness.Fixture("drawing.json"));
-        Commands.Run("press OpenButton");
-        PlayerHarness.FramesUntil(() => GlobalRefs.App.saveManager.DotParent.childCount == 3 && !GlobalRefs.App.saveManager.isLoading);
-        Commands.Run("frames 5");
+        PlayerHarness.OpenFixture();
     }
 
     public void Dispose() => Engine.OnLog = previous;

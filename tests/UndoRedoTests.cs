@@ -29,15 +29,6 @@ public class UndoRedoTests
     static bool Interactable(string name) => GameObject.Find(name).GetComponent<Button>().interactable;
     static T Element<T>(Transform parent) where T : Component => parent.GetComponentInChildren<T>();
 
-    static void Open()
-    {
-        PlayerHarness.Start();
-        PlayerHarness.Answer(PlayerHarness.Fixture("drawing.json"));
-        Run("press FileButton", "press OpenButton");
-        PlayerHarness.FramesUntil(() => Ch("C") != null);
-        Engine.Frames(3);
-    }
-
     static void EditReference(string code, string typed)
     {
         Click(Ch(code));
@@ -48,7 +39,7 @@ public class UndoRedoTests
     [Fact]
     public void AGroupIsOneStepAndANewActionClearsRedo()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         EditReference("B", "X9");
         Click(Ch("B"));
         Run("key Delete");
@@ -73,7 +64,7 @@ public class UndoRedoTests
     [Fact]
     public void TheButtonsFollowTheHistoryAndNothingHappensInEditMode()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         Assert.False(Interactable("UndoButton") || Interactable("RedoButton"));
         Drag(Ch("B"), 60f);
         Vector3 moved = Ch("B").transform.localPosition;
@@ -97,7 +88,7 @@ public class UndoRedoTests
     [Fact]
     public void ADeletedPassThroughChamberComesBackWithBothPipesInTheirRun()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         Click(Ch("B"));
         Run("key Delete");
         Assert.Null(Ch("B"));
@@ -120,7 +111,7 @@ public class UndoRedoTests
     [Fact]
     public void AChamberMoveGoesBackWithItsPipes()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         Drag(Ch("B"), 60f);
         Vector3 moved = Ch("B").transform.localPosition;
         Assert.NotEqual(new Vector3(-200, 200, 0), moved);
@@ -136,7 +127,7 @@ public class UndoRedoTests
     [Fact]
     public void AReferenceTextEditIsOneStep()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         EditReference("B", "X9");
         Assert.Equal("MH2X9", Ch("B").ReferenceInputField.text);
         Run(Undo);
@@ -148,7 +139,7 @@ public class UndoRedoTests
     [Fact]
     public void AReferenceRestyleAndItsHighlightGoBack()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ChamberProperties b = Ch("B");
         RectTransform box = b.ReferenceText.GetComponent<RectTransform>();
         Click(b);
@@ -175,7 +166,7 @@ public class UndoRedoTests
     [Fact]
     public void AShapeResizeGoesBack()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         ShapeScript square = Element<ShapeScript>(GlobalRefs.App.saveManager.SquareParent);
         Click(square);
         Drag(square.GetComponentInChildren<TransformBoxHandler>().R, 30f);
@@ -193,7 +184,7 @@ public class UndoRedoTests
     [Fact]
     public void ATextBoxTextEditAndResizeGoBackOneAtATime()
     {
-        Open();
+        PlayerHarness.OpenFixture();
         Transform parent = GlobalRefs.App.saveManager.TextBoxParent;
         Click(Element<TextBoxScript>(parent).TextBoxField.textComponent);
         Run("type More notes", "click 1400 300");
