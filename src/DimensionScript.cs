@@ -20,9 +20,6 @@ public class DimensionScript : MonoBehaviour
     public List<string> AnchorCodes = new List<string>();
     public GameObject TextObject;
 
-    /// <summary>Snapshot taken before an edit; RecordDimensionEditAction compares against it.</summary>
-    public string prevDimensionData;
-
     private const char AnchorSeparator = ';';
 
     private void Awake()
@@ -98,16 +95,5 @@ public class DimensionScript : MonoBehaviour
         float metres = Vector2.Distance(a, b) / SaveBuildManager.UnitsPerMeter;
         SetText(TextObject, metres.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + "m");
         TextObject.transform.localPosition = (a + b) * 0.5f;
-    }
-
-    public string SaveDimensionData()
-    {
-        return SaveBuildManager.Instance != null ? SaveBuildManager.Instance.SaveDimensionToJson(this) : null;
-    }
-
-    public void RecordDimensionEditAction(string actionName)
-    {
-        SaveBuildManager.RecordEdit(actionName, "Dimension", prevDimensionData, SaveDimensionData());
-        prevDimensionData = null;
     }
 }

@@ -106,11 +106,6 @@ public class LineDrawController : MonoBehaviour
         return point;
     }
 
-    public void SetPointsVisible(bool visible)
-    {
-        SetHandlesVisible(Points, visible);
-    }
-
     public static void SetHandlesVisible(List<GameObject> points, bool visible)
     {
         foreach (GameObject point in points)

@@ -39,11 +39,6 @@ public class SiteBoundaryController : MonoBehaviour
         return point;
     }
 
-    public void SetPointsVisible(bool visible)
-    {
-        LineDrawController.SetHandlesVisible(Points, visible);
-    }
-
     public void Redraw()
     {
         if (lr != null)

@@ -22,8 +22,6 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
-        internal static bool s_IsFocused = true;
-
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
 
@@ -45,15 +43,11 @@ namespace UnityEngine
             }
         }
 
-        public static string dataPath => Path.Combine(AppContext.BaseDirectory, "DrainPlan_Data");
-
         // The project's bundle version: the newest save layout the program's code knows (2.0.8).
         public static string version => "2.0.8";
 
         public static string unityVersion => "2022.3.20f1";
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => s_IsFocused;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
 
@@ -77,11 +71,6 @@ namespace UnityEngine
                 return NetworkReachability.NotReachable;
             }
         }
-
-        public static void Quit() => Engine.Quit();
-        public static void Quit(int exitCode) => Engine.Quit();
-
-        public static void OpenURL(string url) => Engine.OnLog?.Invoke("OpenURL: " + url);
     }
 
     public static partial class QualitySettings
@@ -110,7 +99,5 @@ namespace UnityEngine
         }
 
         public static string operatingSystem => RuntimeInformation.OSDescription;
-        public static string deviceName => Environment.MachineName;
-        public static string deviceModel => "PC";
     }
 }

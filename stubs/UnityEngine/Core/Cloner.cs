@@ -17,7 +17,7 @@ namespace UnityEngine
         private const BindingFlags InstanceFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         private static readonly Assembly s_Engine = typeof(Object).Assembly;
 
-        internal static Object Instantiate(Object original, Transform parent, bool worldSpace, bool setPose, Vector3 pos, Quaternion rot)
+        internal static Object Instantiate(Object original, Transform parent, bool worldSpace)
         {
             if ((object)original == null || original.m_Destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
             if ((object)parent != null && parent.m_Destroyed) parent = null;
@@ -44,12 +44,7 @@ namespace UnityEngine
 
             Transform rt = root.m_Transform, st = srcGo.m_Transform;
             if (parent != null) rt.SetParentRaw(parent);
-            if (setPose)
-            {
-                rt.rotation = rot;
-                rt.position = pos;
-            }
-            else if (parent == null || worldSpace)
+            if (parent == null || worldSpace)
             {
                 rt.rotation = st.rotation;
                 rt.position = st.position;

@@ -12,8 +12,6 @@ namespace UnityEngine
         internal enum Wait { None, NextFrame, EndOfFrame, Seconds, Async, Routine }
 
         internal readonly MonoBehaviour m_Owner;
-        internal readonly IEnumerator m_Root;
-        internal readonly string m_MethodName;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool m_Done;
         internal Wait m_Wait;
@@ -22,11 +20,9 @@ namespace UnityEngine
         internal AsyncOperation m_Async;
         internal Coroutine m_Other;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Root = routine;
-            m_MethodName = methodName;
             m_Stack.Push(routine);
         }
     }
@@ -38,8 +34,6 @@ namespace UnityEngine
     }
 
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract partial class CustomYieldInstruction : IEnumerator
     {
@@ -69,27 +63,10 @@ namespace UnityEngine
         public override void Reset() { m_WaitUntilTime = -1f; }
     }
 
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public partial class AsyncOperation : YieldInstruction
     {
         protected internal bool m_IsDone;
         public virtual bool isDone => m_IsDone;
-        public virtual float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
 
         // Marks the operation finished and calls the completed handlers.

@@ -10,19 +10,9 @@ namespace UnityEngine
     {
         internal enum Phase { Idle, Start, Input, Update, Coroutines, LateUpdate, EndOfFrame, Destroy }
 
-        internal class PendingInvoke
-        {
-            public MonoBehaviour owner;
-            public string method;
-            public float at;
-            public float rate;
-            public int frame;
-        }
-
         internal static readonly List<GameObject> s_Roots = new List<GameObject>();
         internal static readonly List<ScriptableObject> s_ScriptableObjects = new List<ScriptableObject>();
         internal static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-        internal static readonly List<PendingInvoke> s_Invokes = new List<PendingInvoke>();
         private static readonly List<Behaviour> s_PendingStart = new List<Behaviour>();
         private static readonly List<KeyValuePair<Object, float>> s_PendingDestroy = new List<KeyValuePair<Object, float>>();
         internal static Phase s_Phase = Phase.Idle;
@@ -31,7 +21,6 @@ namespace UnityEngine
         public static readonly List<Action> InputProcessors = new List<Action>();
         public static Action<string> OnLog = line => Console.Out.WriteLine(line);
         public static event Action ScreenResized;
-        public static bool QuitRequested { get; internal set; }
 
         // ---- input from the host ----
         public static Vector3 MousePosition { get => Input.s_MousePosition; set => Input.s_MousePosition = value; }
@@ -49,7 +38,6 @@ namespace UnityEngine
 
         public static void SetFocus(bool hasFocus)
         {
-            Application.s_IsFocused = hasFocus;
             SendToAll("OnApplicationFocus", hasFocus);
         }
 
@@ -57,7 +45,6 @@ namespace UnityEngine
 
         public static void Quit()
         {
-            QuitRequested = true;
             if (s_QuitSent) return;
             s_QuitSent = true;
             SendToAll("OnApplicationQuit", null);
@@ -73,7 +60,6 @@ namespace UnityEngine
             s_Roots.Clear();
             s_ScriptableObjects.Clear();
             s_Coroutines.Clear();
-            s_Invokes.Clear();
             s_PendingStart.Clear();
             s_PendingDestroy.Clear();
             InputProcessors.Clear();
@@ -82,13 +68,10 @@ namespace UnityEngine
             Screen.s_Width = 1920;
             Screen.s_Height = 1080;
             Cursor.visible = true;
-            Cursor.lockState = CursorLockMode.None;
-            Application.s_IsFocused = true;
             Application.targetFrameRate = -1;
             Application.runInBackground = false;
             QualitySettings.vSyncCount = 1;
             PlayerPrefs.Unload();
-            QuitRequested = false;
             s_QuitSent = false;
             Type es = typeof(Engine).Assembly.GetType("UnityEngine.EventSystems.EventSystem");
             if (es != null)
@@ -124,7 +107,6 @@ namespace UnityEngine
 
             s_Phase = Phase.Update;
             RunMessage("Update");
-            RunInvokes();
 
             s_Phase = Phase.Coroutines;
             RunCoroutines(false);
@@ -355,26 +337,6 @@ namespace UnityEngine
             s_Coroutines.RemoveAll(c => c.m_Done);
         }
 
-        private static void RunInvokes()
-        {
-            foreach (PendingInvoke inv in s_Invokes.ToArray())
-            {
-                if (!s_Invokes.Contains(inv)) continue;
-                if (inv.owner.m_Destroyed) { s_Invokes.Remove(inv); continue; }
-                if (Time.frameCount <= inv.frame || Time.time < inv.at) continue;
-                if (inv.rate > 0f) inv.at += inv.rate;
-                else s_Invokes.Remove(inv);
-                if (!inv.owner.m_GameObject.activeInHierarchy) continue;
-                MethodInfo m = FindMethod(inv.owner.GetType(), inv.method, 0);
-                if (m == null)
-                {
-                    Debug.LogError("Trying to Invoke method: " + inv.owner.GetType().Name + "." + inv.method + " couldn't be called.");
-                    continue;
-                }
-                Send(inv.owner, inv.method);
-            }
-        }
-
         // ---- destruction ----
         internal static void QueueDestroy(Object obj, float delay)
         {
@@ -438,7 +400,7 @@ namespace UnityEngine
                 foreach (Component c in g.m_Components)
                 {
                     c.m_Destroyed = true;
-                    if (c is MonoBehaviour mb) Forget(mb);
+                    if (c is MonoBehaviour mb) StopCoroutinesOf(mb);
                 }
             }
         }
@@ -451,15 +413,9 @@ namespace UnityEngine
                 DisableBehaviour(b);
                 if (b.m_Awoken) Send(b, "OnDestroy");
             }
-            if (c is MonoBehaviour mb) Forget(mb);
+            if (c is MonoBehaviour mb) StopCoroutinesOf(mb);
             c.m_GameObject.m_Components.Remove(c);
             c.m_Destroyed = true;
-        }
-
-        private static void Forget(MonoBehaviour mb)
-        {
-            StopCoroutinesOf(mb);
-            s_Invokes.RemoveAll(i => i.owner == (object)mb);
         }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
 
         public GameObject(string name, params Type[] components)
@@ -114,24 +113,10 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-                for (Type t = c.GetType(); t != null; t = t.BaseType)
-                    if ((t.Name == type || t.FullName == type) && !c.m_Destroyed) return c;
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
             return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return (object)component != null;
         }
 
         public T[] GetComponents<T>()
@@ -146,14 +131,6 @@ namespace UnityEngine
             results.Clear();
             foreach (Component c in m_Components)
                 if (c is T t && !c.m_Destroyed) results.Add(t);
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> list = new List<Component>();
-            foreach (Component c in m_Components)
-                if (type.IsInstanceOfType(c) && !c.m_Destroyed) list.Add(c);
-            return list.ToArray();
         }
 
         // ---- children ----
@@ -203,33 +180,11 @@ namespace UnityEngine
             return list.Count > 0 ? (T)(object)list[0] : default;
         }
 
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            List<Component> list = new List<Component>();
-            CollectInChildren(type, includeInactive, list, true);
-            return list.Count > 0 ? list[0] : null;
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             List<Component> list = new List<Component>();
             CollectInChildren(typeof(T), includeInactive, list, false);
             return Cast<T>(list);
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            List<Component> list = new List<Component>();
-            CollectInChildren(type, includeInactive, list, false);
-            return list.ToArray();
         }
 
         // ---- parents ----
@@ -238,33 +193,6 @@ namespace UnityEngine
             List<Component> list = new List<Component>();
             CollectInParent(typeof(T), includeInactive, list, true);
             return list.Count > 0 ? (T)(object)list[0] : default;
-        }
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            List<Component> list = new List<Component>();
-            CollectInParent(type, includeInactive, list, true);
-            return list.Count > 0 ? list[0] : null;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            List<Component> list = new List<Component>();
-            CollectInParent(typeof(T), includeInactive, list, false);
-            return Cast<T>(list);
-        }
-
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInParent<T>(includeInactive));
-        }
-
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
-        {
-            List<Component> list = new List<Component>();
-            CollectInParent(type, includeInactive, list, false);
-            return list.ToArray();
         }
 
         // ---- static finds (active objects only) ----
@@ -285,23 +213,6 @@ namespace UnityEngine
                 if (ok && (!rooted || t == null)) return go;
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in Engine.AllGameObjects(false))
-                if (go.tag == tag) return go;
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            List<GameObject> list = new List<GameObject>();
-            foreach (GameObject go in Engine.AllGameObjects(false))
-                if (go.tag == tag) list.Add(go);
-            return list.ToArray();
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
@@ -23,8 +22,6 @@ namespace UnityEngine
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_InstanceID;
-
-        internal bool IsAlive => !m_Destroyed;
 
         private static bool CompareBaseObjects(Object a, Object b)
         {
@@ -58,28 +55,12 @@ namespace UnityEngine
             Engine.QueueDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-        {
-            if ((object)obj == null || obj.m_Destroyed) return;
-            Engine.DestroyNow(obj);
-        }
-
-        public static void DontDestroyOnLoad(Object target) { }
-
         // ---- instantiation ----
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, false, default, default);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Instantiate(original, parent, instantiateInWorldSpace, false, default, default);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Instantiate(original, null, true, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Instantiate(original, parent, true, true, position, rotation);
+        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false);
+        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Instantiate(original, parent, instantiateInWorldSpace);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
 
         // ---- finding ----
         internal static List<Object> FindAll(Type type, bool includeInactive)
@@ -98,14 +79,6 @@ namespace UnityEngine
             return result;
         }
 
-        private static T[] Sorted<T>(List<Object> list, FindObjectsSortMode mode)
-        {
-            if (mode == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a.m_InstanceID.CompareTo(b.m_InstanceID));
-            T[] arr = new T[list.Count];
-            for (int i = 0; i < list.Count; i++) arr[i] = (T)(object)list[i];
-            return arr;
-        }
-
         private static Object First(Type type, bool includeInactive)
         {
             List<Object> all = FindAll(type, includeInactive);
@@ -114,16 +87,5 @@ namespace UnityEngine
 
         public static T FindFirstObjectByType<T>() where T : Object => (T)First(typeof(T), false);
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)First(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
-        public static Object FindFirstObjectByType(Type type) => First(type, false);
-        public static T FindAnyObjectByType<T>() where T : Object => (T)First(typeof(T), false);
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)First(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
-        public static T FindObjectOfType<T>() where T : Object => (T)First(typeof(T), false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)First(typeof(T), includeInactive);
-        public static Object FindObjectOfType(Type type) => First(type, false);
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Sorted<T>(FindAll(typeof(T), false), sortMode);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Sorted<T>(FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include), sortMode);
-        public static T[] FindObjectsOfType<T>() where T : Object => Sorted<T>(FindAll(typeof(T), false), FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Sorted<T>(FindAll(typeof(T), includeInactive), FindObjectsSortMode.None);
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false).ToArray();
     }
 }

@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public sealed partial class RectTransform : Transform
     {
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
-
         internal Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         internal Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
         internal Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
@@ -74,19 +71,13 @@ namespace UnityEngine
         public Vector2 pivot
         {
             get => m_Pivot;
-            set { m_Pivot = value; hasChanged = true; }
+            set { m_Pivot = value; }
         }
 
         public Vector2 anchoredPosition
         {
             get => m_AnchoredPosition;
-            set { m_AnchoredPosition = value; hasChanged = true; }
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_PosZ);
-            set { m_AnchoredPosition = new Vector2(value.x, value.y); m_PosZ = value.z; hasChanged = true; }
+            set { m_AnchoredPosition = value; }
         }
 
         public Vector2 sizeDelta
@@ -121,32 +112,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            Vector2 ps = ParentRect().size;
-            Vector2 sd = m_SizeDelta;
-            sd[i] = size - ps[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            sizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int i = (edge == Edge.Top || edge == Edge.Bottom) ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            Vector2 before = Size();
-            float a = end ? 1f : 0f;
-            m_AnchorMin[i] = a;
-            m_AnchorMax[i] = a;
-            m_SizeDelta[i] = size;
-            m_AnchoredPosition[i] = end ? -inset - size * (1f - m_Pivot[i]) : inset + size * m_Pivot[i];
-            hasChanged = true;
-            AfterSizeChange(before);
-        }
-
-        // Geometry is computed when read, so there is nothing pending to apply.
-        public void ForceUpdateRectTransforms() { }
-
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
             if (fourCornersArray == null || fourCornersArray.Length < 4)
@@ -175,7 +140,6 @@ namespace UnityEngine
         // ---- OnRectTransformDimensionsChange ----
         internal void AfterSizeChange(Vector2 before)
         {
-            hasChanged = true;
             Vector2 after = Size();
             if (after.x != before.x || after.y != before.y) NotifyDimensions(this, before);
         }

@@ -17,19 +17,6 @@ namespace UnityEngine
             return so;
         }
 
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (System.Reflection.Assembly a in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type[] types;
-                try { types = a.GetTypes(); }
-                catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types; }
-                foreach (Type t in types)
-                    if (t != null && t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-            }
-            return null;
-        }
-
         internal static void Register(ScriptableObject so)
         {
             Engine.s_ScriptableObjects.Add(so);
@@ -38,7 +25,5 @@ namespace UnityEngine
             so.m_EnableCalled = true;
             Engine.Send(so, "OnEnable");
         }
-
-        public void SetDirty() { }
     }
 }

@@ -8,20 +8,12 @@ namespace UnityEngine
         private static int s_FrameCount;
 
         public static float time => s_Time;
-        public static double timeAsDouble => s_Time;
         public static float unscaledTime => s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float deltaTime => s_Delta;
         public static float unscaledDeltaTime => s_UnscaledDelta;
-        public static float smoothDeltaTime => s_Delta;
-        public static float timeSinceLevelLoad => s_Time;
         public static float realtimeSinceStartup => (float)s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
         public static int frameCount => s_FrameCount;
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => s_Time;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
 
         internal static void Advance(float dt)
         {

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World = 0, Self = 1 }
-
     public partial class Transform : Component, IEnumerable
     {
         internal Transform m_Parent;
@@ -17,8 +15,6 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public bool hasChanged { get; set; } = true;
-
         // RectTransform keeps its position as anchoredPosition and overrides these two.
         internal virtual Vector3 GetLocalPosition() => m_LocalPosition;
         internal virtual void SetLocalPositionRaw(Vector3 v) => m_LocalPosition = v;
@@ -27,19 +23,19 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get => GetLocalPosition();
-            set { SetLocalPositionRaw(value); hasChanged = true; }
+            set { SetLocalPositionRaw(value); }
         }
 
         public Quaternion localRotation
         {
             get => m_LocalRotation;
-            set { m_LocalRotation = value; hasChanged = true; }
+            set { m_LocalRotation = value; }
         }
 
         public Vector3 localScale
         {
             get => m_LocalScale;
-            set { m_LocalScale = value; hasChanged = true; }
+            set { m_LocalScale = value; }
         }
 
         public Vector3 localEulerAngles
@@ -69,58 +65,11 @@ namespace UnityEngine
 
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localRotation = localRotation; this.localPosition = localPosition; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-
         // ---- conversions ----
         public Vector3 TransformPoint(Vector3 p) => WorldPoint(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => LocalPoint(p);
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-        public Vector3 TransformVector(Vector3 v) => WorldVector(v);
-        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
         public Vector3 InverseTransformVector(Vector3 v) => LocalVector(v);
-        public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
-
-        // ---- movement ----
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.World) position += translation;
-            else position += TransformDirection(translation);
-        }
-
-        public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) axis = TransformDirection(axis);
-            rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
 
         // ---- hierarchy ----
         public Transform parent
@@ -128,8 +77,6 @@ namespace UnityEngine
             get => m_Parent;
             set => SetParent(value, true);
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -158,7 +105,6 @@ namespace UnityEngine
                 Vector3 ps = p == null ? Vector3.one : p.lossyScale;
                 m_LocalScale = new Vector3(Div(wscale.x, ps.x, m_LocalScale.x), Div(wscale.y, ps.y, m_LocalScale.y), Div(wscale.z, ps.z, m_LocalScale.z));
             }
-            hasChanged = true;
 
             if (oldParent != null && oldParent.m_GameObject.activeInHierarchy) Engine.SendToObject(oldParent.m_GameObject, "OnTransformChildrenChanged");
             if (p != null && p.m_GameObject.activeInHierarchy) Engine.SendToObject(p.m_GameObject, "OnTransformChildrenChanged");
@@ -187,16 +133,6 @@ namespace UnityEngine
             m_Parent = p;
             if (p != null) p.m_Children.Add(this);
             else Engine.s_Roots.Add(m_GameObject);
-        }
-
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t.m_Parent != null) t = t.m_Parent;
-                return t;
-            }
         }
 
         public int childCount => m_Children.Count;
@@ -228,11 +164,6 @@ namespace UnityEngine
             for (Transform t = this; t != null; t = t.m_Parent)
                 if (ReferenceEquals(t, p)) return true;
             return false;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
         }
 
         private List<Transform> SiblingList() => m_Parent != null ? m_Parent.m_Children : null;
@@ -278,12 +209,6 @@ namespace UnityEngine
         {
             if (m_Parent != null) p = m_Parent.LocalPoint(p);
             return ParentToLocalPoint(p);
-        }
-
-        private Vector3 WorldVector(Vector3 v)
-        {
-            for (Transform t = this; t != null; t = t.m_Parent) v = t.m_LocalRotation * Vector3.Scale(t.m_LocalScale, v);
-            return v;
         }
 
         private Vector3 LocalVector(Vector3 v)

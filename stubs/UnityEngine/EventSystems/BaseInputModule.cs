@@ -6,11 +6,6 @@ namespace UnityEngine.EventSystems
     [RequireComponent(typeof(EventSystem))]
     public abstract partial class BaseInputModule : UIBehaviour
     {
-        protected EventSystem eventSystem
-        {
-            get { return GetComponent<EventSystem>(); }
-        }
-
         protected override void OnEnable()
         {
             base.OnEnable();
@@ -23,12 +18,6 @@ namespace UnityEngine.EventSystems
             EventSystem es = GetComponent<EventSystem>();
             if (es != null && es.currentInputModule == this) es.currentInputModule = null;
             base.OnDisable();
-        }
-
-        public virtual bool IsPointerOverGameObject(int pointerId)
-        {
-            EventSystem es = GetComponent<EventSystem>();
-            return es != null && es.IsPointerOverGameObject(pointerId);
         }
     }
 

@@ -39,7 +39,6 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        [SerializeField] private bool m_sendNavigationEvents = true;
         [SerializeField] private int m_DragThreshold = 10;
 
         private GameObject m_CurrentSelected;
@@ -53,12 +52,6 @@ namespace UnityEngine.EventSystems
         private PointerEventData m_MiddleData;
         private readonly List<RaycastResult> m_RaycastResultCache = new List<RaycastResult>();
         private Action m_Processor;
-
-        public bool sendNavigationEvents
-        {
-            get { return m_sendNavigationEvents; }
-            set { m_sendNavigationEvents = value; }
-        }
 
         public int pixelDragThreshold
         {
@@ -80,11 +73,6 @@ namespace UnityEngine.EventSystems
         public bool alreadySelecting
         {
             get { return m_SelectionGuard; }
-        }
-
-        public bool isFocused
-        {
-            get { return true; }
         }
 
         private BaseEventData baseEventDataCache
@@ -135,21 +123,6 @@ namespace UnityEngine.EventSystems
         {
             raycastResults.Clear();
             GraphicRaycaster.RaycastAllGraphics(eventData.position, raycastResults);
-        }
-
-        /// <summary>True while the mouse is over a UI object (the hovered object of the last processed frame).</summary>
-        public bool IsPointerOverGameObject()
-        {
-            return IsPointerOverGameObject(-1);
-        }
-
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            PointerEventData data = null;
-            if (pointerId == -1 || pointerId == 0) data = m_LeftData;
-            else if (pointerId == -2) data = m_RightData;
-            else if (pointerId == -3) data = m_MiddleData;
-            return data != null && data.pointerEnter != null;
         }
 
         protected override void OnEnable()
@@ -203,7 +176,7 @@ namespace UnityEngine.EventSystems
         private PointerEventData GetMouseData(ref PointerEventData data, int id, out bool created)
         {
             created = data == null;
-            if (created) data = new PointerEventData(this) { pointerId = id };
+            if (created) data = new PointerEventData(this);
             return data;
         }
 
@@ -300,7 +273,6 @@ namespace UnityEngine.EventSystems
                 }
 
                 pointerEvent.pointerPress = newPressed;
-                pointerEvent.rawPointerPress = currentOverGo;
                 pointerEvent.pointerClick = newClick;
                 pointerEvent.clickTime = time;
 
@@ -326,7 +298,6 @@ namespace UnityEngine.EventSystems
 
             pointerEvent.eligibleForClick = false;
             pointerEvent.pointerPress = null;
-            pointerEvent.rawPointerPress = null;
             pointerEvent.pointerClick = null;
 
             if (pointerEvent.pointerDrag != null && pointerEvent.dragging)
@@ -373,7 +344,6 @@ namespace UnityEngine.EventSystems
                     ExecuteEvents.Execute(pointerEvent.pointerPress, pointerEvent, ExecuteEvents.pointerUpHandler);
                     pointerEvent.eligibleForClick = false;
                     pointerEvent.pointerPress = null;
-                    pointerEvent.rawPointerPress = null;
                 }
                 if (pointerEvent.pointerDrag != null)
                     ExecuteEvents.Execute(pointerEvent.pointerDrag, pointerEvent, ExecuteEvents.dragHandler);

@@ -29,8 +29,6 @@ namespace UnityEngine.EventSystems
         private static void Execute(IUpdateSelectedHandler handler, BaseEventData eventData) { handler.OnUpdateSelected(eventData); }
         private static void Execute(ISelectHandler handler, BaseEventData eventData) { handler.OnSelect(eventData); }
         private static void Execute(IDeselectHandler handler, BaseEventData eventData) { handler.OnDeselect(eventData); }
-        private static void Execute(ISubmitHandler handler, BaseEventData eventData) { handler.OnSubmit(eventData); }
-        private static void Execute(ICancelHandler handler, BaseEventData eventData) { handler.OnCancel(eventData); }
 
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = Execute;
         public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = Execute;
@@ -46,8 +44,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler { get; } = Execute;
         public static EventFunction<ISelectHandler> selectHandler { get; } = Execute;
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = Execute;
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = Execute;
-        public static EventFunction<ICancelHandler> cancelHandler { get; } = Execute;
 
         private static bool ShouldSendToComponent<T>(Component component) where T : IEventSystemHandler
         {

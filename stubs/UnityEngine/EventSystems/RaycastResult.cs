@@ -12,19 +12,5 @@ namespace UnityEngine.EventSystems
         }
 
         public BaseRaycaster module;
-        public float distance;
-        public float index;
-        public int depth;
-        public int sortingLayer;
-        public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
-        public int displayIndex;
-
-        public bool isValid
-        {
-            get { return gameObject != null; }
-        }
     }
 }

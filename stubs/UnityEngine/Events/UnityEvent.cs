@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Events.UnityEvent family (UnityEventBase, UnityEvent, UnityEvent<T0..T2>).
+// Stand-in for Unity's UnityEngine.Events.UnityEvent family (UnityEventBase, UnityEvent, UnityEvent<T0>).
 using System;
 using System.Collections.Generic;
 
@@ -48,11 +48,6 @@ namespace UnityEngine.Events
         {
             return Listeners.ToArray();
         }
-
-        public void RemoveAllListeners()
-        {
-            Listeners.Clear();
-        }
     }
 
     [Serializable]
@@ -82,36 +77,6 @@ namespace UnityEngine.Events
         {
             foreach (Delegate d in GetListenersSnapshot())
                 ((UnityAction<T0>)d)(arg0);
-        }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public UnityEvent() { }
-
-        public void AddListener(UnityAction<T0, T1> call) { AddDelegate(call); }
-        public void RemoveListener(UnityAction<T0, T1> call) { RemoveDelegate(call); }
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (Delegate d in GetListenersSnapshot())
-                ((UnityAction<T0, T1>)d)(arg0, arg1);
-        }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0, T1, T2> : UnityEventBase
-    {
-        public UnityEvent() { }
-
-        public void AddListener(UnityAction<T0, T1, T2> call) { AddDelegate(call); }
-        public void RemoveListener(UnityAction<T0, T1, T2> call) { RemoveDelegate(call); }
-
-        public void Invoke(T0 arg0, T1 arg1, T2 arg2)
-        {
-            foreach (Delegate d in GetListenersSnapshot())
-                ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2);
         }
     }
 }

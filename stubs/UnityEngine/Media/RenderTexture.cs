@@ -55,11 +55,6 @@ namespace UnityEngine
             AllocatePixels(width, height);
         }
 
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
-            : this(width, height, depth, format)
-        {
-        }
-
         // A render texture's size can be changed while it is not created; here it reallocates.
         public override int width
         {

@@ -4,12 +4,6 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum LineAlignment
-    {
-        View = 0,
-        TransformZ = 1
-    }
-
     public enum LineTextureMode
     {
         Stretch = 0,
@@ -21,55 +15,16 @@ namespace UnityEngine
 
     public partial class Renderer : Component
     {
-        // The material each renderer owns. Kept outside the fields, so a copy made by Instantiate
-        // shares the original's material until it asks for its own through `material`, as in Unity.
-        private static readonly ConditionalWeakTable<Renderer, Material> ownedMaterials = new ConditionalWeakTable<Renderer, Material>();
-
         public bool enabled { get; set; } = true;
 
         public Material sharedMaterial { get; set; }
 
-        // This renderer's own material: the first read copies the shared one ("(Instance)" added to
-        // its name), or makes a default material when there is none.
-        public Material material
-        {
-            get
-            {
-                Material owned;
-
-                if (sharedMaterial == null || !ownedMaterials.TryGetValue(this, out owned) || owned != sharedMaterial)
-                {
-                    Material instance = sharedMaterial != null
-                        ? new Material(sharedMaterial)
-                        : new Material(Shader.Find("Sprites/Default"));
-                    instance.name = (sharedMaterial != null ? sharedMaterial.name : "Default-Material") + " (Instance)";
-                    sharedMaterial = instance;
-                    ownedMaterials.AddOrUpdate(this, instance);
-                }
-
-                return sharedMaterial;
-            }
-            set
-            {
-                sharedMaterial = value;
-
-                if (value != null)
-                {
-                    ownedMaterials.AddOrUpdate(this, value);
-                }
-            }
-        }
-
         public int sortingOrder { get; set; }
-
-        public string sortingLayerName { get; set; } = "Default";
-
-        public int sortingLayerID { get; set; }
     }
 
     public partial class LineRenderer : Renderer
     {
-        // The positions array each line renderer owns (see Renderer.ownedMaterials): a copy made
+        // The positions array each line renderer owns: a copy made
         // by Instantiate starts from the original's positions and copies them before its first change.
         private static readonly ConditionalWeakTable<LineRenderer, Vector3[]> ownedPositions = new ConditionalWeakTable<LineRenderer, Vector3[]>();
 
@@ -79,8 +34,6 @@ namespace UnityEngine
 
         public float endWidth { get; set; } = 1f;
 
-        public float widthMultiplier { get; set; } = 1f;
-
         public Color startColor { get; set; } = new Color(1f, 1f, 1f, 1f);
 
         public Color endColor { get; set; } = new Color(1f, 1f, 1f, 1f);
@@ -88,12 +41,6 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
 
         public bool loop { get; set; }
-
-        public int numCapVertices { get; set; }
-
-        public int numCornerVertices { get; set; }
-
-        public LineAlignment alignment { get; set; } = LineAlignment.View;
 
         public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
 
@@ -138,31 +85,6 @@ namespace UnityEngine
             }
 
             return positions[index];
-        }
-
-        // As in Unity, positionCount is not changed: only that many positions are taken.
-        public void SetPositions(Vector3[] newPositions)
-        {
-            if (newPositions == null)
-            {
-                throw new ArgumentNullException("positions");
-            }
-
-            OwnPositions();
-            Array.Copy(newPositions, positions, Math.Min(newPositions.Length, positions.Length));
-        }
-
-        // Copies as many positions as fit and returns how many were copied.
-        public int GetPositions(Vector3[] result)
-        {
-            if (result == null)
-            {
-                throw new ArgumentNullException("positions");
-            }
-
-            int count = Math.Min(result.Length, positions.Length);
-            Array.Copy(positions, result, count);
-            return count;
         }
 
         private void OwnPositions()

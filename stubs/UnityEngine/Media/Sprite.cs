@@ -1,4 +1,4 @@
-// Stand-in for Unity's Sprite: a rectangle of a Texture2D with a pivot and a pixels-per-unit scale.
+// Stand-in for Unity's Sprite: a rectangle of a Texture2D.
 namespace UnityEngine
 {
     public enum SpriteMeshType
@@ -14,27 +14,11 @@ namespace UnityEngine
         // The sprite's area in the texture, in pixels.
         public Rect rect { get; private set; }
 
-        public Rect textureRect
-        {
-            get { return rect; }
-        }
-
-        // The pivot in pixels from the rect's bottom-left corner.
-        public Vector2 pivot { get; private set; }
-
-        public float pixelsPerUnit { get; private set; }
-
-        public Vector4 border { get; private set; }
-
-        // pivot is given relative to the rect (0..1), as in Unity.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default(Vector4))
         {
             Sprite sprite = new Sprite();
             sprite.texture = texture;
             sprite.rect = rect;
-            sprite.pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height);
-            sprite.pixelsPerUnit = pixelsPerUnit;
-            sprite.border = border;
             return sprite;
         }
     }

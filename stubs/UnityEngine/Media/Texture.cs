@@ -3,13 +3,6 @@ using System;
 
 namespace UnityEngine
 {
-    public enum FilterMode
-    {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
-    }
-
     public enum TextureWrapMode
     {
         Repeat = 0,
@@ -59,8 +52,6 @@ namespace UnityEngine
             get { return pixelHeight; }
             set { throw new NotSupportedException("Texture height cannot be set on this texture."); }
         }
-
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 
@@ -133,11 +124,6 @@ namespace UnityEngine
             AllocatePixels(width, height);
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-            : this(width, height, textureFormat, mipChain)
-        {
-        }
-
         public Color GetPixel(int x, int y)
         {
             return ReadPixel(x, y);
@@ -152,72 +138,6 @@ namespace UnityEngine
             }
 
             pixels[y * pixelWidth + x] = ToFormat(color);
-        }
-
-        public Color[] GetPixels()
-        {
-            return (Color[])pixels.Clone();
-        }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckBlock(x, y, blockWidth, blockHeight);
-            Color[] block = new Color[blockWidth * blockHeight];
-
-            for (int row = 0; row < blockHeight; row++)
-            {
-                Array.Copy(pixels, (y + row) * pixelWidth + x, block, row * blockWidth, blockWidth);
-            }
-
-            return block;
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            SetPixels(0, 0, pixelWidth, pixelHeight, colors);
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckBlock(x, y, blockWidth, blockHeight);
-
-            if (colors == null || colors.Length < blockWidth * blockHeight)
-            {
-                throw new ArgumentException("Array size must be at least width*height");
-            }
-
-            for (int row = 0; row < blockHeight; row++)
-            {
-                for (int column = 0; column < blockWidth; column++)
-                {
-                    pixels[(y + row) * pixelWidth + x + column] = ToFormat(colors[row * blockWidth + column]);
-                }
-            }
-        }
-
-        public Color32[] GetPixels32()
-        {
-            Color32[] result = new Color32[pixels.Length];
-
-            for (int i = 0; i < pixels.Length; i++)
-            {
-                result[i] = ToColor32(pixels[i]);
-            }
-
-            return result;
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null || colors.Length < pixels.Length)
-            {
-                throw new ArgumentException("Array size must be at least width*height");
-            }
-
-            for (int i = 0; i < pixels.Length; i++)
-            {
-                pixels[i] = ToFormat(ToColor(colors[i]));
-            }
         }
 
         // SetPixel and the others change the pixels directly, so there is nothing to upload.
@@ -315,14 +235,6 @@ namespace UnityEngine
             }
 
             return (byte)Math.Round(Math.Min(Math.Max(value, 0f), 1f) * 255f);
-        }
-
-        private void CheckBlock(int x, int y, int blockWidth, int blockHeight)
-        {
-            if (x < 0 || y < 0 || blockWidth < 0 || blockHeight < 0 || x + blockWidth > pixelWidth || y + blockHeight > pixelHeight)
-            {
-                throw new ArgumentException("The block is outside the texture.");
-            }
         }
 
         internal void SetImage(int width, int height, TextureFormat newFormat, Color[] newPixels)

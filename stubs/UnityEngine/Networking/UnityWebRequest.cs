@@ -17,9 +17,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
-        public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result
         {
@@ -43,12 +40,6 @@ namespace UnityEngine.Networking
         private bool aborted;
 
         public string url { get; set; }
-
-        public Uri uri
-        {
-            get { return new Uri(url); }
-            set { url = value.AbsoluteUri; }
-        }
 
         public string method { get; set; } = kHttpVerbGET;
 
@@ -75,29 +66,10 @@ namespace UnityEngine.Networking
             get { return done; }
         }
 
-        public UnityWebRequest()
-        {
-        }
-
-        public UnityWebRequest(string url)
-        {
-            this.url = url;
-        }
-
-        public UnityWebRequest(Uri uri)
-        {
-            url = uri.AbsoluteUri;
-        }
-
         public UnityWebRequest(string url, string method)
         {
             this.url = url;
             this.method = method;
-        }
-
-        public UnityWebRequest(Uri uri, string method)
-            : this(uri.AbsoluteUri, method)
-        {
         }
 
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
@@ -113,11 +85,6 @@ namespace UnityEngine.Networking
             return new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
         }
 
-        public static UnityWebRequest Get(Uri uri)
-        {
-            return Get(uri.AbsoluteUri);
-        }
-
         public void SetRequestHeader(string name, string value)
         {
             if (string.IsNullOrEmpty(name))
@@ -131,23 +98,6 @@ namespace UnityEngine.Networking
             }
 
             requestHeaders[name] = value;
-        }
-
-        public string GetRequestHeader(string name)
-        {
-            string value;
-            return requestHeaders.TryGetValue(name, out value) ? value : null;
-        }
-
-        public string GetResponseHeader(string name)
-        {
-            string value;
-            return responseHeaders != null && responseHeaders.TryGetValue(name, out value) ? value : null;
-        }
-
-        public Dictionary<string, string> GetResponseHeaders()
-        {
-            return responseHeaders;
         }
 
         // Starts the transfer on a background task; a coroutine yielding the returned operation
@@ -323,7 +273,6 @@ namespace UnityEngine.Networking
             if (downloadHandler != null && method != kHttpVerbHEAD)
             {
                 downloadHandler.ReceiveAll(body);
-                downloadHandler.isDone = true;
             }
 
             if (code >= 400)

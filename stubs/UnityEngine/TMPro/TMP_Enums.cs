@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's enums (FontStyles, TextAlignmentOptions, alignment parts, overflow and wrapping modes).
+// Stand-in for TextMeshPro's enums (FontStyles, TextAlignmentOptions, alignment parts).
 namespace TMPro
 {
     public enum FontStyles
@@ -82,16 +82,5 @@ namespace TMPro
         CaplineGeoAligned = HorizontalAlignmentOptions.Geometry | VerticalAlignmentOptions.Capline,
 
         Converted = 0xFFFF
-    }
-
-    public enum TextOverflowModes
-    {
-        Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
-        ScrollRect = 4,
-        Page = 5,
-        Linked = 6
     }
 }

@@ -11,7 +11,7 @@ using UnityEngine.UI;
 namespace TMPro
 {
     public partial class TMP_InputField : Selectable,
-        IUpdateSelectedHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, ISubmitHandler, IScrollHandler
+        IUpdateSelectedHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, IScrollHandler
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
@@ -22,7 +22,6 @@ namespace TMPro
         [SerializeField] protected TMP_Text m_TextComponent;
         [SerializeField] protected Graphic m_Placeholder;
         [SerializeField] private LineType m_LineType = LineType.SingleLine;
-        [SerializeField] private int m_CharacterLimit;
         [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] private SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] private SelectionEvent m_OnSelect = new SelectionEvent();
@@ -57,7 +56,6 @@ namespace TMPro
             if (value == null) value = "";
             value = value.Replace("\0", string.Empty);
             if (m_LineType == LineType.SingleLine) value = value.Replace("\n", "").Replace("\t", "");
-            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
             if (m_Text == value) return;
             m_Text = value;
             ClampPositions();
@@ -96,16 +94,6 @@ namespace TMPro
             set { m_LineType = value; }
         }
 
-        public int characterLimit
-        {
-            get { return m_CharacterLimit; }
-            set
-            {
-                m_CharacterLimit = Math.Max(0, value);
-                if (m_CharacterLimit > 0 && m_Text.Length > m_CharacterLimit) text = m_Text.Substring(0, m_CharacterLimit);
-            }
-        }
-
         public bool readOnly
         {
             get { return m_ReadOnly; }
@@ -119,7 +107,6 @@ namespace TMPro
         }
 
         public SubmitEvent onEndEdit { get { return m_OnEndEdit; } set { m_OnEndEdit = value; } }
-        public SubmitEvent onSubmit { get { return m_OnSubmit; } set { m_OnSubmit = value; } }
         public SelectionEvent onSelect { get { return m_OnSelect; } set { m_OnSelect = value; } }
         public SelectionEvent onDeselect { get { return m_OnDeselect; } set { m_OnDeselect = value; } }
         public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
@@ -287,13 +274,6 @@ namespace TMPro
                 ExecuteEvents.ExecuteHierarchy(ExecuteEvents.GetEventHandler<IScrollHandler>(transform.parent.gameObject), eventData, ExecuteEvents.scrollHandler);
         }
 
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            if (!isFocused) m_ShouldActivateNextUpdate = true;
-            SendOnSubmit();
-        }
-
         // ------------------------------------------------------------------ typing
 
         /// <summary>While focused, takes the frame's typed characters (Input.inputString) and Return/Backspace keys.</summary>
@@ -373,12 +353,6 @@ namespace TMPro
             if (c == '\t' || c == '\0' || c == 127) return;
             if (c == '\n' && m_LineType != LineType.MultiLineNewline) return;
             DeleteSelection();
-            if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit)
-            {
-                UpdateLabel();
-                SendOnValueChanged();
-                return;
-            }
             int pos = m_FocusPosition;
             m_Text = m_Text.Insert(pos, c.ToString());
             m_AnchorPosition = m_FocusPosition = pos + 1;

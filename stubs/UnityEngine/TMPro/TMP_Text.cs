@@ -21,9 +21,6 @@ namespace TMPro
         [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
         [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
         [SerializeField] protected bool m_enableWordWrapping = true;
-        [SerializeField] protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
-        [SerializeField] protected Vector4 m_margin = new Vector4(0, 0, 0, 0);
-        [SerializeField] protected bool m_isRichText = true;
 
         [System.NonSerialized] private bool m_LayoutDirty = true;
         [System.NonSerialized] private TMP_TextInfo m_textInfo;
@@ -31,7 +28,6 @@ namespace TMPro
         private partial struct Glyph
         {
             public char c;
-            public int src;
         }
 
         private partial struct LineRange
@@ -52,11 +48,6 @@ namespace TMPro
                 m_text = value;
                 MarkChanged();
             }
-        }
-
-        public void SetText(string sourceText)
-        {
-            text = sourceText;
         }
 
         public override Color color
@@ -82,18 +73,6 @@ namespace TMPro
                 m_fontSizeBase = value;
                 MarkChanged();
             }
-        }
-
-        public float fontSizeMin
-        {
-            get { return m_fontSizeMin; }
-            set { if (m_fontSizeMin == value) return; m_fontSizeMin = value; MarkChanged(); }
-        }
-
-        public float fontSizeMax
-        {
-            get { return m_fontSizeMax; }
-            set { if (m_fontSizeMax == value) return; m_fontSizeMax = value; MarkChanged(); }
         }
 
         public bool enableAutoSizing
@@ -126,25 +105,6 @@ namespace TMPro
             set { if (m_enableWordWrapping == value) return; m_enableWordWrapping = value; MarkChanged(); }
         }
 
-        public TextOverflowModes overflowMode
-        {
-            get { return m_overflowMode; }
-            set { if (m_overflowMode == value) return; m_overflowMode = value; MarkChanged(); }
-        }
-
-        /// <summary>Left, top, right, bottom.</summary>
-        public virtual Vector4 margin
-        {
-            get { return m_margin; }
-            set { if (m_margin == value) return; m_margin = value; MarkChanged(); }
-        }
-
-        public bool richText
-        {
-            get { return m_isRichText; }
-            set { if (m_isRichText == value) return; m_isRichText = value; MarkChanged(); }
-        }
-
         /// <summary>The characters and lines of the last layout (laid out again first when something changed).</summary>
         public TMP_TextInfo textInfo
         {
@@ -155,13 +115,13 @@ namespace TMPro
             }
         }
 
-        /// <summary>Unwrapped width of the longest line plus the left and right margins.</summary>
+        /// <summary>Unwrapped width of the longest line.</summary>
         public float preferredWidth
         {
             get { return GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity).x; }
         }
 
-        /// <summary>Height of the lines wrapped to the rect's width, plus the top and bottom margins.</summary>
+        /// <summary>Height of the lines wrapped to the rect's width.</summary>
         public float preferredHeight
         {
             get { return GetPreferredValues(m_text, RectWidthOrInfinity(), float.PositiveInfinity).y; }
@@ -172,30 +132,19 @@ namespace TMPro
             return new Vector2(preferredWidth, preferredHeight);
         }
 
-        public Vector2 GetPreferredValues(float width, float height)
-        {
-            return GetPreferredValues(m_text, width, height);
-        }
-
-        public Vector2 GetPreferredValues(string text)
-        {
-            return GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
-        }
-
-        /// <summary>Preferred size of text when wrapped to width (when wrapping is on); margins included.</summary>
+        /// <summary>Preferred size of text when wrapped to width (when wrapping is on).</summary>
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             float size = m_enableAutoSizing ? m_fontSizeMax : m_fontSize;
             List<Glyph> glyphs = ShownGlyphs(text);
             float wrap = 0f;
             if (enableWordWrapping && !float.IsInfinity(width))
-                wrap = width - m_margin.x - m_margin.z;
+                wrap = width;
             List<LineRange> lines = BreakLines(glyphs, size, wrap);
             int longest = 0;
             foreach (LineRange l in lines)
                 if (l.widthChars > longest) longest = l.widthChars;
-            return new Vector2(longest * size * CharWidthFactor + m_margin.x + m_margin.z,
-                               lines.Count * size * LineHeightFactor + m_margin.y + m_margin.w);
+            return new Vector2(longest * size * CharWidthFactor, lines.Count * size * LineHeightFactor);
         }
 
         private float RectWidthOrInfinity()
@@ -211,7 +160,6 @@ namespace TMPro
         {
             m_LayoutDirty = true;
             SetVerticesDirty();
-            SetLayoutDirty();
         }
 
         protected override void OnRectTransformDimensionsChange()
@@ -247,13 +195,13 @@ namespace TMPro
             while (i < source.Length)
             {
                 char c = source[i];
-                if (m_isRichText && c == '<')
+                if (c == '<')
                 {
                     int close = source.IndexOf('>', i + 1);
                     if (close > i)
                     {
                         string tag = source.Substring(i + 1, close - i - 1).Trim().ToLowerInvariant();
-                        if (tag == "br" || tag == "br/") glyphs.Add(new Glyph { c = '\n', src = i });
+                        if (tag == "br" || tag == "br/") glyphs.Add(new Glyph { c = '\n' });
                         i = close + 1;
                         continue;
                     }
@@ -265,7 +213,7 @@ namespace TMPro
                 }
                 if (upper) c = char.ToUpperInvariant(c);
                 else if (lower) c = char.ToLowerInvariant(c);
-                glyphs.Add(new Glyph { c = c, src = i });
+                glyphs.Add(new Glyph { c = c });
                 i++;
             }
             return glyphs;
@@ -322,12 +270,12 @@ namespace TMPro
         /// <summary>Places every shown character in the rect (local coordinates) by alignment and fills textInfo.</summary>
         private void GenerateLayout()
         {
-            if (m_textInfo == null) m_textInfo = new TMP_TextInfo(this);
+            if (m_textInfo == null) m_textInfo = new TMP_TextInfo();
             TMP_TextInfo info = m_textInfo;
             RectTransform rt = rectTransform;
             Rect r = rt != null ? rt.rect : new Rect();
-            float innerW = r.width - m_margin.x - m_margin.z;
-            float innerH = r.height - m_margin.y - m_margin.w;
+            float innerW = r.width;
+            float innerH = r.height;
             List<Glyph> glyphs = ShownGlyphs(m_text);
 
             float size = m_fontSizeBase;
@@ -348,92 +296,53 @@ namespace TMPro
             int v = (int)m_textAlignment & 0xFF00;
             int h = (int)m_textAlignment & 0xFF;
             float top;
-            if (v == (int)VerticalAlignmentOptions.Bottom) top = r.yMin + m_margin.w + totalH;
-            else if (v == (int)VerticalAlignmentOptions.Top || v == (int)VerticalAlignmentOptions.Capline) top = r.yMax - m_margin.y;
-            else top = r.yMax - m_margin.y - (innerH - totalH) * 0.5f;
+            if (v == (int)VerticalAlignmentOptions.Bottom) top = r.yMin + totalH;
+            else if (v == (int)VerticalAlignmentOptions.Top || v == (int)VerticalAlignmentOptions.Capline) top = r.yMax;
+            else top = r.yMax - (innerH - totalH) * 0.5f;
 
             info.Clear();
             info.characterInfo = new TMP_CharacterInfo[glyphs.Count];
             info.lineInfo = new TMP_LineInfo[lines.Count];
             info.characterCount = glyphs.Count;
             info.lineCount = lines.Count;
-            info.pageCount = lines.Count > 0 ? 1 : 0;
 
-            int spaces = 0;
-            int words = 0;
-            bool inWord = false;
             for (int li = 0; li < lines.Count; li++)
             {
                 LineRange line = lines[li];
                 float lineW = line.widthChars * cw;
                 float x0;
-                if (h == (int)HorizontalAlignmentOptions.Right) x0 = r.xMax - m_margin.z - lineW;
-                else if (h == (int)HorizontalAlignmentOptions.Center || h == (int)HorizontalAlignmentOptions.Geometry) x0 = r.xMin + m_margin.x + (innerW - lineW) * 0.5f;
-                else x0 = r.xMin + m_margin.x;
+                if (h == (int)HorizontalAlignmentOptions.Right) x0 = r.xMax - lineW;
+                else if (h == (int)HorizontalAlignmentOptions.Center || h == (int)HorizontalAlignmentOptions.Geometry) x0 = r.xMin + (innerW - lineW) * 0.5f;
+                else x0 = r.xMin;
                 float asc = top - li * lh;
                 float desc = asc - lh;
-                float baseLine = desc + lh * 0.25f;
 
-                int visible = 0;
-                int firstVisible = -1;
-                int lastVisible = -1;
-                int lineSpaces = 0;
                 for (int k = 0; k < line.count; k++)
                 {
                     int gi = line.start + k;
                     Glyph g = glyphs[gi];
                     float x = x0 + k * cw;
                     bool isVisible = !char.IsWhiteSpace(g.c);
-                    if (char.IsWhiteSpace(g.c)) { spaces++; lineSpaces++; inWord = false; }
-                    else if (!inWord) { words++; inWord = true; }
-                    if (isVisible)
-                    {
-                        visible++;
-                        if (firstVisible < 0) firstVisible = gi;
-                        lastVisible = gi;
-                    }
                     info.characterInfo[gi] = new TMP_CharacterInfo
                     {
                         character = g.c,
-                        index = g.src,
-                        stringLength = 1,
-                        lineNumber = li,
-                        pageNumber = 0,
-                        pointSize = size,
                         isVisible = isVisible,
                         bottomLeft = new Vector3(x, desc, 0f),
                         topLeft = new Vector3(x, asc, 0f),
                         topRight = new Vector3(x + cw, asc, 0f),
                         bottomRight = new Vector3(x + cw, desc, 0f),
                         origin = x,
-                        xAdvance = x + cw,
-                        ascender = asc,
-                        baseLine = baseLine,
-                        descender = desc,
-                        color = color,
-                        style = m_fontStyle
+                        xAdvance = x + cw
                     };
                 }
-                inWord = false;
                 info.lineInfo[li] = new TMP_LineInfo
                 {
-                    characterCount = line.count,
-                    visibleCharacterCount = visible,
-                    spaceCount = lineSpaces,
                     firstCharacterIndex = line.start,
-                    firstVisibleCharacterIndex = firstVisible < 0 ? line.start : firstVisible,
                     lastCharacterIndex = line.start + line.count - 1,
-                    lastVisibleCharacterIndex = lastVisible < 0 ? line.start : lastVisible,
-                    length = lineW,
-                    width = innerW,
-                    lineHeight = lh,
                     ascender = asc,
-                    baseline = baseLine,
                     descender = desc
                 };
             }
-            info.spaceCount = spaces;
-            info.wordCount = words;
         }
 
         /// <summary>One quad per visible character.</summary>

@@ -1,11 +1,11 @@
-// Stand-in for Unity's UnityEngine.UI.Button: a left click (or submit) while active and interactable invokes onClick.
+// Stand-in for Unity's UnityEngine.UI.Button: a left click while active and interactable invokes onClick.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public partial class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class Button : Selectable, IPointerClickHandler
     {
         [Serializable]
         public partial class ButtonClickedEvent : UnityEvent { }
@@ -27,11 +27,6 @@ namespace UnityEngine.UI
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
-            Press();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
             Press();
         }
     }

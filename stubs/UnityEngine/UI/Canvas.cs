@@ -30,7 +30,6 @@ namespace UnityEngine
         [SerializeField] private int m_SortingOrder;
         [SerializeField] private bool m_OverrideSorting;
         [SerializeField] private float m_ScaleFactor = 1f;
-        [SerializeField] private float m_ReferencePixelsPerUnit = 100f;
 
         static Canvas()
         {
@@ -75,12 +74,6 @@ namespace UnityEngine
                 m_ScaleFactor = value;
                 UpdateRootRect();
             }
-        }
-
-        public float referencePixelsPerUnit
-        {
-            get { return m_ReferencePixelsPerUnit; }
-            set { m_ReferencePixelsPerUnit = value; }
         }
 
         public bool isRootCanvas
@@ -177,16 +170,9 @@ namespace UnityEngine
     [DisallowMultipleComponent]
     public sealed partial class CanvasGroup : Behaviour, ICanvasRaycastFilter
     {
-        [SerializeField] private float m_Alpha = 1f;
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private bool m_BlocksRaycasts = true;
         [SerializeField] private bool m_IgnoreParentGroups;
-
-        public float alpha
-        {
-            get { return m_Alpha; }
-            set { m_Alpha = Mathf.Clamp01(value); }
-        }
 
         public bool interactable
         {
@@ -232,6 +218,5 @@ namespace UnityEngine
         public void SetColor(Color color) { m_Color = color; }
         public Color GetColor() { return m_Color; }
         public void SetAlpha(float alpha) { m_Alpha = alpha; }
-        public float GetAlpha() { return m_Alpha; }
     }
 }

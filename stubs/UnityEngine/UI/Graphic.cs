@@ -18,9 +18,6 @@ namespace UnityEngine.UI
     public interface ICanvasElement
     {
         void Rebuild(CanvasUpdate executing);
-        Transform transform { get; }
-        void LayoutComplete();
-        void GraphicUpdateComplete();
         bool IsDestroyed();
     }
 
@@ -55,11 +52,6 @@ namespace UnityEngine.UI
                     Debug.LogException(e);
                 }
             }
-            foreach (ICanvasElement element in queue)
-            {
-                if (element == null || element.IsDestroyed()) continue;
-                element.GraphicUpdateComplete();
-            }
         }
     }
 
@@ -67,12 +59,10 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public abstract partial class Graphic : UIBehaviour, ICanvasElement
     {
-        [SerializeField] private Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
 
         [NonSerialized] private bool m_VertsDirty;
-        [NonSerialized] private bool m_MaterialDirty;
         [NonSerialized] private readonly VertexHelper m_Mesh = new VertexHelper();
 
         public virtual Color color
@@ -123,62 +113,15 @@ namespace UnityEngine.UI
             }
         }
 
-        private static Material s_DefaultUI;
-
-        /// <summary>The shared "UI/Default" material every graphic without its own material uses.</summary>
-        public static Material defaultGraphicMaterial
-        {
-            get
-            {
-                if (s_DefaultUI == null) s_DefaultUI = new Material(Shader.Find("UI/Default"));
-                return s_DefaultUI;
-            }
-        }
-
-        public virtual Material defaultMaterial
-        {
-            get { return defaultGraphicMaterial; }
-        }
-
-        public virtual Material material
-        {
-            get { return m_Material != null ? m_Material : defaultMaterial; }
-            set
-            {
-                if (m_Material == value) return;
-                m_Material = value;
-                SetMaterialDirty();
-            }
-        }
-
-        /// <summary>The vertices built by the last rebuild (OnPopulateMesh).</summary>
-        public int vertexCount
-        {
-            get { return m_Mesh.currentVertCount; }
-        }
-
         public virtual void SetAllDirty()
         {
-            SetLayoutDirty();
             SetVerticesDirty();
-            SetMaterialDirty();
-        }
-
-        public virtual void SetLayoutDirty()
-        {
         }
 
         public virtual void SetVerticesDirty()
         {
             if (!IsActive()) return;
             m_VertsDirty = true;
-            CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this);
-        }
-
-        public virtual void SetMaterialDirty()
-        {
-            if (!IsActive()) return;
-            m_MaterialDirty = true;
             CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this);
         }
 
@@ -190,17 +133,7 @@ namespace UnityEngine.UI
                 UpdateGeometry();
                 m_VertsDirty = false;
             }
-            if (m_MaterialDirty)
-            {
-                UpdateMaterial();
-                m_MaterialDirty = false;
-            }
         }
-
-        public virtual void LayoutComplete() { }
-        public virtual void GraphicUpdateComplete() { }
-
-        protected virtual void UpdateMaterial() { }
 
         /// <summary>Builds the mesh through OnPopulateMesh.</summary>
         protected virtual void UpdateGeometry()
@@ -226,11 +159,6 @@ namespace UnityEngine.UI
             vh.AddTriangle(2, 3, 0);
         }
 
-        /// <summary>A plain Graphic has no natural size; Image and RawImage size the rect to their picture.</summary>
-        public virtual void SetNativeSize()
-        {
-        }
-
         public Rect GetPixelAdjustedRect()
         {
             RectTransform rt = rectTransform;
@@ -252,10 +180,7 @@ namespace UnityEngine.UI
         protected override void OnRectTransformDimensionsChange()
         {
             if (gameObject.activeInHierarchy)
-            {
                 SetVerticesDirty();
-                SetLayoutDirty();
-            }
         }
 
         protected override void OnTransformParentChanged()
@@ -335,14 +260,5 @@ namespace UnityEngine.UI
 
     public abstract partial class MaskableGraphic : Graphic
     {
-        [SerializeField] private bool m_Maskable = true;
-
-        public bool maskable
-        {
-            get { return m_Maskable; }
-            set { m_Maskable = value; }
-        }
-
-        public bool isMaskingGraphic { get; set; }
     }
 }

@@ -19,20 +19,6 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>The hits on this raycaster's canvas only.</summary>
-        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
-        {
-            List<RaycastResult> all = new List<RaycastResult>();
-            RaycastAllGraphics(eventData.position, all);
-            Canvas mine = GetComponent<Canvas>();
-            foreach (RaycastResult r in all)
-            {
-                Graphic g = r.gameObject != null ? r.gameObject.GetComponent<Graphic>() : null;
-                if (g != null && g.canvas != null && (g.canvas == mine || g.canvas.rootCanvas == mine))
-                    resultAppendList.Add(r);
-            }
-        }
-
         private sealed partial class DrawBatch
         {
             public Canvas canvas;
@@ -63,15 +49,7 @@ namespace UnityEngine.UI
                     results.Add(new RaycastResult
                     {
                         gameObject = g.gameObject,
-                        module = module,
-                        distance = 0f,
-                        index = results.Count,
-                        depth = i,
-                        sortingLayer = 0,
-                        sortingOrder = batch.sortingOrder,
-                        screenPosition = screenPos,
-                        worldPosition = new Vector3(screenPos.x, screenPos.y, rt.position.z),
-                        worldNormal = -rt.forward
+                        module = module
                     });
                 }
             }

@@ -14,7 +14,6 @@ namespace UnityEngine.UI
                 if (m_Texture == value) return;
                 m_Texture = value;
                 SetVerticesDirty();
-                SetMaterialDirty();
             }
         }
 
@@ -27,17 +26,6 @@ namespace UnityEngine.UI
                 m_UVRect = value;
                 SetVerticesDirty();
             }
-        }
-
-        /// <summary>Sizes the rect to the shown part of the texture in pixels (anchors collapsed).</summary>
-        public override void SetNativeSize()
-        {
-            Texture tex = m_Texture;
-            if (tex == null) return;
-            int w = Mathf.RoundToInt(tex.width * uvRect.width);
-            int h = Mathf.RoundToInt(tex.height * uvRect.height);
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(w, h);
         }
 
         protected override void OnPopulateMesh(VertexHelper vh)

@@ -7,11 +7,8 @@ namespace UnityEngine.UI
     [DisallowMultipleComponent]
     public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
-
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
-        [SerializeField] private Transition m_Transition = Transition.ColorTint;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private Graphic m_TargetGraphic;
@@ -19,12 +16,6 @@ namespace UnityEngine.UI
         private bool isPointerInside { get; set; }
         private bool isPointerDown { get; set; }
         private bool hasSelection { get; set; }
-
-        public Transition transition
-        {
-            get { return m_Transition; }
-            set { if (m_Transition == value) return; m_Transition = value; OnSetProperty(); }
-        }
 
         public ColorBlock colors
         {
@@ -36,12 +27,6 @@ namespace UnityEngine.UI
         {
             get { return m_TargetGraphic; }
             set { if (m_TargetGraphic == value) return; m_TargetGraphic = value; OnSetProperty(); }
-        }
-
-        public Image image
-        {
-            get { return m_TargetGraphic as Image; }
-            set { m_TargetGraphic = value; }
         }
 
         /// <summary>Turning it off also drops the EventSystem's selection of this object, as Unity does.</summary>
@@ -132,7 +117,7 @@ namespace UnityEngine.UI
             isPointerInside = false;
             isPointerDown = false;
             hasSelection = false;
-            if (m_Transition == Transition.ColorTint) StartColorTween(Color.white, true);
+            StartColorTween(Color.white, true);
         }
 
         protected virtual void DoStateTransition(SelectionState state, bool instant)
@@ -147,8 +132,7 @@ namespace UnityEngine.UI
                 case SelectionState.Disabled: tintColor = m_Colors.disabledColor; break;
                 default: tintColor = m_Colors.normalColor; break;
             }
-            if (m_Transition == Transition.ColorTint)
-                StartColorTween(tintColor * m_Colors.colorMultiplier, instant);
+            StartColorTween(tintColor * m_Colors.colorMultiplier, instant);
         }
 
         private void StartColorTween(Color targetColor, bool instant)
@@ -161,18 +145,6 @@ namespace UnityEngine.UI
         {
             if (!IsActive() || !IsInteractable()) return;
             DoStateTransition(currentSelectionState, false);
-        }
-
-        protected bool IsHighlighted()
-        {
-            if (!IsActive() || !IsInteractable()) return false;
-            return isPointerInside && !isPointerDown && !hasSelection;
-        }
-
-        protected bool IsPressed()
-        {
-            if (!IsActive() || !IsInteractable()) return false;
-            return isPointerDown;
         }
 
         /// <summary>Makes this the EventSystem's selected object.</summary>

@@ -8,16 +8,11 @@ namespace UnityEngine.UI
 {
     public partial class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-
         [Serializable]
         public partial class SliderEvent : UnityEvent<float> { }
 
-        private enum Axis { Horizontal = 0, Vertical = 1 }
-
         [SerializeField] private RectTransform m_FillRect;
         [SerializeField] private RectTransform m_HandleRect;
-        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] private bool m_WholeNumbers;
@@ -34,12 +29,6 @@ namespace UnityEngine.UI
         {
             get { return m_HandleRect; }
             set { m_HandleRect = value; UpdateVisuals(); }
-        }
-
-        public Direction direction
-        {
-            get { return m_Direction; }
-            set { m_Direction = value; UpdateVisuals(); }
         }
 
         public float minValue
@@ -135,26 +124,14 @@ namespace UnityEngine.UI
             UpdateVisuals();
         }
 
-        private Axis axis
-        {
-            get { return (m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft) ? Axis.Horizontal : Axis.Vertical; }
-        }
-
-        private bool reverseValue
-        {
-            get { return m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom; }
-        }
-
-        /// <summary>The fill stretches from the start to the value; the handle's anchors sit at the value.</summary>
+        /// <summary>The fill stretches from the left to the value; the handle's anchors sit at the value.</summary>
         private void UpdateVisuals()
         {
-            int ax = (int)axis;
             if (m_FillRect != null)
             {
                 Vector2 anchorMin = Vector2.zero;
                 Vector2 anchorMax = Vector2.one;
-                if (reverseValue) anchorMin[ax] = 1 - normalizedValue;
-                else anchorMax[ax] = normalizedValue;
+                anchorMax.x = normalizedValue;
                 m_FillRect.anchorMin = anchorMin;
                 m_FillRect.anchorMax = anchorMax;
             }
@@ -162,7 +139,7 @@ namespace UnityEngine.UI
             {
                 Vector2 anchorMin = Vector2.zero;
                 Vector2 anchorMax = Vector2.one;
-                anchorMin[ax] = anchorMax[ax] = (reverseValue ? (1 - normalizedValue) : normalizedValue);
+                anchorMin.x = anchorMax.x = normalizedValue;
                 m_HandleRect.anchorMin = anchorMin;
                 m_HandleRect.anchorMax = anchorMax;
             }
@@ -180,14 +157,12 @@ namespace UnityEngine.UI
         {
             RectTransform clickRect = ClickRect();
             if (clickRect == null) return;
-            int ax = (int)axis;
             Vector2 size = clickRect.rect.size;
-            if (size[ax] <= 0f) return;
+            if (size.x <= 0f) return;
             Vector2 localCursor;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(clickRect, eventData.position, cam, out localCursor)) return;
             localCursor -= clickRect.rect.position;
-            float val = Mathf.Clamp01(localCursor[ax] / size[ax]);
-            normalizedValue = reverseValue ? 1f - val : val;
+            normalizedValue = Mathf.Clamp01(localCursor.x / size.x);
         }
 
         private bool MayDrag(PointerEventData eventData)

@@ -7,14 +7,11 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public partial class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class Toggle : Selectable, IPointerClickHandler
     {
-        public enum ToggleTransition { None, Fade }
-
         [Serializable]
         public partial class ToggleEvent : UnityEvent<bool> { }
 
-        public ToggleTransition toggleTransition = ToggleTransition.Fade;
         public Graphic graphic;
         [SerializeField] private ToggleGroup m_Group;
         public ToggleEvent onValueChanged = new ToggleEvent();
@@ -74,7 +71,7 @@ namespace UnityEngine.UI
                     m_Group.NotifyToggleOn(this, sendCallback);
                 }
             }
-            PlayEffect(toggleTransition == ToggleTransition.None);
+            PlayEffect(false);
             if (sendCallback) onValueChanged.Invoke(m_IsOn);
         }
 
@@ -94,11 +91,6 @@ namespace UnityEngine.UI
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left) return;
-            InternalToggle();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
             InternalToggle();
         }
     }
@@ -182,32 +174,12 @@ namespace UnityEngine.UI
             return m_Toggles.Find(x => x.isOn) != null;
         }
 
-        public IEnumerable<Toggle> ActiveToggles()
-        {
-            Prune();
-            return m_Toggles.FindAll(x => x.isOn);
-        }
-
         public Toggle GetFirstActiveToggle()
         {
             Prune();
             foreach (Toggle t in m_Toggles)
                 if (t != null && t.isOn) return t;
             return null;
-        }
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool oldAllowSwitchOff = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            Prune();
-            Toggle[] toggles = m_Toggles.ToArray();
-            foreach (Toggle t in toggles)
-            {
-                if (sendCallback) t.isOn = false;
-                else t.SetIsOnWithoutNotify(false);
-            }
-            m_AllowSwitchOff = oldAllowSwitchOff;
         }
     }
 }

@@ -15,21 +15,6 @@ namespace UnityEngine
         public Vector4 uv1;
         public Vector4 uv2;
         public Vector4 uv3;
-
-        private static readonly Color32 s_DefaultColor = new Color32(255, 255, 255, 255);
-        private static readonly Vector4 s_DefaultTangent = new Vector4(1.0f, 0.0f, 0.0f, -1.0f);
-
-        public static UIVertex simpleVert = new UIVertex
-        {
-            position = Vector3.zero,
-            normal = Vector3.back,
-            tangent = s_DefaultTangent,
-            color = s_DefaultColor,
-            uv0 = Vector4.zero,
-            uv1 = Vector4.zero,
-            uv2 = Vector4.zero,
-            uv3 = Vector4.zero
-        };
     }
 }
 
@@ -51,11 +36,6 @@ namespace UnityEngine.UI
         public int currentVertCount
         {
             get { return m_Vertices.Count; }
-        }
-
-        public int currentIndexCount
-        {
-            get { return m_Indices.Count; }
         }
 
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector4 uv2, Vector4 uv3, Vector3 normal, Vector4 tangent)
@@ -81,11 +61,6 @@ namespace UnityEngine.UI
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
         {
             AddVert(position, color, uv0, Vector4.zero, Vector3.back, new Vector4(1.0f, 0.0f, 0.0f, -1.0f));
-        }
-
-        public void AddVert(UIVertex v)
-        {
-            m_Vertices.Add(v);
         }
 
         public void AddTriangle(int idx0, int idx1, int idx2)
