@@ -53,7 +53,7 @@ public static class SceneBuilder
         GameObject app = root.gameObject;
         app.SetActive(false);
         root.SetParent(canvas, false);
-        ScenePrefabs.UiStretch(root);
+        ScenePrefabs.Stretch(root);
         UIServiceHub hub = app.AddComponent<UIServiceHub>();
 
         var templates = new GameObject("Templates");

@@ -166,7 +166,7 @@ public static partial class ScenePrefabs
     private static TextMeshProUGUI FieldText(string name, RectTransform field, float fontSize, string value, Color colour)
     {
         TextMeshProUGUI text = Label(name, field, Vector2.zero, Vector2.zero, value);
-        UiStretch(text.rectTransform);
+        Stretch(text.rectTransform);
         text.fontSize = fontSize;
         text.color = colour;
         text.enableWordWrapping = false;

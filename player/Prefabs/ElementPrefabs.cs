@@ -62,16 +62,6 @@ public static partial class ScenePrefabs
         return rect;
     }
 
-    private static RectTransform StretchedChild(string name, Transform parent)
-    {
-        RectTransform rect = Rect(name, parent, Vector2.zero, Vector2.zero);
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.offsetMin = Vector2.zero;
-        rect.offsetMax = Vector2.zero;
-        return rect;
-    }
-
     #region Shapes, foliage and roads
 
     /// <summary>Square: tag Shape; Image fill + ShapeScript + ScalePointScaler; children Outline (ShapeOutline) and TransformBox.</summary>

@@ -95,14 +95,14 @@ public static partial class ScenePrefabs
         ui.userInterfaceRoot = root;
 
         // ---------------------------------------------------------------- edit mode
-        RectTransform editModeUI = UiStretched("EditModeUI", root);
+        RectTransform editModeUI = StretchedChild("EditModeUI", root);
         ui.editModeUI = editModeUI.gameObject;
 
         Image pill = Panel("EditModePill", editModeUI, new Vector2(0f, 410f), new Vector2(70f, 30f));
         pill.color = new Color32(15, 23, 42, 255);
         pill.raycastTarget = false;
         TextMeshProUGUI pillText = Label("EditModeText", pill.transform, Vector2.zero, Vector2.zero, "<b>Edit Mode</b>");
-        UiStretch(pillText.rectTransform);
+        Stretch(pillText.rectTransform);
         pillText.color = Color.white;
         pillText.alignment = TextAlignmentOptions.Center;
         pillText.enableWordWrapping = false;
@@ -110,7 +110,7 @@ public static partial class ScenePrefabs
         ui.EditModeText = pillText;
 
         // Drainage edit mode: the status bar and the hotkey legend.
-        RectTransform drainageUI = UiStretched("DrainageEditUI", editModeUI);
+        RectTransform drainageUI = StretchedChild("DrainageEditUI", editModeUI);
         Image runBar = Panel("RunDataBar", drainageUI, new Vector2(0f, 370f), new Vector2(1100f, 34f));
         runBar.color = new Color32(15, 23, 42, 230);
         runBar.raycastTarget = false;
@@ -324,22 +324,5 @@ public static partial class ScenePrefabs
     private static Transform UiParent(string name, RectTransform drawing)
     {
         return Rect(name, drawing, Vector2.zero, DrawingSize);
-    }
-
-    /// <summary>A group stretched over its parent, with no graphic.</summary>
-    private static RectTransform UiStretched(string name, Transform parent)
-    {
-        RectTransform rect = Rect(name, parent, Vector2.zero, Vector2.zero);
-        UiStretch(rect);
-        return rect;
-    }
-
-    public static void UiStretch(RectTransform rect)
-    {
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.pivot = new Vector2(0.5f, 0.5f);
-        rect.offsetMin = Vector2.zero;
-        rect.offsetMax = Vector2.zero;
     }
 }

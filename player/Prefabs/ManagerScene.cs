@@ -52,7 +52,7 @@ public static partial class ScenePrefabs
 
         // ---------------------------------------------------------------- drawing
         RectTransform drawingArea = Rect("DrawingArea", canvas, Vector2.zero, Vector2.zero);
-        P4.Stretch(drawingArea);
+        Stretch(drawingArea);
         drawingArea.SetAsFirstSibling();
         Image areaImage = drawingArea.gameObject.AddComponent<Image>();
         areaImage.sprite = BlankSprite("DrawingArea");
@@ -73,12 +73,12 @@ public static partial class ScenePrefabs
 
         RectTransform grid = Rect("Grid", drawing, Vector2.zero, DrawingSize);
         RawImage gridSquares = P4.Raw("GridSquares", grid, Vector2.zero, Vector2.zero);
-        P4.Stretch(gridSquares.rectTransform);
+        Stretch(gridSquares.rectTransform);
         RawImage gridDots = P4.Raw("GridDots", grid, Vector2.zero, Vector2.zero);
-        P4.Stretch(gridDots.rectTransform);
+        Stretch(gridDots.rectTransform);
         gridDots.gameObject.SetActive(false);
         RawImage gridLines = P4.Raw("GridLines", grid, Vector2.zero, Vector2.zero);
-        P4.Stretch(gridLines.rectTransform);
+        Stretch(gridLines.rectTransform);
 
         // Title block: bottom right of the sheet.
         Image titleBlockImage = Panel("TitleBlock", drawing,
@@ -330,15 +330,6 @@ public static partial class ScenePrefabs
     /// <summary>Small builders for the managers' scene objects.</summary>
     private static class P4
     {
-        public static void Stretch(RectTransform rect)
-        {
-            rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.one;
-            rect.pivot = new Vector2(0.5f, 0.5f);
-            rect.offsetMin = Vector2.zero;
-            rect.offsetMax = Vector2.zero;
-        }
-
         /// <summary>Anchored and pivoted at its parent's left middle, x from the left edge.</summary>
         public static RectTransform LeftAnchored(RectTransform rect, float x)
         {
