@@ -157,13 +157,7 @@ public class ArrowLineRenderer : MonoBehaviour
 
         usedArrows++;
 
-        LineRenderer source = line.lineRenderer;
-        chevron.startColor = source.startColor;
-        chevron.endColor = source.endColor;
-        chevron.startWidth = source.startWidth;
-        chevron.endWidth = source.endWidth;
-        chevron.sharedMaterial = source.sharedMaterial;
-        chevron.sortingOrder = source.sortingOrder;
+        line.CopyRendererStyle(chevron);
         chevron.gameObject.SetActive(true);
 
         return chevron;

@@ -195,18 +195,13 @@ public class DrainageTool : MonoBehaviour
         if (placementType == PlacementType.Combine || placementType == PlacementType.InsertNode)
             return;
 
-        if (previousNode == null || previousNode == chamber)
+        if (previousNode != null && previousNode != chamber)
         {
-            previousNode = chamber;
-            previousNodePort = port;
-            app?.drainToolbar?.DrainageHelpPrompts(true);
-            return;
+            Transform run = CurrentLine != null ? CurrentLine.transform.parent : null;
+            lineController runPipe = ConnectPipe(previousNode, previousNodePort, chamber, port, ResolveRunSewerType(previousNode, chamber), run);
+            if (runPipe != null)
+                CurrentLine = runPipe;
         }
-
-        Transform run = CurrentLine != null ? CurrentLine.transform.parent : null;
-        lineController runPipe = ConnectPipe(previousNode, previousNodePort, chamber, port, ResolveRunSewerType(previousNode, chamber), run);
-        if (runPipe != null)
-            CurrentLine = runPipe;
 
         previousNode = chamber;
         previousNodePort = port;

@@ -44,9 +44,7 @@ public class GridManager : MonoBehaviour
 
     void Start()
     {
-        SetGridSquares();
-        AddGridPoints();
-        UpdateGrid();
+        LoadSettings();
     }
 
     /// <summary>
@@ -64,7 +62,7 @@ public class GridManager : MonoBehaviour
             gridArea.anchoredPosition = Vector2.zero;
         }
 
-        float rows = SquaresY > 0f ? SquaresY : 100f;
+        float rows = Rows();
         SquareSize = gridArea.rect.height / rows;
 
         if (gridSquares != null)
@@ -82,7 +80,7 @@ public class GridManager : MonoBehaviour
         if (gridArea == null)
             return;
 
-        float rows = SquaresY > 0f ? SquaresY : 100f;
+        float rows = Rows();
 
         if (gridDots != null)
         {
@@ -169,6 +167,11 @@ public class GridManager : MonoBehaviour
         Vector3 world = gridArea.TransformPoint(point);
         world.z = 0f;
         return world;
+    }
+
+    float Rows()
+    {
+        return SquaresY > 0f ? SquaresY : 100f;
     }
 
     float Columns()

@@ -54,6 +54,7 @@ public class LabelController : MonoBehaviour
 
     private string imageBase64 = "";
     private lineController boundLine;
+    private ChamberProperties boundChamber;
 
     private void Awake()
     {
@@ -92,7 +93,9 @@ public class LabelController : MonoBehaviour
 
         if (attachmentType == AttachmentType.Chamber)
         {
-            ChamberProperties chamber = SaveBuildManager.Instance.FindChamber(attachedTargetCode);
+            // Looked up again only when the chamber went (deleted, hidden) or the target changed.
+            bool stillBound = boundChamber != null && boundChamber.gameObject.activeInHierarchy && boundChamber.code == attachedTargetCode;
+            ChamberProperties chamber = stillBound ? boundChamber : boundChamber = SaveBuildManager.Instance.FindChamber(attachedTargetCode);
             if (chamber != null)
                 transform.position = chamber.transform.TransformPoint(attachedTargetLocalOffset);
         }

@@ -94,12 +94,7 @@ public class OverlayManager : MonoBehaviour
     public void ResetOverlayViewer()
     {
         isCustomMap = false;
-
-        if (overlayViewer != null)
-        {
-            overlayViewer.texture = null;
-            overlayViewer.gameObject.SetActive(false);
-        }
+        SetOverlayViewer(null);
 
         if (App != null && App.tb != null && App.tb.OverlayEditButton != null)
             App.tb.OverlayEditButton.interactable = false;

@@ -103,9 +103,9 @@ public class PanScript : MonoBehaviour
         // The press must land on the drawing's empty surface: nothing under the pointer, the
         // drawing itself, or an element under it that neither takes the press nor drags itself.
         // Interface panels over the viewport keep their presses.
-        if (IsMouseOverInterface())
-            return false;
         GameObject top = TopObjectUnderMouse();
+        if (IsInterface(top))
+            return false;
         if (top == null)
             return true;
 
@@ -120,7 +120,11 @@ public class PanScript : MonoBehaviour
     /// <summary>The pointer is over an interface panel rather than the drawing.</summary>
     bool IsMouseOverInterface()
     {
-        GameObject top = TopObjectUnderMouse();
+        return IsInterface(TopObjectUnderMouse());
+    }
+
+    bool IsInterface(GameObject top)
+    {
         return top != null && top != gameObject && !top.transform.IsChildOf(transform);
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using SaveBuildManagerNamespace;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -146,7 +147,7 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
         prevSize = Size;
         prevMaterial = Material;
         prevLength = Length;
-        MarkUnsaved();
+        SaveBuildManager.MarkUnsaved();
     }
 
     /// <summary>
@@ -188,7 +189,8 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
             app.textEditor.SendInputField(PipeReference, PipeReference.GetComponent<RectTransform>());
     }
 
-    private void CaptureStyleBaseline()
+    /// <summary>Takes the label's current text style and highlight as the baseline for the next style step.</summary>
+    public void CaptureStyleBaseline()
     {
         TMP_Text text = PipeReference.textComponent;
         prevFontStyles = text.fontStyle;
@@ -246,7 +248,7 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
 
         CaptureStyleBaseline();
         ResizeRectTransform(forceRebuild: true);
-        MarkUnsaved();
+        SaveBuildManager.MarkUnsaved();
     }
 
     #endregion
@@ -270,9 +272,7 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
 
         // The grab offset is taken from where the button went down: the drag only begins once
         // the pointer has moved past the drag threshold.
-        Vector3 pressPoint = Camera.main.ScreenToWorldPoint(eventData.pressPosition);
-        pressPoint.z = 0f;
-        dragOffset = ReferenceBox.transform.position - pressPoint;
+        dragOffset = ReferenceBox.transform.position - ScreenToWorld(eventData.pressPosition);
 
         if (app.panScript != null)
         {
@@ -291,7 +291,7 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
         if (!isDragging) return;
 
         Vector3 centre = transform.position;
-        Vector3 target = GetPointerWorld(eventData) + dragOffset;
+        Vector3 target = ScreenToWorld(eventData.position) + dragOffset;
         target.z = centre.z;
 
         Vector3 fromCentre = target - centre;
@@ -332,7 +332,7 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
         }
 
         prevBoxPosition = newPosition;
-        MarkUnsaved();
+        SaveBuildManager.MarkUnsaved();
     }
 
     private static void AddTrigger(EventTrigger trigger, EventTriggerType type, UnityEngine.Events.UnityAction<BaseEventData> action)
@@ -342,18 +342,12 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
         trigger.triggers.Add(entry);
     }
 
-    private static Vector3 GetPointerWorld(PointerEventData eventData)
+    private static Vector3 ScreenToWorld(Vector2 screenPosition)
     {
-        Vector3 world = Camera.main.ScreenToWorldPoint(eventData.position);
+        Vector3 world = Camera.main.ScreenToWorldPoint(screenPosition);
         world.z = 0f;
         return world;
     }
 
     #endregion
-
-    private void MarkUnsaved()
-    {
-        if (app != null && app.saveManager != null)
-            app.saveManager.hasUnsavedChanges = true;
-    }
 }

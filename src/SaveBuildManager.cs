@@ -708,12 +708,8 @@ namespace SaveBuildManagerNamespace
 
         private void ApplyPendingOverlays(lineController lc)
         {
-            if (lc == null || !pendingOverlays.TryGetValue(lc, out List<RefOverlayInfo> infos))
-            {
-                pendingOverlays.Remove(lc);
+            if (!pendingOverlays.Remove(lc, out List<RefOverlayInfo> infos) || lc == null)
                 return;
-            }
-            pendingOverlays.Remove(lc);
 
             List<OverlayLine> overlays = lc.GetComponentsInChildren<OverlayLine>(true).ToList();
             for (int i = 0; i < infos.Count; i++)
@@ -772,16 +768,9 @@ namespace SaveBuildManagerNamespace
                     highlight.enabled = info.ishighlight;
                     if (info.ishighlight)
                         highlight.color = FromHex(info.highlightcol, info.highlightopacity, highlight.color);
-                    rs.prevHighlightActive = highlight.enabled;
-                    rs.prevHighlightColor = highlight.color;
                 }
 
-                if (text != null)
-                {
-                    rs.prevFontStyles = text.fontStyle;
-                    rs.prevFontSize = text.fontSize;
-                    rs.prevFontColor = text.color;
-                }
+                rs.CaptureStyleBaseline();
             }
 
             rs.ResizeRectTransform(forceRebuild: false);
@@ -796,8 +785,8 @@ namespace SaveBuildManagerNamespace
         }
 
         /// <summary>
-        /// Ends a batch load: rebuilds each loaded line once (primary limbs, blind helper points, blind
-        /// limbs, then arrows and overlays), restores their reference overlays, then refreshes every
+        /// Ends a batch load: puts blind nodes back on their lanes, rebuilds each loaded line once
+        /// (with its arrows and overlays), restores their reference overlays, then refreshes every
         /// chamber's reference label.
         /// </summary>
         public IEnumerator FinaliseBatchLoad()
@@ -806,20 +795,13 @@ namespace SaveBuildManagerNamespace
             yield return null;
 
             List<lineController> lines = pendingLines.Where(l => l != null).Distinct().ToList();
-            List<lineController> primary = lines.Where(l => !l.blindline).ToList();
-            List<lineController> blind = lines.Where(l => l.blindline).ToList();
 
-            foreach (lineController lc in primary)
-                lc.RebuildGeometryNow(false, false);
-            foreach (lineController lc in primary)
-                lc.RestoreBlindPointVisualPositions();
-            foreach (lineController lc in primary.Concat(blind))
-                lc.RebuildGeometryNow(true, true, true);
+            // Blind nodes go back onto their lanes (worked out from the chambers, not the drawn
+            // line) before any line is drawn through them.
             foreach (lineController lc in lines)
-            {
-                lc.RefreshArrowsAfterGeometry();
-                lc.RefreshOverlaysAfterGeometry();
-            }
+                lc.RestoreBlindPointVisualPositions();
+            foreach (lineController lc in lines)
+                lc.RebuildGeometryNow(true, true, true);
 
             // Overlays are laid out at the end of the rebuild frame.
             yield return null;

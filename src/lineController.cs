@@ -69,8 +69,6 @@ public class lineController : MonoBehaviour
     private bool pendingRebuildPoints;
     private bool pendingRefreshNewLine;
 
-    private const float UnitsPerMeter = 14.4f;
-
     private void Awake()
     {
         app = GlobalRefs.IsReady ? GlobalRefs.App : FindFirstObjectByType<UIServiceHub>();
@@ -508,7 +506,8 @@ public class lineController : MonoBehaviour
         }
     }
 
-    private void CopyRendererStyle(LineRenderer target)
+    /// <summary>Gives another renderer (a lane, an arrow) the pipe's colour, width, material and order.</summary>
+    public void CopyRendererStyle(LineRenderer target)
     {
         target.startColor = lineRenderer.startColor;
         target.endColor = lineRenderer.endColor;
@@ -663,7 +662,7 @@ public class lineController : MonoBehaviour
     {
         if (arrowlinerenderer == null) return;
 
-        arrowlinerenderer.ClearArrows();
+        // UpdateArrows clears the previous chevrons itself.
         arrowlinerenderer.UpdateArrows();
     }
 
@@ -686,7 +685,7 @@ public class lineController : MonoBehaviour
         for (int i = 0; i < pathPoints.Count - 1; i++)
             length += Vector3.Distance(pathPoints[i], pathPoints[i + 1]);
 
-        return length / GetWorldScale() / UnitsPerMeter;
+        return length / GetWorldScale() / SaveBuildManager.UnitsPerMeter;
     }
 
     /// <summary>

@@ -36,10 +36,7 @@ namespace UnityEngine
             ScreenResized?.Invoke();
         }
 
-        public static void SetFocus(bool hasFocus)
-        {
-            SendToAll("OnApplicationFocus", hasFocus);
-        }
+        public static void SetFocus(bool hasFocus) => SendToAll("OnApplicationFocus", hasFocus);
 
         public static void SetPaused(bool paused) => SendToAll("OnApplicationPause", paused);
 
@@ -73,14 +70,7 @@ namespace UnityEngine
             QualitySettings.vSyncCount = 1;
             PlayerPrefs.Unload();
             s_QuitSent = false;
-            Type es = typeof(Engine).Assembly.GetType("UnityEngine.EventSystems.EventSystem");
-            if (es != null)
-            {
-                const BindingFlags f = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-                PropertyInfo p = es.GetProperty("current", f);
-                if (p != null && p.GetSetMethod(true) != null) p.SetValue(null, null);
-                else es.GetField("current", f)?.SetValue(null, null);
-            }
+            EventSystems.EventSystem.current = null;
         }
 
         // ---- frames ----
@@ -170,15 +160,13 @@ namespace UnityEngine
 
         private static void SendToAll(string message, object arg)
         {
-            foreach (GameObject go in AllGameObjects(false))
-                foreach (Component c in go.m_Components.ToArray())
-                    if (c is Behaviour b && b.m_Awoken && !b.m_Destroyed) Send(b, message, arg, arg != null);
+            foreach (GameObject go in AllGameObjects(false)) SendToObject(go, message, arg);
         }
 
-        internal static void SendToObject(GameObject go, string message)
+        internal static void SendToObject(GameObject go, string message, object arg = null)
         {
             foreach (Component c in go.m_Components.ToArray())
-                if (c is Behaviour b && b.m_Awoken && !b.m_Destroyed) Send(b, message);
+                if (c is Behaviour b && b.m_Awoken && !b.m_Destroyed) Send(b, message, arg, arg != null);
         }
 
         private static void RunMessage(string message)

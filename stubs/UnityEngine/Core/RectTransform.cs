@@ -17,11 +17,10 @@ namespace UnityEngine
         // ---- geometry ----
         private Rect ParentRect() => m_Parent is RectTransform pr ? pr.rect : new Rect(0f, 0f, 0f, 0f);
 
-        internal Vector2 Size()
-        {
-            Vector2 ps = ParentRect().size;
-            return new Vector2(ps.x * (m_AnchorMax.x - m_AnchorMin.x) + m_SizeDelta.x, ps.y * (m_AnchorMax.y - m_AnchorMin.y) + m_SizeDelta.y);
-        }
+        internal Vector2 Size() => SizeIn(ParentRect().size);
+
+        // The rect's size inside a parent rect of size ps.
+        private Vector2 SizeIn(Vector2 ps) => new Vector2(ps.x * (m_AnchorMax.x - m_AnchorMin.x) + m_SizeDelta.x, ps.y * (m_AnchorMax.y - m_AnchorMin.y) + m_SizeDelta.y);
 
         // The point in the parent's space that anchoredPosition is measured from.
         private Vector2 AnchorReference()
@@ -152,7 +151,7 @@ namespace UnityEngine
                 if (!(t is RectTransform c)) continue;
                 Vector2 span = c.m_AnchorMax - c.m_AnchorMin;
                 if (span.x == 0f && span.y == 0f) continue;
-                Vector2 oldC = new Vector2(oldSize.x * span.x + c.m_SizeDelta.x, oldSize.y * span.y + c.m_SizeDelta.y);
+                Vector2 oldC = c.SizeIn(oldSize);
                 Vector2 newC = c.Size();
                 if (oldC.x != newC.x || oldC.y != newC.y) NotifyDimensions(c, oldC);
             }

@@ -164,29 +164,26 @@ namespace UnityEngine.EventSystems
             ProcessMouseEvent();
         }
 
-        private bool SendUpdateEventToSelectedObject()
+        private void SendUpdateEventToSelectedObject()
         {
-            if (m_CurrentSelected == null) return false;
+            if (m_CurrentSelected == null) return;
             BaseEventData data = baseEventDataCache;
             data.Reset();
             ExecuteEvents.Execute(m_CurrentSelected, data, ExecuteEvents.updateSelectedHandler);
-            return data.used;
         }
 
-        private PointerEventData GetMouseData(ref PointerEventData data, int id, out bool created)
+        private PointerEventData GetMouseData(ref PointerEventData data)
         {
-            created = data == null;
-            if (created) data = new PointerEventData(this);
+            if (data == null) data = new PointerEventData(this);
+            data.Reset();
             return data;
         }
 
         private void ProcessMouseEvent()
         {
-            bool created;
-            PointerEventData left = GetMouseData(ref m_LeftData, -1, out created);
-            left.Reset();
             Vector2 pos = Input.mousePosition;
-            if (created) left.position = pos;
+            if (m_LeftData == null) m_LeftData = new PointerEventData(this) { position = pos };
+            PointerEventData left = GetMouseData(ref m_LeftData);
             left.delta = pos - left.position;
             left.position = pos;
             left.scrollDelta = Input.mouseScrollDelta;
@@ -195,13 +192,11 @@ namespace UnityEngine.EventSystems
             left.pointerCurrentRaycast = FindFirstRaycast(m_RaycastResultCache);
             m_RaycastResultCache.Clear();
 
-            PointerEventData right = GetMouseData(ref m_RightData, -2, out created);
-            right.Reset();
+            PointerEventData right = GetMouseData(ref m_RightData);
             CopyFromTo(left, right);
             right.button = PointerEventData.InputButton.Right;
 
-            PointerEventData middle = GetMouseData(ref m_MiddleData, -3, out created);
-            middle.Reset();
+            PointerEventData middle = GetMouseData(ref m_MiddleData);
             CopyFromTo(left, middle);
             middle.button = PointerEventData.InputButton.Middle;
 

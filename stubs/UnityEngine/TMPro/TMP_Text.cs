@@ -2,6 +2,7 @@
 // plainly (a character is fontSize * 0.5 wide, a line fontSize * 1.2 high, rich-text tags take no room) into
 // textInfo, preferred and rendered sizes.
 using System.Collections.Generic;
+using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -25,11 +26,6 @@ namespace TMPro
         [System.NonSerialized] private bool m_LayoutDirty = true;
         [System.NonSerialized] private TMP_TextInfo m_textInfo;
 
-        private partial struct Glyph
-        {
-            public char c;
-        }
-
         private partial struct LineRange
         {
             public int start;
@@ -47,18 +43,6 @@ namespace TMPro
                 if (m_text == value) return;
                 m_text = value;
                 MarkChanged();
-            }
-        }
-
-        public override Color color
-        {
-            get { return base.color; }
-            set
-            {
-                if (base.color == value) return;
-                base.color = value;
-                // The characters in textInfo carry the colour too.
-                m_LayoutDirty = true;
             }
         }
 
@@ -136,11 +120,8 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             float size = m_enableAutoSizing ? m_fontSizeMax : m_fontSize;
-            List<Glyph> glyphs = ShownGlyphs(text);
-            float wrap = 0f;
-            if (enableWordWrapping && !float.IsInfinity(width))
-                wrap = width;
-            List<LineRange> lines = BreakLines(glyphs, size, wrap);
+            float wrap = enableWordWrapping && !float.IsInfinity(width) ? width : 0f;
+            List<LineRange> lines = BreakLines(ShownGlyphs(text), size, wrap);
             int longest = 0;
             foreach (LineRange l in lines)
                 if (l.widthChars > longest) longest = l.widthChars;
@@ -185,10 +166,10 @@ namespace TMPro
         }
 
         /// <summary>The shown characters: tags removed (a &lt;br&gt; gives a line break), case styles applied.</summary>
-        private List<Glyph> ShownGlyphs(string source)
+        private string ShownGlyphs(string source)
         {
-            List<Glyph> glyphs = new List<Glyph>();
-            if (string.IsNullOrEmpty(source)) return glyphs;
+            StringBuilder glyphs = new StringBuilder();
+            if (string.IsNullOrEmpty(source)) return "";
             bool upper = (m_fontStyle & (FontStyles.UpperCase | FontStyles.SmallCaps)) != 0;
             bool lower = (m_fontStyle & FontStyles.LowerCase) != 0;
             int i = 0;
@@ -201,7 +182,7 @@ namespace TMPro
                     if (close > i)
                     {
                         string tag = source.Substring(i + 1, close - i - 1).Trim().ToLowerInvariant();
-                        if (tag == "br" || tag == "br/") glyphs.Add(new Glyph { c = '\n' });
+                        if (tag == "br" || tag == "br/") glyphs.Append('\n');
                         i = close + 1;
                         continue;
                     }
@@ -213,32 +194,32 @@ namespace TMPro
                 }
                 if (upper) c = char.ToUpperInvariant(c);
                 else if (lower) c = char.ToLowerInvariant(c);
-                glyphs.Add(new Glyph { c = c });
+                glyphs.Append(c);
                 i++;
             }
-            return glyphs;
+            return glyphs.ToString();
         }
 
         /// <summary>Lines at line breaks, and (wrap > 0) where a line would pass wrap: after the last space,
         /// or mid-word when one word is longer than the line. A line break or breaking space stays on its line
         /// but takes no width.</summary>
-        private static List<LineRange> BreakLines(List<Glyph> glyphs, float fontSize, float wrap)
+        private static List<LineRange> BreakLines(string glyphs, float fontSize, float wrap)
         {
             List<LineRange> lines = new List<LineRange>();
-            if (glyphs.Count == 0) return lines;
+            if (glyphs.Length == 0) return lines;
             float cw = fontSize * CharWidthFactor;
             int maxChars = wrap > 0f && cw > 0f ? Mathf.Max(1, Mathf.FloorToInt(wrap / cw + 0.0001f)) : int.MaxValue;
             int ps = 0;
-            while (ps <= glyphs.Count)
+            while (ps <= glyphs.Length)
             {
                 int pe = ps;
-                while (pe < glyphs.Count && glyphs[pe].c != '\n') pe++;
+                while (pe < glyphs.Length && glyphs[pe] != '\n') pe++;
                 int pos = ps;
                 while (pe - pos > maxChars)
                 {
                     int cut = -1;
                     for (int k = pos + maxChars; k > pos; k--)
-                        if (glyphs[k].c == ' ') { cut = k; break; }
+                        if (glyphs[k] == ' ') { cut = k; break; }
                     if (cut > pos)
                     {
                         lines.Add(new LineRange { start = pos, count = cut - pos + 1, widthChars = cut - pos });
@@ -250,7 +231,7 @@ namespace TMPro
                         pos += maxChars;
                     }
                 }
-                bool hasBreak = pe < glyphs.Count;
+                bool hasBreak = pe < glyphs.Length;
                 lines.Add(new LineRange { start = pos, count = pe - pos + (hasBreak ? 1 : 0), widthChars = pe - pos });
                 if (!hasBreak) break;
                 ps = pe + 1;
@@ -258,7 +239,7 @@ namespace TMPro
             return lines;
         }
 
-        private bool Fits(List<Glyph> glyphs, float size, float innerW, float innerH)
+        private bool Fits(string glyphs, float size, float innerW, float innerH)
         {
             List<LineRange> lines = BreakLines(glyphs, size, enableWordWrapping ? innerW : 0f);
             float cw = size * CharWidthFactor;
@@ -276,7 +257,7 @@ namespace TMPro
             Rect r = rt != null ? rt.rect : new Rect();
             float innerW = r.width;
             float innerH = r.height;
-            List<Glyph> glyphs = ShownGlyphs(m_text);
+            string glyphs = ShownGlyphs(m_text);
 
             float size = m_fontSizeBase;
             if (m_enableAutoSizing)
@@ -301,9 +282,9 @@ namespace TMPro
             else top = r.yMax - (innerH - totalH) * 0.5f;
 
             info.Clear();
-            info.characterInfo = new TMP_CharacterInfo[glyphs.Count];
+            info.characterInfo = new TMP_CharacterInfo[glyphs.Length];
             info.lineInfo = new TMP_LineInfo[lines.Count];
-            info.characterCount = glyphs.Count;
+            info.characterCount = glyphs.Length;
             info.lineCount = lines.Count;
 
             for (int li = 0; li < lines.Count; li++)
@@ -320,12 +301,12 @@ namespace TMPro
                 for (int k = 0; k < line.count; k++)
                 {
                     int gi = line.start + k;
-                    Glyph g = glyphs[gi];
+                    char g = glyphs[gi];
                     float x = x0 + k * cw;
-                    bool isVisible = !char.IsWhiteSpace(g.c);
+                    bool isVisible = !char.IsWhiteSpace(g);
                     info.characterInfo[gi] = new TMP_CharacterInfo
                     {
-                        character = g.c,
+                        character = g,
                         isVisible = isVisible,
                         bottomLeft = new Vector3(x, desc, 0f),
                         topLeft = new Vector3(x, asc, 0f),
