@@ -174,6 +174,7 @@ public class ChamberPropertiesManager : MonoBehaviour
         chamber.prevRunAwareEdit = chamber.CaptureRunAwareEditState();
         chamber.SetChamberStyle(config, chamber.CompareTag("Aco"));
         chamber.RecordRunAwareEdit("Edit Chamber Style");
+        chamber.MarkUnsaved();
 
         RefreshFields();
     }
@@ -208,6 +209,7 @@ public class ChamberPropertiesManager : MonoBehaviour
         chamber.prevRunAwareEdit = chamber.CaptureRunAwareEditState();
         chamber.ApplyChamberSize(size);
         chamber.RecordRunAwareEdit("Edit Chamber Size");
+        chamber.MarkUnsaved();
 
         RefreshFields();
     }
@@ -238,6 +240,7 @@ public class ChamberPropertiesManager : MonoBehaviour
         chamber.prevRunAwareEdit = chamber.CaptureRunAwareEditState();
         chamber.SetChamberColorWithHex(hex, alpha);
         chamber.RecordRunAwareEdit("Edit Chamber Colour");
+        chamber.MarkUnsaved();
 
         RefreshFields();
     }

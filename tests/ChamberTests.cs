@@ -141,9 +141,11 @@ public class ChamberTests
         int steps = Steps;
         foreach (var (field, value) in new[] { ("StyleInput", "MH_Circle_Filled"), ("WidthInput", "900"), ("ColourInput", "#FF0000") })
         {
+            App.saveManager.hasUnsavedChanges = false;
             Commands.Run("press " + field);
             Commands.Run("type " + value);
             Key("Return");
+            Assert.True(App.saveManager.hasUnsavedChanges, field);
         }
         Assert.Equal((DrainStyle.MH_Circle_Filled, ShapeOutline.Shape.Circle_Closed), (b.drainStyle, b.shapeRenderer.OutlineShape));
         Assert.Equal((new Vector2(900, 900), 12.96f, "#FF0000"), (b.chamberSize, Width(b), b.GetChamberColorAsHexCode()));
