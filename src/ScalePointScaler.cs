@@ -26,6 +26,7 @@ public class ScalePointScaler : MonoBehaviour
     private RoadScript roadscript;
     private SelectionManager selectionmanager;
     private ShapeEditorScript shapeeditor;
+    private ChamberProperties chamber;
 
     [Header("Scaling Points")]
 
@@ -81,6 +82,7 @@ public class ScalePointScaler : MonoBehaviour
         textboxscript = GetComponent<TextBoxScript>();
         shapeScript = GetComponent<ShapeScript>();
         roadscript = GetComponent<RoadScript>();
+        chamber = GetComponent<ChamberProperties>();
         interfaceManager = FindFirstObjectByType<InterfaceManager>();
     }
 
@@ -232,7 +234,7 @@ public class ScalePointScaler : MonoBehaviour
                 localDelta.x *= -1;
             }
         }
-        else
+        else if (chamber == null || chamber.ChamberScaleMode != DrainPlan.ScaleMode.DiameterOnly)   // equal sides: no edge drags, as the transform box
         {
             //Allows other points to also scale the object based on the points called.
             if (anchorX == 0.5f)
@@ -265,8 +267,8 @@ public class ScalePointScaler : MonoBehaviour
             float newY = Mathf.Max(localDelta.y + lastrecty, minScale);
             if (gameObject.CompareTag("Chamber"))
             {
-                // Preserve chamber aspect ratio during resize interaction.
-                float ratio = lastrectx / lastrecty;
+                // Preserve chamber aspect ratio during resize interaction (equal sides when diameter-only).
+                float ratio = chamber.ChamberScaleMode == DrainPlan.ScaleMode.DiameterOnly ? 1f : lastrectx / lastrecty;
                 // The axis the mouse moved furthest along drives the size, and the other axis
                 // follows the ratio. For example, with ratio 2 and a width of 20, the result is 20
                 // by 10; with a height of 10, the same.
@@ -458,6 +460,11 @@ public class ScalePointScaler : MonoBehaviour
             shapeeditor?.HideShapeEditor();
             roadscript.prevRoadState = roadscript.saveRoadData();
         }
+        if (chamber != null)
+        {
+            interfaceManager.ExitMenu(false);   // the panel shows the size again when reopened
+            chamber.prevRunAwareEdit = chamber.CaptureRunAwareEditState();
+        }
 
         if (rotationscript != null)
         {
@@ -518,6 +525,12 @@ public class ScalePointScaler : MonoBehaviour
         {
             //Update undo stack
             roadscript.recordRoadEditAction("[Road] Resize");
+        }
+        if (chamber != null && prevSize != rect.sizeDelta)
+        {
+            // The chamber reads its size back from the rect, as after a transform-box resize.
+            chamber.SyncChamberSizeFromRect();
+            chamber.RecordRunAwareEdit("[Chamber] Resize");
         }
 
         if (panscript.InteractingObj == gameObject)

@@ -19,6 +19,8 @@ public class TransformTests : IDisposable
 
     public void Dispose() => Engine.OnLog = previous;
 
+    static ChamberProperties Chamber(string code) => GlobalRefs.App.saveManager.DotParent.GetComponentsInChildren<ChamberProperties>().First(c => c.code == code);
+
     static RectTransform El(string parent) => (RectTransform)GameObject.Find(parent).transform.GetChild(0);
 
     static Vector3 Corner(RectTransform r, int i)
@@ -88,7 +90,7 @@ public class TransformTests : IDisposable
     }
 
     [Fact]
-    public void ScalePointsResizeAgainstTheOppositeSide_TextBoxUndoes_ChamberKeepsItsRatio()
+    public void ScalePointsResizeAgainstTheOppositeSide_TextBoxUndoes_FreeChamberKeepsItsRatio()
     {
         RectTransform tb = Select("TextBoxParent");
         float left = Corner(tb, 0).x;
@@ -98,7 +100,8 @@ public class TransformTests : IDisposable
         Undo();
         Near(new Vector2(160f, 40f), El("TextBoxParent").sizeDelta);
 
-        ChamberProperties chamber = GlobalRefs.App.saveManager.DotParent.GetComponentsInChildren<ChamberProperties>().First(c => c.code == "A");
+        ChamberProperties chamber = Chamber("A");
+        chamber.SetChamberStyle(GlobalRefs.App.chamberPropertiesManager.styleLibrary.GetStyle(DrainPlan.DrainStyle.Soakaway));   // free scale mode
         chamber.ApplyChamberSize(new Vector2(1000f, 500f));   // 14.4 × 7.2
         RectTransform rect = chamber.GetComponent<RectTransform>();
         Commands.Click(rect.position.x, rect.position.y);
@@ -113,6 +116,27 @@ public class TransformTests : IDisposable
         Engine.SetMouseButton(0, false);
         Engine.Frame();
         Near(new Vector2(302.4f, 151.2f), rect.sizeDelta);   // height 7.2 + 144, width by the ratio
+    }
+
+    [Fact]
+    public void ChamberScalePointsSyncTheSize_KeepEqualSides_AsOneUndoStep()
+    {
+        RectTransform rect = Chamber("A").GetComponent<RectTransform>();
+        Commands.Click(rect.position.x, rect.position.y);
+        int steps = ActionManager.Instance.undoList.Count;
+        Drag(KeyCode.None, Pad(rect, "ScaleBR"), Pad(rect, "ScaleBR") - new Vector3(0f, 100f));   // 2 squares down
+        Near(new Vector2(150.48f, 150.48f), rect.sizeDelta);
+        Assert.Equal((10450f, steps + 1, "[Chamber] Resize"), (Mathf.Round(Chamber("A").chamberSize.x), ActionManager.Instance.undoList.Count, ActionManager.Instance.undoList.Last().actionName));
+        Undo();
+        Assert.Equal((450f, 6.48f), (Mathf.Round(Chamber("A").chamberSize.y), Mathf.Round(Chamber("A").GetComponent<RectTransform>().sizeDelta.x * 100) / 100));
+
+        Chamber("B").ApplyChamberSize(new Vector2(1000f, 500f));   // diameter-only, out of round (as a file may hold it)
+        rect = Chamber("B").GetComponent<RectTransform>();
+        Commands.Click(rect.position.x, rect.position.y);
+        Drag(KeyCode.None, Pad(rect, "ScaleR"), Pad(rect, "ScaleR") + new Vector3(50f, 0f));   // side points do nothing
+        Near(new Vector2(14.4f, 7.2f), rect.sizeDelta);
+        Drag(KeyCode.None, Pad(rect, "ScaleBR"), Pad(rect, "ScaleBR") - new Vector3(0f, 100f));
+        Near(new Vector2(151.2f, 151.2f), rect.sizeDelta);   // corners give equal sides
     }
 
     [Fact]
