@@ -142,16 +142,21 @@ public class TextEditor : MonoBehaviour
     }
 
     /// <summary>
-    /// The box holding the field is refitted to the restyled text (a chamber reference's restyle is
-    /// one undo step), and the drawing is marked unsaved.
+    /// The box holding the field is refitted to the restyled text (a chamber or pipe reference's
+    /// restyle is one undo step), and the drawing is marked unsaved.
     /// </summary>
     private void MarkEdited()
     {
         PropertiesScript reference = currentField.GetComponentInParent<PropertiesScript>();
+        ReferenceScript pipeReference = currentField.GetComponentInParent<ReferenceScript>();
         if (reference != null)
         {
             reference.ResizeRectTransform(true);
             reference.recordChamberRefStyleAction(currentField);
+        }
+        else if (pipeReference != null)
+        {
+            pipeReference.recordLineRefStyleAction();
         }
         else
         {

@@ -164,6 +164,21 @@ public class UndoRedoTests
     }
 
     [Fact]
+    public void APipeReferenceRestyleGoesBack()
+    {
+        PlayerHarness.OpenFixture();
+        ReferenceScript reference = Am.FindLineByCode("P1").GetComponentInChildren<ReferenceScript>();
+        TMPro.TMP_Text text = reference.PipeReference.textComponent;
+        reference.PipeReference.Select();   // the scene gives the label no click target yet (issue 14)
+        Run("press BoldButton");
+        Assert.Equal((TMPro.FontStyles.Normal, "[Pipe Reference] Text Style Change"), (text.fontStyle, Am.undoList.Last().actionName));
+        Run(Undo);
+        Assert.Equal(TMPro.FontStyles.Bold, text.fontStyle);
+        Run(Redo);
+        Assert.Equal(TMPro.FontStyles.Normal, text.fontStyle);
+    }
+
+    [Fact]
     public void AShapeResizeGoesBack()
     {
         PlayerHarness.OpenFixture();
