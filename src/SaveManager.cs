@@ -675,7 +675,7 @@ public class SaveManager : MonoBehaviour
             TitleBlocks = TitleBlockData,
             Runs = RunListData,
             Legend = legendSaveData,
-            lastSaved = DateTime.Now.ToString("dd/MM/yy HH:mm")
+            lastSaved = DateTime.Now.ToString("dd/MM/yy HH:mm", System.Globalization.CultureInfo.InvariantCulture)
         };
 
         if (IsDrawingEmpty())

@@ -116,7 +116,10 @@ public class DrawingFileTests : IDisposable
         Assert.True(Saver.TryGetTimeSinceLastSave(out TimeSpan sinceFixture));
         Assert.True(sinceFixture > TimeSpan.FromDays(300));
         PlayerHarness.Answer("");
+        System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");   // dates as "14.12.26"
         Commands.Run("key LeftControl S");
+        System.Globalization.CultureInfo.CurrentCulture = culture;
         Assert.Contains("[Prompt] 'FixtureDrawing' Saved Successfully", log);
         Assert.Equal("FixtureDrawing", (string)Decrypt(path)["Drawinging"][0]["filename"]);
         Assert.True(Saver.TryGetTimeSinceLastSave(out TimeSpan sinceSave));
