@@ -66,6 +66,41 @@ public class DrainToolbar : MonoBehaviour
             drainMenu.SetActive(false);
     }
 
+    /// <summary>
+    /// A style's entry in the Drainage menu: places chambers of that style as its config says (a run,
+    /// single nodes or tanks).
+    /// </summary>
+    public void StartPlacing(DrainConfig config)
+    {
+        StartPlacing(config.drainStyle.ToString(), config.placementType, config.drainStyle, config.sewerType);
+    }
+
+    /// <summary>
+    /// The menu's "Connect Pipe" entry: joins two chambers by a pipe; a click on the empty drawing
+    /// places a plain node as either end.
+    /// </summary>
+    public void StartConnectPipe()
+    {
+        StartPlacing("Connect Pipe", PlacementType.ConnectPipe, DrainStyle.None, SewerType.None);
+    }
+
+    /// <summary>
+    /// Sets the drainage tool to the preset (its sewer type the toolbar's unless that is Auto) and
+    /// enters edit mode with the run bar and the hotkey legend.
+    /// </summary>
+    private void StartPlacing(string name, PlacementType type, DrainStyle style, SewerType styleSewer)
+    {
+        UIServiceHub app = GlobalRefs.App;
+        SewerType sewer = CurrentFeatureSewerType != SewerType.Auto ? CurrentFeatureSewerType : styleSewer;
+        DrainageTool tool = app.drainageTool;
+        tool.activePreset = new RunPreset(name, type, style, sewer, null);
+        tool.placementType = type;
+        tool.currentDrainStyle = style;
+        tool.currentSewerType = sewer;
+        app.drainagePreviewHandler?.ResetPreviewState();
+        app.interfaceManager.EnterEditMode(name, type == PlacementType.NodeOnly || type == PlacementType.Tank, type == PlacementType.ConnectPipe, true);
+    }
+
     public void ConnectPipeHelpPrompts(bool hasFromNode, bool hoveringNode)
     {
         var prompts = new List<KeyValuePair<Sprite, string>>();

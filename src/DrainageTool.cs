@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using DataModels;
 using DrainPlan;
 using SaveBuildManagerNamespace;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using TMPro;
 
 /// <summary>
@@ -74,6 +76,7 @@ public class DrainageTool : MonoBehaviour
         if (placementType == PlacementType.None) return;
         if (IsTypingInInputField()) return;
 
+        if (Input.GetMouseButtonDown(0)) HandleLeftClick();
         if (Input.GetKeyDown(KeyCode.Space)) HandleHotkey(KeyCode.Space);
         if (Input.GetKeyDown(KeyCode.L)) HandleHotkey(KeyCode.L);
         if (Input.GetKeyDown(KeyCode.LeftShift)) HandleHotkey(KeyCode.LeftShift);
@@ -138,6 +141,59 @@ public class DrainageTool : MonoBehaviour
         app.cursor.followMode = snap ? CursorManager.FollowMode.Snapped : CursorManager.FollowMode.Unsnapped;
     }
 
+    /// <summary>
+    /// A left click while placing: on the empty drawing it places a chamber; on a hovered chamber it
+    /// attaches there through the centre, unless the chamber shows its A / Centre / B buttons for the
+    /// click to choose one.
+    /// </summary>
+    private void HandleLeftClick()
+    {
+        if (app != null && app.penCanvas != null && app.penCanvas.ishovering)
+            PlaceChamber();
+        else if (NodeHovering && currentNode != null && !(currentNode.AttachPointA != null && currentNode.AttachPointA.GetComponent<Image>().enabled))
+            AttachToNodeFromPort(currentNode, ChamberBranchPort.Center);
+    }
+
+    /// <summary>
+    /// Places a chamber of the current style at the snapped cursor, built as a saved one is, with the
+    /// style library's size and colour, as one "Place Chamber" Create step. A run joins it to its
+    /// previous chamber by a pipe, connect-pipe takes it as the pipe's start or end, single nodes and
+    /// tanks stay alone. Combine mode places nothing.
+    /// </summary>
+    private void PlaceChamber()
+    {
+        DrainConfig config = styleLibrary != null ? styleLibrary.GetStyle(currentDrainStyle) : null;
+        Transform dots = app.saveManager != null ? app.saveManager.DotParent : null;
+        if (config == null || dots == null || placementType == PlacementType.Combine || SaveBuildManager.Instance == null) return;
+
+        var info = new DotInfo
+        {
+            code = SaveBuildManager.NewCode(),
+            objectName = "Chamber " + (dots.childCount + 1),
+            objTag = "Chamber",
+            colorHex = SaveBuildManager.ToHex(config.styleColor),
+            colorOpacity = config.styleColor.a,
+            DrainSize = config.styleSizeMM,
+            Sewertype = currentSewerType.ToString(),
+            chambertype = currentDrainStyle.ToString(),
+            position = dots.InverseTransformPoint(GetSnappedMousePosition())
+        };
+        GameObject root = SaveBuildManager.Instance.InstantiateDotFromInfo(info, false, false);
+        ChamberProperties chamber = root.GetComponent<ChamberProperties>();
+        // The info holds no port positions: the ports stay at the chamber's ends, as in the prefab.
+        foreach (GameObject port in new[] { chamber.AttachPointA, chamber.AttachPointB })
+            if (port != null) ((RectTransform)port.transform).anchoredPosition = Vector2.zero;
+
+        var payload = new ActionManager.RunAwareDotPayload { dotJson = SaveBuildManager.Instance.SaveDotToJson(root) };
+        ActionManager.Instance?.AddAction("Place Chamber", ActionManager.ActionType.Create, JsonUtility.ToJson(payload), "Chamber");
+        app.saveManager.hasUnsavedChanges = true;
+
+        if (placementType == PlacementType.Line || placementType == PlacementType.ConnectPipe)
+            AttachToNodeFromPort(chamber, ChamberBranchPort.Center);
+        if (connectFrom == chamber)
+            connectFromWasPlaced = true;
+    }
+
     #endregion
 
     #region Ports and pipes
@@ -179,10 +235,7 @@ public class DrainageTool : MonoBehaviour
 
             if (connectFrom == chamber) return;
 
-            lineController pipe = ConnectPipe(connectFrom, connectFromPort, chamber, port,
-                ResolveConnectPipeSewerType(connectFrom, chamber), null);
-            if (pipe != null)
-                CurrentLine = pipe;
+            ConnectPipe(connectFrom, connectFromPort, chamber, port, ResolveConnectPipeSewerType(connectFrom, chamber), null);
 
             connectFrom = null;
             connectFromPort = ChamberBranchPort.Center;
@@ -198,9 +251,7 @@ public class DrainageTool : MonoBehaviour
         if (previousNode != null && previousNode != chamber)
         {
             Transform run = CurrentLine != null ? CurrentLine.transform.parent : null;
-            lineController runPipe = ConnectPipe(previousNode, previousNodePort, chamber, port, ResolveRunSewerType(previousNode, chamber), run);
-            if (runPipe != null)
-                CurrentLine = runPipe;
+            ConnectPipe(previousNode, previousNodePort, chamber, port, ResolveRunSewerType(previousNode, chamber), run);
         }
 
         previousNode = chamber;
@@ -210,8 +261,8 @@ public class DrainageTool : MonoBehaviour
 
     /// <summary>
     /// Builds a pipe from one chamber to another from the scene's pipe prefab, in the given run
-    /// container or a new one, and records it as one "Line" Create step. Direction Reverse makes the
-    /// pipe flow from the second chamber to the first.
+    /// container or a new one, makes it CurrentLine and records it as one "Line" Create step.
+    /// Direction Reverse makes the pipe flow from the second chamber to the first.
     /// </summary>
     private lineController ConnectPipe(ChamberProperties from, ChamberBranchPort fromPort,
         ChamberProperties to, ChamberBranchPort toPort, SewerType sewer, Transform run)
@@ -273,6 +324,8 @@ public class DrainageTool : MonoBehaviour
         from.SetPrimaryLine();
         to.SetPrimaryLine();
 
+        // The pipe being drawn reports its run's length to the run bar as it is built.
+        CurrentLine = pipe;
         pipe.RebuildGeometryNow(rebuildPoints: true, rebuildArrows: true, refreshNewLine: true);
 
         RecordPipeCreate(pipe, run);

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 11-21: chambers and their reference labels, on the fixture A-B-C (B passes pipe P1 into P2).</summary>
+/// <summary>Jobs 11-21 and 31: chambers, their reference labels and their placement, on the fixture A-B-C (B passes pipe P1 into P2).</summary>
 public class ChamberTests
 {
     static UIServiceHub App => GlobalRefs.App;
@@ -28,6 +28,7 @@ public class ChamberTests
     static void Drag(Vector3 a, Vector3 by) => Commands.Drag(a.x, a.y, a.x + by.x, a.y + by.y);
     static void Key(string keys) => Commands.Run("key " + keys);
     static void Undo() => Key("LeftControl Z");
+    static void Menu(string entry) { Commands.Run("press DrainTab"); Commands.Run("press " + entry); }
 
     [Fact]
     public void ClickSelectsAndACanvasClickDeselects()
@@ -57,18 +58,20 @@ public class ChamberTests
         Move(away);
         Assert.False(a.ChamberHovering || Help("Select / Move"));
 
-        tool.placementType = PlacementType.ConnectPipe; // as the drainage toolbar sets it
+        Menu("ConnectPipeButton");
         Move(At(a));
         Assert.True(Help("Select as From") && App.cursor.currentMode == CursorManager.Mode.None);
         Move(away);
         Assert.True(Help("Select From Node") && App.cursor.currentMode == CursorManager.Mode.Add);
 
-        tool.placementType = PlacementType.Line;
+        Key("Escape");
+        Menu("MH_Circle_FilledButton");
         Move(At(a));
         Assert.False(App.drainagePreviewHandler.chamberPreviewEnabled);
         Move(away);
 
-        tool.placementType = PlacementType.NodeOnly;
+        Key("Escape");
+        Menu("NodeButton");
         Move(At(a));
         Assert.False(a.ChamberHovering || tool.NodeHovering);
     }
@@ -177,7 +180,7 @@ public class ChamberTests
         ChamberProperties a = Ch("A"), c = Ch("C");
         foreach (ChamberProperties ch in new[] { a, c })
             ch.SetChamberStyle(App.chamberPropertiesManager.styleLibrary.GetStyle(DrainStyle.Channel));
-        App.drainageTool.placementType = PlacementType.ConnectPipe;
+        Menu("ConnectPipeButton");
         Move(At(a));
         Assert.True(a.AttachPointA.GetComponent<Image>().enabled && a.AttachPointB.GetComponent<Image>().enabled && a.node.enabled && Help("Choose Attach Point"));
         Click(At(a.AttachPointB.transform));
@@ -188,6 +191,36 @@ public class ChamberTests
         lineController pipe = Pipes.Single(p => p.dots.SequenceEqual(new[] { a, c }));
         Assert.Equal((ChamberBranchPort.AttachPointB, ChamberBranchPort.AttachPointA), (pipe.branchStartPort, pipe.branchEndPort));
         Assert.True(Near(pipe.lineRenderer.GetPosition(0), a.AttachPointB.transform.position) && !a.AttachPointA.GetComponent<Image>().enabled);
+    }
+
+    [Fact]
+    public void AManholeStyleFromTheDrainageMenuPlacesARunStepByStepThatSavesAndReopens()
+    {
+        PlayerHarness.OpenFixture();
+        int steps = Steps;
+        Menu("MH_Circle_FilledButton");
+        foreach (var (x, y) in new[] { (500f, 750f), (600f, 750f), (600f, 850f) })
+            Commands.Click(x, y);
+        lineController[] run = App.drainageTool.CurrentLine.transform.parent.GetComponentsInChildren<lineController>();
+        Assert.Equal("Chamber 4-Chamber 5 Chamber 5-Chamber 6", string.Join(" ", run.Select(p => string.Join("-", p.dots.Select(d => d.name)))));
+        Assert.True(run[0].dots.All(d => d.drainStyle == DrainStyle.MH_Circle_Filled && d.sewerType == SewerType.Foul));
+        string placed = run[0].dots[0].code;
+        Assert.Equal("Sewer Type: <b>Foul</b>   |   Node Type: <b><b>MH Circle</b></b>   |   Direction: <b>Forward</b>   |   Line Type: <b>Default</b>   |   Length: <b>25.00 m</b>", App.interfaceManager.runDataDisplayText.text);
+
+        Key("Escape");
+        Assert.False(App.interfaceManager.IsEditing);
+        Assert.Equal(new[] { "Place Chamber", "Place Chamber", "Connect Pipe", "Place Chamber", "Connect Pipe" }, ActionManager.Instance.undoList.Skip(steps).Select(r => r.actionName));
+        for (int i = 0; i < 5; i++) Undo();
+        Assert.Equal((3, 2), (App.saveManager.DotParent.childCount, Pipes.Length));
+        for (int i = 0; i < 5; i++) Key("LeftControl Y");
+        Assert.Equal((6, 4), (App.saveManager.DotParent.childCount, Pipes.Length));
+
+        string path = PlayerHarness.TempFile("placed.drainage");
+        PlayerHarness.Answer(path);
+        Commands.Run("press FileButton");
+        Commands.Run("press SaveAsButton");
+        PlayerHarness.OpenFixture(path, 6);
+        Assert.Equal((4, DrainStyle.MH_Circle_Filled), (Pipes.Length, Ch(placed).drainStyle));
     }
 
     [Fact]

@@ -39,13 +39,7 @@ public class InterfaceTests
         return lines;
     }
 
-    static void StartRun(PlacementType type)
-    {
-        App.drainageTool.placementType = type;
-        App.drainageTool.activePreset = new RunPreset("Run", type, DrainStyle.Gully, SewerType.Foul, null);
-        App.drainageTool.currentSewerType = SewerType.Foul;
-        App.drainageTool.currentDrainStyle = DrainStyle.Gully;
-    }
+    static void Menu(string entry) { Commands.Run("press DrainTab"); Commands.Run("press " + entry); }
 
     [Fact]
     public void EditModeShowsItsReasonAndDarkThemeThenClears()
@@ -77,10 +71,9 @@ public class InterfaceTests
     public void StatusBarShowsTheRunAndThePipeConnection()
     {
         PlayerHarness.OpenFixture();
-        StartRun(PlacementType.Line);
-        UI.EnterEditMode("Drainage");
+        Menu("GullyButton");
         Assert.True(On("RunHotkeys") && On("FinishHotkey") && !On("ConnectPipeHotkey"));
-        string run = "Sewer Type: <b>Foul</b>   |   Node Type: <b><b>Rain Gully</b></b>   |   Direction: <b>Forward</b>   |   Line Type: <b>Default</b>   |   Length: <b>{0}</b>";
+        string run = "Sewer Type: <b>Stormwater</b>   |   Node Type: <b><b>Rain Gully</b></b>   |   Direction: <b>Forward</b>   |   Line Type: <b>Default</b>   |   Length: <b>{0}</b>";
         Assert.Equal(string.Format(run, "--"), Bar);
         UI.SetCurrentRunLength(3.456f);
         Assert.Equal(string.Format(run, "3.46 m"), Bar);
@@ -89,8 +82,7 @@ public class InterfaceTests
         UI.ExitEditMode();
         Assert.Equal(PlacementType.None, App.drainageTool.placementType);
 
-        StartRun(PlacementType.ConnectPipe);
-        UI.EnterEditMode("Connect Pipe", isConnectPipe: true);
+        Menu("ConnectPipeButton");
         Assert.True(On("ConnectPipeHotkey") && !On("RunHotkeys") && !On("FinishHotkey"));
         string empty = "Sewer: <b>Auto</b>   |   From: <b>--</b>   |   To: <b>--</b>";
         Assert.Equal(empty, Bar);
@@ -122,8 +114,7 @@ public class InterfaceTests
     public void HotkeyLegendRowsActAsTheirKeysAndTabFlipsTheStyleDropDown()
     {
         PlayerHarness.Start();
-        StartRun(PlacementType.Line);
-        UI.EnterEditMode("Drainage", showHotKeyPanel: true);
+        Menu("GullyButton");
         DrainageTool tool = App.drainageTool;
 
         Commands.Run("press RunHotkeys/Space");

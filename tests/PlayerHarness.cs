@@ -34,14 +34,15 @@ public static class PlayerHarness
     public static string TempFile(string name) => Path.Combine(DataPath, name);
 
     /// <summary>The path of a data file from tests/Data, copied beside the test assembly.</summary>
-    /// <summary>Starts the scene and opens tests/Data/drawing.json through File › Open, as a user would.</summary>
-    public static void OpenFixture()
+    /// <summary>Starts the scene and opens tests/Data/drawing.json (or the drawing at path, holding that
+    /// many chambers) through File › Open, as a user would.</summary>
+    public static void OpenFixture(string path = null, int chambers = 3)
     {
         Start();
         Commands.Run("press FileButton");
-        Answer(Fixture("drawing.json"));
+        Answer(path ?? Fixture("drawing.json"));
         Commands.Run("press OpenButton");
-        FramesUntil(() => GlobalRefs.App.saveManager.DotParent.childCount == 3 && !GlobalRefs.App.saveManager.isLoading);
+        FramesUntil(() => GlobalRefs.App.saveManager.DotParent.childCount == chambers && !GlobalRefs.App.saveManager.isLoading);
         Engine.Frames(5);
     }
 

@@ -61,6 +61,14 @@ public static partial class ScenePrefabs
         hub.drainToolbar = hubObject.AddComponent<DrainToolbar>();
         hub.drainToolbar.drainTab = drainTab;
         hub.drainToolbar.drainMenu = drainMenu;
+        // The Drainage menu's entries: each chamber style of the library, then Connect Pipe.
+        DrainToolbar drainToolbar = hub.drainToolbar;
+        float entryY = 315f;
+        foreach (DrainConfig config in parts.StyleLibrary.styles)
+            Button(config.drainStyle + "Button", drainMenu.transform, new Vector2(0, entryY -= 26f), new Vector2(220, 24), config.drainStyle.ToString())
+                .onClick.AddListener(() => drainToolbar.StartPlacing(config));
+        Button("ConnectPipeButton", drainMenu.transform, new Vector2(0, entryY - 26f), new Vector2(220, 24), "Connect Pipe")
+            .onClick.AddListener(drainToolbar.StartConnectPipe);
 
         // Side tabs.
         hub.tabsHandler = BuildTabs(hubObject, canvas, out parts.DefaultTabs, out parts.CompactTabs);
@@ -234,8 +242,8 @@ public static partial class ScenePrefabs
 
         Button tab = Button("DrainTab", bar, new Vector2(300, 0), new Vector2(160, 44), "Drainage");
         drainTab = tab.gameObject;
-        Image menu = Panel("DrainMenu", canvas, new Vector2(300, 380), new Vector2(240, 120));
-        Label("DrainMenuTitle", menu.transform, new Vector2(0, 40), new Vector2(220, 30), "Drainage Features");
+        Image menu = Panel("DrainMenu", canvas, new Vector2(300, 110), new Vector2(240, 680));
+        Label("DrainMenuTitle", menu.transform, new Vector2(0, 320), new Vector2(220, 30), "Drainage Features");
         drainMenu = menu.gameObject;
         GameObject menuObject = drainMenu;
         tab.onClick.AddListener(() => menuObject.SetActive(!menuObject.activeSelf));

@@ -924,6 +924,8 @@ namespace DataModels
         /// </summary>
         public Vector3 blindLogicalPosition;
 
+        public DotInfo() { }
+
         public DotInfo(string _linecode,
             string _blindlinecode,
             int _IndexOnLine,
