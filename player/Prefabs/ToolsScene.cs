@@ -61,12 +61,13 @@ public static partial class ScenePrefabs
         hub.drainToolbar = hubObject.AddComponent<DrainToolbar>();
         hub.drainToolbar.drainTab = drainTab;
         hub.drainToolbar.drainMenu = drainMenu;
-        // The Drainage menu's entries: each chamber style of the library, then Connect Pipe.
+        // The Drainage menu's entries: each chamber style of the library (None is no style), then Connect Pipe.
         DrainToolbar drainToolbar = hub.drainToolbar;
         float entryY = 315f;
         foreach (DrainConfig config in parts.StyleLibrary.styles)
-            Button(config.drainStyle + "Button", drainMenu.transform, new Vector2(0, entryY -= 26f), new Vector2(220, 24), config.drainStyle.ToString())
-                .onClick.AddListener(() => drainToolbar.StartPlacing(config));
+            if (config.drainStyle != DrainStyle.None)
+                Button(config.drainStyle + "Button", drainMenu.transform, new Vector2(0, entryY -= 26f), new Vector2(220, 24), config.drainStyle.ToString())
+                    .onClick.AddListener(() => drainToolbar.StartPlacing(config));
         Button("ConnectPipeButton", drainMenu.transform, new Vector2(0, entryY - 26f), new Vector2(220, 24), "Connect Pipe")
             .onClick.AddListener(drainToolbar.StartConnectPipe);
 
