@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -7,7 +8,8 @@ using UnityEngine.UI;
 using TMPro;
 
 /// <summary>
-/// The player's typed commands (see README): frames, key, mouse, click, drag, type, press, dump, screen, quit.
+/// The player's typed commands (see README): frames, key, mouse, click, drag (with keys held), type, press,
+/// dump, screen, quit.
 /// Each runs at least one frame. Run returns false after quit.
 /// </summary>
 public static class Commands
@@ -23,7 +25,7 @@ public static class Commands
                 Engine.Frames(words.Length > 1 ? int.Parse(words[1]) : 1);
                 break;
             case "key":
-                Engine.HoldKeys(words.Skip(1).Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray());
+                Engine.HoldKeys(Keys(words.Skip(1)));
                 Engine.Frame();
                 Engine.Frame();
                 break;
@@ -34,7 +36,7 @@ public static class Commands
                 Click(F(words[1]), F(words[2]));
                 break;
             case "drag":
-                Drag(F(words[1]), F(words[2]), F(words[3]), F(words[4]));
+                Drag(F(words[1]), F(words[2]), F(words[3]), F(words[4]), Keys(words.Skip(5)));
                 break;
             case "type":
                 Engine.TypeText(rest);
@@ -63,6 +65,9 @@ public static class Commands
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+    static KeyCode[] Keys(IEnumerable<string> names) =>
+        names.Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
+
     public static void MoveTo(float x, float y)
     {
         Engine.MousePosition = new Vector3(x, y, 0f);
@@ -78,18 +83,22 @@ public static class Commands
         Engine.Frame();
     }
 
-    public static void Drag(float x1, float y1, float x2, float y2)
+    /// <summary>A left drag in five steps, holding keys (if any) on every frame of it.</summary>
+    public static void Drag(float x1, float y1, float x2, float y2, params KeyCode[] keys)
     {
-        MoveTo(x1, y1);
+        void Frame() { Engine.HoldKeys(keys); Engine.Frame(); }
+        Engine.MousePosition = new Vector3(x1, y1, 0f);
+        Frame();
         Engine.SetMouseButton(0, true);
-        Engine.Frame();
+        Frame();
         const int steps = 5;
         for (int i = 1; i <= steps; i++)
         {
-            MoveTo(x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps);
+            Engine.MousePosition = new Vector3(x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps, 0f);
+            Frame();
         }
         Engine.SetMouseButton(0, false);
-        Engine.Frame();
+        Frame();
     }
 
     /// <summary>Clicks the middle of the active UI element of that name.</summary>
@@ -109,8 +118,8 @@ public static class Commands
         Click(centre.x, centre.y);
     }
 
-    /// <summary>The active hierarchy under the named object (every root when no name): names, positions,
-    /// sizes and texts.</summary>
+    /// <summary>The active hierarchy under the named object (every root when no name, then the system
+    /// cursor's visibility): names, positions, sizes, non-interactable controls and texts.</summary>
     public static string Dump(string name)
     {
         var text = new StringBuilder();
@@ -120,6 +129,7 @@ public static class Commands
             {
                 if (root.activeSelf) Dump(root.transform, 0, text);
             }
+            text.AppendLine("Cursor visible=" + (Cursor.visible ? "true" : "false"));
         }
         else
         {
@@ -139,6 +149,8 @@ public static class Commands
             text.Append(string.Format(CultureInfo.InvariantCulture, " size=({0:0.##}, {1:0.##})", rt.rect.width, rt.rect.height));
         if (Mathf.Abs(t.eulerAngles.z) > 0.01f)
             text.Append(string.Format(CultureInfo.InvariantCulture, " rot={0:0.##}", t.eulerAngles.z));
+        Selectable selectable = t.GetComponent<Selectable>();
+        if (selectable != null && !selectable.interactable) text.Append(" interactable=false");
         string shown = TextOf(t.gameObject);
         if (shown != null) text.Append(" text=\"").Append(shown.Replace("\n", "\\n")).Append('"');
         text.AppendLine();

@@ -157,6 +157,14 @@ public class InterfaceTests
         Engine.Frame();
         Assert.True(On("CompactTabs") && !On("DefaultTabs") && App.tabsHandler.isCompact);
         Assert.InRange(At(Find<RectTransform>("ViewLayersTabCompact")).x, 0f, 1280f);
+        // The action bar spans the window, its ends and the side panels keep to the window's edges.
+        foreach (GameObject panel in new[] { UI.ActionBarPanel, GameObject.Find("SelectButton"), GameObject.Find("Zoom"),
+            App.chamberPropertiesManager.ChamberPropertiesUI, App.ShapeEditor.ShapeEditorUI })
+        {
+            var k = new Vector3[4];
+            ((RectTransform)panel.transform).GetWorldCorners(k);
+            Assert.True(k[0].x >= 0f && k[2].x <= 1280f && k[0].y >= 0f, panel.name);
+        }
 
         Commands.Run("screen 1500 1000");
         Engine.Frame();
@@ -207,6 +215,7 @@ public class InterfaceTests
         Vector3 pad = At(Find<RectTransform>("ScalePoints/R"));
         Commands.MoveTo(pad.x, pad.y);
         Assert.True(world.gameObject.activeSelf && cursor.currentMode == Mode.Scale && !Cursor.visible);
+        Assert.EndsWith("Cursor visible=false" + Environment.NewLine, Commands.Dump(""));
         Commands.MoveTo(pad.x + 0.5f, pad.y + 0.5f);
         Assert.Equal(new Vector3(pad.x + 0.5f, pad.y + 0.5f, 0f), world.position);
         Commands.MoveTo(900, 300);
@@ -257,6 +266,7 @@ public class InterfaceTests
 
         Commands.Run("press EncloseToggle");
         Assert.True(Road.IsEnclosed);
+        Assert.Equal(new Vector2(200f, 60f), ((RectTransform)Road.enclosureParent).rect.size);   // fits the road
         Commands.Run("press RoadBrickButton");
         Assert.True(Road.name == "Road_Straight_B" && Road.IsEnclosed);
 

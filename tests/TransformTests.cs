@@ -125,7 +125,8 @@ public class TransformTests : IDisposable
         foreach (var (key, width) in new[] { (KeyCode.LeftControl, 154f), (KeyCode.LeftAlt, 143.2f) })
         {
             sq = Select("SquareParent");
-            Drag(key, Pad(sq, "R"), Pad(sq, "R") + Right30);
+            r = Pad(sq, "R");
+            Commands.Run(FormattableString.Invariant($"drag {r.x} {r.y} {r.x + Right30.x} {r.y} {key}"));
             Assert.Equal(width, sq.sizeDelta.x, 3);
             Undo();
         }

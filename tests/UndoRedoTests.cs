@@ -26,7 +26,7 @@ public class UndoRedoTests
     static void Click(Component c) { Vector3 p = At(c); Commands.Click(p.x, p.y); }
     static void Drag(Component c, float dx) { Vector3 p = At(c); Commands.Drag(p.x, p.y, p.x + dx, p.y + dx / 2); }
     static void Run(params string[] lines) { foreach (string line in lines) Commands.Run(line); Engine.Frames(2); }
-    static bool Interactable(string name) => GameObject.Find(name).GetComponent<Button>().interactable;
+    static bool Interactable(string name) => !Commands.Dump(name).Split('\n')[0].Contains("interactable=false");
     static T Element<T>(Transform parent) where T : Component => parent.GetComponentInChildren<T>();
 
     static void EditReference(string code, string typed)
@@ -203,5 +203,23 @@ public class UndoRedoTests
         box = Element<TextBoxScript>(parent);
         Assert.Equal("More notes", box.TextBoxField.text);
         Assert.Equal(resized, box.GetComponent<RectTransform>().sizeDelta);
+    }
+
+    [Fact]
+    public void AFreeLabelsTextEditIsOneStep_APipeReferenceClickGoesToTheTextEditor()
+    {
+        PlayerHarness.OpenFixture();
+        LabelController label = Element<LabelController>(GlobalRefs.App.saveManager.LabelParent);
+        int steps = Am.undoList.Count;
+        Click(label.TextField.textComponent);
+        Run("type Dig here", "key Return");
+        Assert.Equal(("Dig here", steps + 1), (label.TextField.text, Am.undoList.Count));
+        Run(Undo);
+        Assert.Equal("Crack here", Element<LabelController>(GlobalRefs.App.saveManager.LabelParent).TextField.text);
+
+        TMPro.TMP_Text reference = Am.FindLineByCode("P1").GetComponentInChildren<ReferenceScript>().PipeReference.textComponent;
+        Click(reference);
+        Run("press BoldButton");
+        Assert.Equal(TMPro.FontStyles.Normal, reference.fontStyle);   // bold in the file
     }
 }

@@ -158,7 +158,7 @@ public static partial class ScenePrefabs
                 image.sprite = BlankSprite(name);
                 image.color = colour;
 
-                RectTransform enclosure = StretchedChild("Enclosure", root);
+                RectTransform enclosure = Rect("Enclosure", root, Vector2.zero, root.sizeDelta);   // centred: RefreshEnclosure sets its sizeDelta to the road's
                 ShapeOutline kerb = enclosure.gameObject.AddComponent<ShapeOutline>();
                 kerb.OutlineShape = ShapeOutline.Shape.Square_Open;
                 kerb.OutlineThickness = 1f;
@@ -326,6 +326,7 @@ public static partial class ScenePrefabs
         TextMeshProUGUI text = Label("Text", fieldRect, Vector2.zero, new Vector2(58f, 14f), "");
         text.fontSize = 6f;
         text.color = Color.black;
+        text.raycastTarget = true; // the highlight is off, so a click on the field lands on its text
         TMP_InputField field = fieldRect.gameObject.AddComponent<TMP_InputField>();
         field.textComponent = text;
 

@@ -274,6 +274,7 @@ public static partial class ScenePrefabs
     {
         PlotManager plots = hub.gameObject.AddComponent<PlotManager>();
         Image option = Panel("LockPlotOption", actionBar, new Vector2(330f, 0f), new Vector2(140f, 40f));
+        Pin(option.rectTransform, new Vector2(1f, 0.5f));
         Label("LockPlotText", option.transform, Vector2.zero, new Vector2(130f, 36f), "Lock Plot");
         option.gameObject.SetActive(false);
         plots.LockPlotOption = option.gameObject;

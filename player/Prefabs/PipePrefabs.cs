@@ -118,6 +118,7 @@ public static partial class ScenePrefabs
         text.color = Color.black;
         text.alignment = TextAlignmentOptions.Center;
         text.enableWordWrapping = false;
+        text.raycastTarget = true; // the highlight is off, so a click on the reference lands on its text
         RectTransform textRect = text.rectTransform;
         textRect.anchorMin = Vector2.zero;
         textRect.anchorMax = Vector2.one;
@@ -176,6 +177,7 @@ public static partial class ScenePrefabs
         ChamberPropertiesManager manager = hubObject.AddComponent<ChamberPropertiesManager>();
 
         Image panel = Panel("ChamberPropertiesPanel", canvas, new Vector2(760f, 150f), new Vector2(360f, 300f));
+        Pin(panel.rectTransform, new Vector2(1f, 0.5f));
         panel.color = new Color(0.22f, 0.24f, 0.29f, 1f);
         Transform root = panel.transform;
 

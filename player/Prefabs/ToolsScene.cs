@@ -50,7 +50,7 @@ public static partial class ScenePrefabs
         SetField(hub.drainageTool, "styleLibrary", parts.StyleLibrary);
 
         // Action bar: selection panel, help bar, undo/redo, zoom.
-        parts.ActionBar = Panel("ActionBar", canvas, new Vector2(0, -510), new Vector2(1920, 60)).rectTransform;
+        parts.ActionBar = Pin(Panel("ActionBar", canvas, new Vector2(0, -510), new Vector2(1920, 60)).rectTransform, Vector2.zero, new Vector2(1, 0));
         hub.selectionManager = BuildSelection(hubObject, parts.ActionBar);
         hub.helpText = BuildHelpBar(hubObject, parts.ActionBar);
         BuildUndoRedo(parts.ActionBar);
@@ -167,7 +167,7 @@ public static partial class ScenePrefabs
     static SelectionManager BuildSelection(GameObject hubObject, Transform actionBar)
     {
         var manager = hubObject.AddComponent<SelectionManager>();
-        RectTransform panel = Rect("SelectionPanel", actionBar, new Vector2(-850, 0), new Vector2(160, 50));
+        RectTransform panel = Pin(Rect("SelectionPanel", actionBar, new Vector2(-850, 0), new Vector2(160, 50)), new Vector2(0, 0.5f));
         manager.selectionPanel = panel.gameObject;
         manager.selectButton = Button("SelectButton", panel, Vector2.zero, new Vector2(140, 40), "Select");
         manager.selectButton.onClick.AddListener(() => manager.SelectTool(true));
@@ -186,7 +186,7 @@ public static partial class ScenePrefabs
         help.tabKey = BlankSprite("TabKey");
 
         // Rows are laid out rightwards from the container's origin.
-        RectTransform container = Rect("HelpBar", actionBar, new Vector2(-650, 0), new Vector2(0, 40));
+        RectTransform container = Pin(Rect("HelpBar", actionBar, new Vector2(-650, 0), new Vector2(0, 40)), new Vector2(0, 0.5f));
         RectTransform template = Rect("HelpRowTemplate", container, Vector2.zero, new Vector2(200, 36));
         Image icon = Panel("Icon", template, new Vector2(-82, 0), new Vector2(28, 28));
         icon.raycastTarget = false;
@@ -200,7 +200,7 @@ public static partial class ScenePrefabs
 
     static void BuildUndoRedo(Transform actionBar)
     {
-        RectTransform group = Rect("UndoRedo", actionBar, new Vector2(560, 0), new Vector2(130, 50));
+        RectTransform group = Pin(Rect("UndoRedo", actionBar, new Vector2(560, 0), new Vector2(130, 50)), new Vector2(1, 0.5f));
         var script = group.gameObject.AddComponent<UndoRedoButtonScript>();
         script.UndoButton = Button("UndoButton", group, new Vector2(-32, 0), new Vector2(60, 40), "Undo");
         script.RedoButton = Button("RedoButton", group, new Vector2(32, 0), new Vector2(60, 40), "Redo");
@@ -210,7 +210,7 @@ public static partial class ScenePrefabs
 
     static ZoomSlider BuildZoomSlider(Transform actionBar)
     {
-        RectTransform group = Rect("Zoom", actionBar, new Vector2(800, 0), new Vector2(300, 50));
+        RectTransform group = Pin(Rect("Zoom", actionBar, new Vector2(800, 0), new Vector2(300, 50)), new Vector2(1, 0.5f));
         Image track = Panel("ZoomSlider", group, new Vector2(-40, 0), new Vector2(200, 16));
         var slider = track.gameObject.AddComponent<Slider>();
         slider.targetGraphic = track;
@@ -301,6 +301,7 @@ public static partial class ScenePrefabs
         var styleEditor = hubObject.AddComponent<StyleEditor>();
 
         Image panel = Panel("ShapeEditorPanel", canvas, new Vector2(700, 100), new Vector2(380, 320));
+        Pin(panel.rectTransform, new Vector2(1, 0.5f));
         shapeEditor.ShapeEditorUI = panel.gameObject;
         shapeEditor.Tab_Text = Label("TabText", panel.transform, new Vector2(0, 135), new Vector2(360, 36), "Edit Shape");
 
@@ -349,6 +350,7 @@ public static partial class ScenePrefabs
     static GameObject ClosedPanel(string name, Transform canvas, string title)
     {
         Image panel = Panel(name, canvas, new Vector2(700, 100), new Vector2(380, 320));
+        Pin(panel.rectTransform, new Vector2(1, 0.5f));
         Label(name + "Title", panel.transform, new Vector2(0, 135), new Vector2(360, 36), title);
         panel.gameObject.SetActive(false);
         return panel.gameObject;
