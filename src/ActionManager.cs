@@ -480,6 +480,13 @@ public class ActionManager : MonoBehaviour
         redoList.Clear();
         InvokeHistoryUpdate();
     }
+    /// <summary>Empties both lists, as a newly opened drawing starts with no history.</summary>
+    public void ClearHistory()
+    {
+        undoList.Clear();
+        redoList.Clear();
+        InvokeHistoryUpdate();
+    }
     public bool CanUndo => undoList.Count > 0;
     public bool CanRedo => redoList.Count > 0;
     public bool HasActiveActionGroup => !string.IsNullOrEmpty(activeGroupId);

@@ -151,7 +151,7 @@ public class MenuManager : MonoBehaviour
 
     // ---------------------------------------------------------------- File menu
 
-    /// <summary>File › Open: asks for a .drainage file and loads it.</summary>
+    /// <summary>File › Open: asks for a .drainage file and opens it.</summary>
     void OpenDrawing()
     {
         if (App == null || App.saveManager == null)
@@ -174,7 +174,28 @@ public class MenuManager : MonoBehaviour
             return;
         }
 
-        App.saveManager.LoadDrawing(paths[0]);
+        OpenDrawing(paths[0]);
+    }
+
+    /// <summary>
+    /// Opens the drawing at path in place of the one on the canvas: its elements are destroyed and
+    /// the history emptied before the file loads.
+    /// </summary>
+    public void OpenDrawing(string path)
+    {
+        SaveManager saver = App.saveManager;
+        foreach (Transform parent in new[] { saver.DotParent, saver.LineParent, saver.DimensionParent, saver.PlotParent,
+                     saver.SquareParent, saver.CircleParent, saver.LineShapeParent, saver.TextBoxParent, saver.FoliageParent,
+                     saver.RoadParent, saver.LabelParent, saver.SiteBoundaryParent, saver.InsertedImageParent })
+        {
+            if (parent == null) continue;
+            foreach (Transform element in parent)
+                Destroy(element.gameObject);
+        }
+
+        if (ActionManager.Instance != null)
+            ActionManager.Instance.ClearHistory();
+        saver.LoadDrawing(path);
     }
 
     /// <summary>File › Save (false) and File › Save As (true).</summary>

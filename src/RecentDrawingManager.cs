@@ -161,12 +161,12 @@ public class RecentDrawingManager : MonoBehaviour
 
     void OpenRecent(string path)
     {
-        if (App == null || App.saveManager == null)
+        if (App == null || App.saveManager == null || App.menuManager == null)
             return;
 
         if (App.menuScript != null)
             App.menuScript.CloseMenu(MenuScript.MenuType.File);
 
-        App.saveManager.LoadDrawing(path);
+        App.menuManager.OpenDrawing(path);
     }
 }

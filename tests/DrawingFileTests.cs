@@ -27,13 +27,13 @@ public class DrawingFileTests : IDisposable
     static SaveManager Saver => GlobalRefs.App.saveManager;
     static bool Active(string name) => GameObject.Find(name) != null;
 
-    /// <summary>File › Open on the path, then frames until the load has finished and settled.</summary>
-    void Open(string path)
+    /// <summary>File › Open on the path (or the File menu's button named), then frames until the load has finished and settled.</summary>
+    void Open(string path, string button = "OpenButton")
     {
         int from = log.Count;
         PlayerHarness.Answer(path);
         Commands.Run("press FileButton");
-        Commands.Run("press OpenButton");
+        Commands.Run("press " + button);
         Assert.True(Active("ProgressPanel"));
         PlayerHarness.FramesUntil(() => log.Skip(from).Any(l => l.StartsWith("[Prompt] Opened") || l.StartsWith("[Prompt] File")));
         Engine.Frames(40);
@@ -100,6 +100,22 @@ public class DrawingFileTests : IDisposable
             file["Drawinging"][0].AsObject().Remove("filename");
         }
         Assert.True(JsonNode.DeepEquals(first, second));
+    }
+
+    [Fact]
+    public void OpeningADrawingReplacesTheOneOnTheCanvasAndEmptiesTheHistory()
+    {
+        PlayerHarness.Start();
+        Open(FixturePath);
+        string shown = Commands.Dump("Drawing");
+        foreach (string button in new[] { "OpenButton", "RecentDrawing1" })
+        {
+            Vector3 chamber = GameObject.Find("Chamber A").transform.position;
+            Commands.Drag(chamber.x, chamber.y, chamber.x + 60f, chamber.y - 60f);
+            Open(FixturePath, button);
+            Assert.Equal(shown, Commands.Dump("Drawing"));
+            Assert.False(ActionManager.Instance.CanUndo || GameObject.Find("UndoButton").GetComponent<UnityEngine.UI.Button>().interactable);
+        }
     }
 
     [Fact]
