@@ -9,7 +9,8 @@ using UnityEngine;
 /// (brackets anchored to the two chambers and a text with the distance in metres) and recorded as
 /// one "Dimension" Create step.
 /// Between the clicks the second bracket's preview follows the snapped mouse, or sits on the
-/// hovered chamber it is snapped to. Turning the tool off drops a half-made dimension.
+/// hovered chamber it is snapped to. The toolbar's Dimension button toggles the tool; Escape and the
+/// select tool turn it off, which drops a half-made dimension.
 /// </summary>
 public class DimensionTool : MonoBehaviour
 {
@@ -36,8 +37,30 @@ public class DimensionTool : MonoBehaviour
         app = GlobalRefs.IsReady ? GlobalRefs.App : FindFirstObjectByType<UIServiceHub>();
     }
 
+    /// <summary>
+    /// The toolbar's Dimension button: turns the tool on (the selection is dropped, so its box does
+    /// not cover the chamber, and the select button no longer shows as the chosen tool), or, when it
+    /// is on, goes back to the select tool.
+    /// </summary>
+    public void ToggleDimensionTool()
+    {
+        if (isDimensionTool)
+        {
+            app.selectionManager.SelectTool(true);
+            return;
+        }
+
+        isDimensionTool = true;
+        app.menuManager.DeselectObjectsExcept(null);
+        if (app.selectionManager.selectButton != null)
+            app.selectionManager.selectButton.interactable = true;
+    }
+
     private void Update()
     {
+        if (isDimensionTool && Input.GetKeyDown(KeyCode.Escape))
+            app.selectionManager.SelectTool(true);
+
         if (!isDimensionTool)
         {
             if (hasFirstPoint) CancelDimension();

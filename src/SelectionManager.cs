@@ -18,8 +18,8 @@ public class SelectionManager : MonoBehaviour
     public Button selectButton;
 
     /// <summary>
-    /// Switches to the select tool (drag mode) and resets the tool cursor. With showSelected the
-    /// select button is shown as the chosen tool.
+    /// Switches to the select tool (drag mode), turning the dimension tool off, and resets the
+    /// tool cursor. With showSelected the select button is shown as the chosen tool.
     /// </summary>
     public void SelectTool(bool showSelected)
     {
@@ -28,6 +28,8 @@ public class SelectionManager : MonoBehaviour
         UIServiceHub app = GlobalRefs.IsReady ? GlobalRefs.App : FindFirstObjectByType<UIServiceHub>();
         if (app != null && app.cursor != null)
             app.cursor.Default();
+        if (app != null && app.dimTool != null)
+            app.dimTool.isDimensionTool = false;
 
         if (selectButton != null)
             selectButton.interactable = !showSelected;

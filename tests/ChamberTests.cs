@@ -220,7 +220,8 @@ public class ChamberTests
         PlayerHarness.OpenFixture();
         ChamberProperties a = Ch("A"), c = Ch("C");
         DimensionTool dim = App.dimTool;
-        dim.isDimensionTool = true;
+        Click(At(c)); // a selected chamber is dropped from the selection when the tool comes on
+        Commands.Run("press DimensionButton");
         int dims = App.saveManager.DimensionParent.childCount;
         Click(At(a));
         Assert.True(!a.isSelected && Near(At(a), dim.firstBracketPreview.position));
@@ -230,6 +231,16 @@ public class ChamberTests
         Assert.False(Near(c.transform.position, dim.secondBracketPreview.position));
         Click(At(c));
         Assert.Equal((dims + 1, "Add Dimension", false), (App.saveManager.DimensionParent.childCount, Last, dim.secondBracketPreview.gameObject.activeSelf));
+        Assert.Contains("text=\"19.64m\"", Commands.Dump("DimensionParent")); // A-C is √2 × the fixture's 13.89m
+        Undo();
+        Assert.Equal(dims, App.saveManager.DimensionParent.childCount);
+        foreach (string off in new[] { "press DimensionButton", "key Escape", "press SelectButton" })
+        {
+            Commands.Run(off);
+            Assert.False(dim.isDimensionTool);
+            Commands.Run("press DimensionButton");
+            Assert.True(dim.isDimensionTool);
+        }
     }
 
     [Fact]

@@ -86,6 +86,8 @@ public static partial class ScenePrefabs
         hub.dimTool = hubObject.AddComponent<DimensionTool>();
         hub.dimTool.firstBracketPreview = PreviewBracket("DimensionFirstBracketPreview", canvas);
         hub.dimTool.secondBracketPreview = PreviewBracket("DimensionSecondBracketPreview", canvas);
+        Button("DimensionButton", hub.tb.ToolsUI.transform, new Vector2(-200, 0), new Vector2(160, 44), "Dimension")
+            .onClick.AddListener(hub.dimTool.ToggleDimensionTool);
 
         return parts;
     }
