@@ -361,7 +361,7 @@ public class PropertiesScript : MonoBehaviour
         {
             // Drops the chamber's own selection without side effects so that only the text editor
             // stays open.
-            cmproperties.SilentDeselectFromProperties();
+            cmproperties.SilentDeselectFromProperties(hideRefs: false);
             cmproperties.ReferenceText.SetActive(true);
             cmproperties.Borders.SetActive(true); // make sure the invert level can see and click it
         }
@@ -454,7 +454,7 @@ public class PropertiesScript : MonoBehaviour
 
         if (cmproperties != null)
         {
-            cmproperties.SilentDeselectFromProperties();
+            cmproperties.SilentDeselectFromProperties(hideRefs: false);
             if (cmproperties.ReferenceText != null)
                 cmproperties.ReferenceText.SetActive(true);
 

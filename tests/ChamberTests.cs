@@ -265,6 +265,11 @@ public class ChamberTests
         Undo();
         Undo();
         Assert.Equal(("MH2", "CL 9.80"), (label.RefInputField.text, label.ILInputField.text));
+
+        Click(At(Ch("B"))); // the chamber selected first: Tab still moves on
+        Click(At(label.RefInputField));
+        Key("Tab");
+        Assert.True(label.ILInputField.isFocused);
     }
 
     [Fact]
