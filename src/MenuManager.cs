@@ -151,7 +151,7 @@ public class MenuManager : MonoBehaviour
 
     // ---------------------------------------------------------------- File menu
 
-    /// <summary>File › Open: asks for a .drainage file and opens it.</summary>
+    /// <summary>File › Open: asks for a .drainage file and loads it.</summary>
     void OpenDrawing()
     {
         if (App == null || App.saveManager == null)
@@ -174,14 +174,14 @@ public class MenuManager : MonoBehaviour
             return;
         }
 
-        OpenDrawing(paths[0]);
+        App.saveManager.LoadDrawing(paths[0]);
     }
 
     /// <summary>
-    /// Opens the drawing at path in place of the one on the canvas: its elements are destroyed and
-    /// the history emptied before the file loads.
+    /// Clears the canvas for a drawing being opened in its place: the elements are destroyed and
+    /// the history emptied.
     /// </summary>
-    public void OpenDrawing(string path)
+    public void ClearDrawing()
     {
         SaveManager saver = App.saveManager;
         foreach (Transform parent in new[] { saver.DotParent, saver.LineParent, saver.DimensionParent, saver.PlotParent,
@@ -195,7 +195,6 @@ public class MenuManager : MonoBehaviour
 
         if (ActionManager.Instance != null)
             ActionManager.Instance.ClearHistory();
-        saver.LoadDrawing(path);
     }
 
     /// <summary>File › Save (false) and File › Save As (true).</summary>

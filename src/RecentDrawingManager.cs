@@ -161,12 +161,12 @@ public class RecentDrawingManager : MonoBehaviour
 
     void OpenRecent(string path)
     {
-        if (App == null || App.saveManager == null || App.menuManager == null)
+        if (App == null || App.saveManager == null)
             return;
 
         if (App.menuScript != null)
             App.menuScript.CloseMenu(MenuScript.MenuType.File);
 
-        App.menuManager.OpenDrawing(path);
+        App.saveManager.LoadDrawing(path);
     }
 }

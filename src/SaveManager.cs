@@ -2145,6 +2145,10 @@ public class SaveManager : MonoBehaviour
             yield break;
         }
 
+        // The file is read: it replaces the drawing on the canvas, whose objects are gone next frame.
+        app.menuManager?.ClearDrawing();
+        yield return null;
+
         loadedFileVersion = serializedData.saveVersion;
         environmentData_tempList = serializedData.Environment;
 

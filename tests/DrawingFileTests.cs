@@ -155,15 +155,16 @@ public class DrawingFileTests : IDisposable
     }
 
     [Fact]
-    public void OpenPromptsOnAMissingOrCorruptFile()
+    public void OpenPromptsOnAMissingOrCorruptFileAndKeepsTheDrawing()
     {
-        PlayerHarness.Start();
+        PlayerHarness.OpenFixture();
         Open(PlayerHarness.TempFile("gone.drainage"));
         Assert.Contains("[Prompt] File not found. Please check the path and try again.", log);
         string corrupt = PlayerHarness.TempFile("corrupt.drainage");
         File.WriteAllText(corrupt, "bm90IGEgZHJhd2luZw{{");
         Open(corrupt);
         Assert.Contains("[Prompt] File is corrupted or unreadable.", log);
+        Assert.Equal(3, GlobalRefs.App.saveManager.DotParent.childCount);
     }
 
     [Fact]
