@@ -5,9 +5,8 @@ using UnityEngine.EventSystems;
 /// <summary>
 /// The drawing view. Sits on the drawing canvas and moves (pan) and scales (zoom) it inside its
 /// parent, the viewport. A left drag on an empty part of the drawing pans it, unless an object has
-/// claimed the press (InteractingObj) or a tool uses the canvas; a middle drag pans anywhere in
-/// the viewport; the mouse wheel zooms about the mouse. Interface panels over the viewport keep
-/// their presses and scrolls. Zoom is in percent: 100 is scale 1.
+/// claimed the press (InteractingObj) or a tool uses the canvas. Interface panels over the
+/// viewport keep their presses. Zoom is in percent: 100 is scale 1.
 /// </summary>
 public class PanScript : MonoBehaviour
 {
@@ -16,7 +15,6 @@ public class PanScript : MonoBehaviour
     [Header("Zoom (percent)")]
     [SerializeField] private float minZoom = 10f;
     [SerializeField] private float maxZoom = 5000f;
-    [SerializeField] private float wheelZoomFactor = 1.1f;
 
     [Header("Focus")]
     [Tooltip("Share of the viewport the drawing fills after FocusDrawing.")]
@@ -39,7 +37,6 @@ public class PanScript : MonoBehaviour
     private RectTransform viewport;
 
     private bool pressActive;
-    private int pressButton;
     private Vector3 pressMouse;
     private Vector3 pressPosition;
     private bool showingPanCursor;
@@ -63,20 +60,13 @@ public class PanScript : MonoBehaviour
 
     void Update()
     {
-        // A middle press over the viewport starts a pan; a left press on the drawing's
-        // empty surface does too. Input events have run by now, so an object that took the
-        // press has already claimed it (InteractingObj).
-        if (!pressActive && Input.GetMouseButtonDown(2) && IsMouseOverViewport() && !IsMouseOverInterface())
-            BeginPress(2);
-        else if (!pressActive && Input.GetMouseButtonDown(0) && CanPanWithLeftButton())
-            BeginPress(0);
+        // A left press on the drawing's empty surface starts a pan. Input events have run by
+        // now, so an object that took the press has already claimed it (InteractingObj).
+        if (!pressActive && Input.GetMouseButtonDown(0) && CanPanWithLeftButton())
+            BeginPress();
 
         if (pressActive)
             UpdatePress();
-
-        float scroll = Input.mouseScrollDelta.y;
-        if (!Mathf.Approximately(scroll, 0f) && !isObjectDragging && IsMouseOverViewport() && !IsMouseOverInterface())
-            ZoomAt(Input.mousePosition, currentZoom * Mathf.Pow(wheelZoomFactor, scroll));
     }
 
     bool CanPanWithLeftButton()
@@ -117,12 +107,6 @@ public class PanScript : MonoBehaviour
         return dragHandler == null || dragHandler == gameObject;
     }
 
-    /// <summary>The pointer is over an interface panel rather than the drawing.</summary>
-    bool IsMouseOverInterface()
-    {
-        return IsInterface(TopObjectUnderMouse());
-    }
-
     bool IsInterface(GameObject top)
     {
         return top != null && top != gameObject && !top.transform.IsChildOf(transform);
@@ -146,24 +130,23 @@ public class PanScript : MonoBehaviour
         return null;
     }
 
-    void BeginPress(int button)
+    void BeginPress()
     {
         pressActive = true;
-        pressButton = button;
         pressMouse = Input.mousePosition;
         pressPosition = rect.localPosition;
     }
 
     void UpdatePress()
     {
-        if (!Input.GetMouseButton(pressButton))
+        if (!Input.GetMouseButton(0))
         {
             EndPan();
             return;
         }
 
-        // An object that claims the pointer during a left press takes it over.
-        if (pressButton == 0 && (InteractingObj != null || isObjectDragging))
+        // An object that claims the pointer during the press takes it over.
+        if (InteractingObj != null || isObjectDragging)
         {
             EndPan();
             return;

@@ -38,11 +38,6 @@ public class lineController : MonoBehaviour
     [SerializeField] private LineType _lineType = LineType.Default;
 
     /// <summary>
-    /// Optional materials, indexed by LineType (Default, Dashed, Dotted, Hybrid).
-    /// </summary>
-    public List<Material> lineTypeMaterials = new List<Material>();
-
-    /// <summary>
     /// Distance in drawing units between neighbouring lanes of a multi-lane pipe.
     /// </summary>
     [Header("Parallel Lanes")]
@@ -491,14 +486,10 @@ public class lineController : MonoBehaviour
     }
 
     /// <summary>
-    /// Puts the line type's material on the main renderer and copies its style to every lane.
+    /// Copies the pipe's style to every lane.
     /// </summary>
     private void ApplyLineStyle()
     {
-        int typeIndex = (int)_lineType;
-        if (typeIndex < lineTypeMaterials.Count && lineTypeMaterials[typeIndex] != null)
-            lineRenderer.sharedMaterial = lineTypeMaterials[typeIndex];
-
         for (int i = 0; i < laneRenderers.Count; i++)
         {
             if (laneRenderers[i] != null)
@@ -506,14 +497,13 @@ public class lineController : MonoBehaviour
         }
     }
 
-    /// <summary>Gives another renderer (a lane, an arrow) the pipe's colour, width, material and order.</summary>
+    /// <summary>Gives another renderer (a lane, an arrow) the pipe's colour, width and order.</summary>
     public void CopyRendererStyle(LineRenderer target)
     {
         target.startColor = lineRenderer.startColor;
         target.endColor = lineRenderer.endColor;
         target.startWidth = lineRenderer.startWidth;
         target.endWidth = lineRenderer.endWidth;
-        target.sharedMaterial = lineRenderer.sharedMaterial;
         target.sortingOrder = lineRenderer.sortingOrder;
     }
 

@@ -61,9 +61,7 @@ namespace UnityEngine
         public readonly string menuItem;
         public readonly bool validate;
         public readonly int priority;
-        public ContextMenu(string itemName) : this(itemName, false) { }
-        public ContextMenu(string itemName, bool isValidateFunction) : this(itemName, isValidateFunction, 1000000) { }
-        public ContextMenu(string itemName, bool isValidateFunction, int priority) { menuItem = itemName; validate = isValidateFunction; this.priority = priority; }
+        public ContextMenu(string itemName) { menuItem = itemName; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -59,7 +59,6 @@ namespace UnityEngine
             GameObject dst = new GameObject(src.m_Name, isRect ? new[] { typeof(RectTransform) } : new Type[0]);
             dst.tag = src.tag;
             dst.layer = src.layer;
-            dst.hideFlags = src.hideFlags;
             dst.m_ActiveSelf = src.m_ActiveSelf;
             map[src] = dst;
             if (parent != null) dst.m_Transform.SetParentRaw(parent);

@@ -10,18 +10,14 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        private static void Write(string line, string message, LogType type)
-        {
-            Engine.OnLog?.Invoke(line);
-            Application.RaiseLog(message, "", type);
-        }
+        private static void Write(string line) => Engine.OnLog?.Invoke(line);
 
         private static string Text(object message) => message == null ? "Null" : message.ToString();
 
-        public static void Log(object message) => Write(Text(message), Text(message), LogType.Log);
-        public static void LogWarning(object message) => Write("Warning: " + Text(message), Text(message), LogType.Warning);
-        public static void LogError(object message) => Write("Error: " + Text(message), Text(message), LogType.Error);
-        public static void LogException(Exception exception) => Write("Exception: " + exception, exception?.Message, LogType.Exception);
+        public static void Log(object message) => Write(Text(message));
+        public static void LogWarning(object message) => Write("Warning: " + Text(message));
+        public static void LogError(object message) => Write("Error: " + Text(message));
+        public static void LogException(Exception exception) => Write("Exception: " + exception);
     }
 
     public partial class GUIUtility

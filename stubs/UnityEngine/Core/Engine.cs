@@ -26,7 +26,6 @@ namespace UnityEngine
         public static Vector3 MousePosition { get => Input.s_MousePosition; set => Input.s_MousePosition = value; }
         public static void SetMouseButton(int button, bool down) { if (button >= 0 && button < Input.s_MouseState.Length) Input.s_MouseState[button] = down; }
         public static void HoldKeys(params KeyCode[] keys) { foreach (KeyCode k in keys) Input.s_PendingKeys.Add(k); }
-        public static void Scroll(Vector2 delta) => Input.s_PendingScroll += delta;
         public static void TypeText(string text) => Input.s_PendingString += text;
 
         public static void SetScreenSize(int width, int height)
@@ -35,10 +34,6 @@ namespace UnityEngine
             Screen.s_Height = height;
             ScreenResized?.Invoke();
         }
-
-        public static void SetFocus(bool hasFocus) => SendToAll("OnApplicationFocus", hasFocus);
-
-        public static void SetPaused(bool paused) => SendToAll("OnApplicationPause", paused);
 
         public static void Quit()
         {

@@ -11,13 +11,10 @@ namespace UnityEngine
         private static readonly bool[] s_MouseFrame = new bool[7], s_MousePrev = new bool[7], s_MouseDown = new bool[7], s_MouseUp = new bool[7];
         internal static readonly HashSet<KeyCode> s_PendingKeys = new HashSet<KeyCode>();
         private static HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>();
-        internal static Vector2 s_PendingScroll;
-        private static Vector2 s_Scroll;
         internal static string s_PendingString = "";
         private static string s_String = "";
 
         public static Vector3 mousePosition => s_MousePosition;
-        public static Vector2 mouseScrollDelta => s_Scroll;
         public static string inputString => s_String;
 
         private static int MouseIndex(KeyCode k) => k >= KeyCode.Mouse0 && k <= KeyCode.Mouse6 ? k - KeyCode.Mouse0 : -1;
@@ -44,8 +41,6 @@ namespace UnityEngine
                 s_MouseUp[b] = !s_MouseState[b] && s_MousePrev[b];
                 s_MousePrev[b] = s_MouseState[b];
             }
-            s_Scroll = s_PendingScroll;
-            s_PendingScroll = Vector2.zero;
             s_String = s_PendingString;
             s_PendingString = "";
         }
@@ -61,7 +56,6 @@ namespace UnityEngine
             s_PendingKeys.Clear();
             s_Held = new HashSet<KeyCode>();
             s_Down = new HashSet<KeyCode>();
-            s_PendingScroll = s_Scroll = Vector2.zero;
             s_PendingString = s_String = "";
         }
     }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public partial class Object
     {
@@ -20,7 +19,6 @@ namespace UnityEngine
         internal static int NextId() => System.Threading.Interlocked.Decrement(ref s_NextId);
 
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_InstanceID;
 
         private static bool CompareBaseObjects(Object a, Object b)

@@ -13,13 +13,12 @@ namespace UnityEngine
         public static float unscaledDeltaTime => s_UnscaledDelta;
         public static float realtimeSinceStartup => (float)s_Realtime;
         public static int frameCount => s_FrameCount;
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float dt)
         {
             s_FrameCount++;
             s_UnscaledDelta = dt;
-            s_Delta = dt * timeScale;
+            s_Delta = dt;
             s_Time += s_Delta;
             s_UnscaledTime += dt;
             s_Realtime += dt;
@@ -30,7 +29,6 @@ namespace UnityEngine
             s_Time = s_UnscaledTime = s_Delta = s_UnscaledDelta = 0f;
             s_Realtime = 0;
             s_FrameCount = 0;
-            timeScale = 1f;
         }
     }
 }

@@ -186,7 +186,6 @@ namespace UnityEngine.EventSystems
             PointerEventData left = GetMouseData(ref m_LeftData);
             left.delta = pos - left.position;
             left.position = pos;
-            left.scrollDelta = Input.mouseScrollDelta;
             left.button = PointerEventData.InputButton.Left;
             RaycastAll(left, m_RaycastResultCache);
             left.pointerCurrentRaycast = FindFirstRaycast(m_RaycastResultCache);
@@ -208,12 +207,6 @@ namespace UnityEngine.EventSystems
             ProcessDrag(right);
             ProcessMousePress(middle, 2);
             ProcessDrag(middle);
-
-            if (left.scrollDelta.sqrMagnitude > 0f)
-            {
-                GameObject scrollHandler = ExecuteEvents.GetEventHandler<IScrollHandler>(left.pointerCurrentRaycast.gameObject);
-                ExecuteEvents.ExecuteHierarchy(scrollHandler, left, ExecuteEvents.scrollHandler);
-            }
         }
 
         private static RaycastResult FindFirstRaycast(List<RaycastResult> candidates)
@@ -230,7 +223,6 @@ namespace UnityEngine.EventSystems
         {
             to.position = from.position;
             to.delta = from.delta;
-            to.scrollDelta = from.scrollDelta;
             to.pointerCurrentRaycast = from.pointerCurrentRaycast;
             to.pointerEnter = from.pointerEnter;
         }

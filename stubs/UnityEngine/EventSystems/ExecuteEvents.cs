@@ -25,7 +25,6 @@ namespace UnityEngine.EventSystems
         private static void Execute(IDragHandler handler, BaseEventData eventData) { handler.OnDrag(ValidateEventData<PointerEventData>(eventData)); }
         private static void Execute(IEndDragHandler handler, BaseEventData eventData) { handler.OnEndDrag(ValidateEventData<PointerEventData>(eventData)); }
         private static void Execute(IDropHandler handler, BaseEventData eventData) { handler.OnDrop(ValidateEventData<PointerEventData>(eventData)); }
-        private static void Execute(IScrollHandler handler, BaseEventData eventData) { handler.OnScroll(ValidateEventData<PointerEventData>(eventData)); }
         private static void Execute(IUpdateSelectedHandler handler, BaseEventData eventData) { handler.OnUpdateSelected(eventData); }
         private static void Execute(ISelectHandler handler, BaseEventData eventData) { handler.OnSelect(eventData); }
         private static void Execute(IDeselectHandler handler, BaseEventData eventData) { handler.OnDeselect(eventData); }
@@ -40,7 +39,6 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IDragHandler> dragHandler { get; } = Execute;
         public static EventFunction<IEndDragHandler> endDragHandler { get; } = Execute;
         public static EventFunction<IDropHandler> dropHandler { get; } = Execute;
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = Execute;
         public static EventFunction<IUpdateSelectedHandler> updateSelectedHandler { get; } = Execute;
         public static EventFunction<ISelectHandler> selectHandler { get; } = Execute;
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = Execute;

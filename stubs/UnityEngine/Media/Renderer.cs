@@ -17,8 +17,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
 
-        public Material sharedMaterial { get; set; }
-
         public int sortingOrder { get; set; }
     }
 

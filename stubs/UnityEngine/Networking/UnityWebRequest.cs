@@ -15,7 +15,6 @@ namespace UnityEngine.Networking
     public partial class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
 
         public enum Result
@@ -114,20 +113,13 @@ namespace UnityEngine.Networking
             return operation;
         }
 
-        public void Abort()
-        {
-            if (done)
-            {
-                return;
-            }
-
-            aborted = true;
-            abortSource.Cancel();
-        }
-
         public void Dispose()
         {
-            Abort();
+            if (!done)
+            {
+                aborted = true;
+                abortSource.Cancel();
+            }
 
             if (disposeDownloadHandlerOnDispose && downloadHandler != null)
             {
@@ -270,7 +262,7 @@ namespace UnityEngine.Networking
         // errors with Unity's "HTTP/1.1 <code> <reason>" text.
         private void Deliver(long code, byte[] body, string reason = null)
         {
-            if (downloadHandler != null && method != kHttpVerbHEAD)
+            if (downloadHandler != null)
             {
                 downloadHandler.ReceiveAll(body);
             }

@@ -11,7 +11,7 @@ using UnityEngine.UI;
 namespace TMPro
 {
     public partial class TMP_InputField : Selectable,
-        IUpdateSelectedHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, IScrollHandler
+        IUpdateSelectedHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
 
@@ -265,13 +265,6 @@ namespace TMPro
 
         public virtual void OnEndDrag(PointerEventData eventData)
         {
-        }
-
-        /// <summary>A single-line field passes the scroll on to the objects above it.</summary>
-        public virtual void OnScroll(PointerEventData eventData)
-        {
-            if (m_LineType == LineType.SingleLine && transform.parent != null)
-                ExecuteEvents.ExecuteHierarchy(ExecuteEvents.GetEventHandler<IScrollHandler>(transform.parent.gameObject), eventData, ExecuteEvents.scrollHandler);
         }
 
         // ------------------------------------------------------------------ typing

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Canvas, RenderMode, CanvasGroup, CanvasRenderer and ICanvasRaycastFilter (UnityEngine
+// Stand-in for Unity's Canvas, RenderMode and CanvasRenderer (UnityEngine
 // namespace, as in Unity). A root ScreenSpaceOverlay canvas keeps its RectTransform sized to the screen.
 using System;
 using System.Collections.Generic;
@@ -11,11 +11,6 @@ namespace UnityEngine
         ScreenSpaceOverlay = 0,
         ScreenSpaceCamera = 1,
         WorldSpace = 2
-    }
-
-    public interface ICanvasRaycastFilter
-    {
-        bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera);
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -164,48 +159,6 @@ namespace UnityEngine
         public static void ForceUpdateCanvases()
         {
             CanvasUpdateRegistry.PerformUpdate();
-        }
-    }
-
-    [DisallowMultipleComponent]
-    public sealed partial class CanvasGroup : Behaviour, ICanvasRaycastFilter
-    {
-        [SerializeField] private bool m_Interactable = true;
-        [SerializeField] private bool m_BlocksRaycasts = true;
-        [SerializeField] private bool m_IgnoreParentGroups;
-
-        public bool interactable
-        {
-            get { return m_Interactable; }
-            set { m_Interactable = value; NotifyChildren(); }
-        }
-
-        public bool blocksRaycasts
-        {
-            get { return m_BlocksRaycasts; }
-            set { m_BlocksRaycasts = value; }
-        }
-
-        public bool ignoreParentGroups
-        {
-            get { return m_IgnoreParentGroups; }
-            set { m_IgnoreParentGroups = value; NotifyChildren(); }
-        }
-
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)
-        {
-            return blocksRaycasts;
-        }
-
-        private void OnEnable() { NotifyChildren(); }
-        private void OnDisable() { NotifyChildren(); }
-
-        /// <summary>Unity sends OnCanvasGroupChanged to the group's object and everything below it.</summary>
-        private void NotifyChildren()
-        {
-            if (gameObject == null || !gameObject.activeInHierarchy) return;
-            foreach (EventSystems.UIBehaviour b in GetComponentsInChildren<EventSystems.UIBehaviour>())
-                b.SendCanvasGroupChanged();
         }
     }
 

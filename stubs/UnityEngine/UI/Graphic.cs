@@ -212,49 +212,9 @@ namespace UnityEngine.UI
             if (cr != null) cr.SetAlpha(alpha);
         }
 
-        /// <summary>Whether a raycast at sp may hit this graphic: the ICanvasRaycastFilters above it (CanvasGroups)
-        /// must allow it; the walk stops at a Canvas that overrides sorting.</summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
-            if (!isActiveAndEnabled) return false;
-            Transform t = transform;
-            bool ignoreParentGroups = false;
-            bool continueTraversal = true;
-            while (t != null)
-            {
-                foreach (Component c in t.GetComponents<Component>())
-                {
-                    Canvas cv = c as Canvas;
-                    if (cv != null && cv.overrideSorting) continueTraversal = false;
-
-                    ICanvasRaycastFilter filter = c as ICanvasRaycastFilter;
-                    if (filter == null) continue;
-
-                    bool raycastValid = true;
-                    CanvasGroup group = c as CanvasGroup;
-                    if (group != null)
-                    {
-                        if (!group.enabled) continue;
-                        if (!ignoreParentGroups && group.ignoreParentGroups)
-                        {
-                            ignoreParentGroups = true;
-                            raycastValid = filter.IsRaycastLocationValid(sp, eventCamera);
-                        }
-                        else if (!ignoreParentGroups)
-                        {
-                            raycastValid = filter.IsRaycastLocationValid(sp, eventCamera);
-                        }
-                    }
-                    else
-                    {
-                        raycastValid = filter.IsRaycastLocationValid(sp, eventCamera);
-                    }
-
-                    if (!raycastValid) return false;
-                }
-                t = continueTraversal ? t.parent : null;
-            }
-            return true;
+            return isActiveAndEnabled;
         }
     }
 

@@ -43,26 +43,9 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>Interactable, and no CanvasGroup above forbids interaction.</summary>
         public virtual bool IsInteractable()
         {
-            return m_Interactable && GroupsAllowInteraction();
-        }
-
-        private bool GroupsAllowInteraction()
-        {
-            Transform t = transform;
-            while (t != null)
-            {
-                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
-                {
-                    if (!g.enabled) continue;
-                    if (!g.interactable) return false;
-                    if (g.ignoreParentGroups) return true;
-                }
-                t = t.parent;
-            }
-            return true;
+            return m_Interactable;
         }
 
         protected SelectionState currentSelectionState
@@ -99,11 +82,6 @@ namespace UnityEngine.UI
         {
             InstantClearState();
             base.OnDisable();
-        }
-
-        protected override void OnCanvasGroupChanged()
-        {
-            OnSetProperty();
         }
 
         private void OnSetProperty()
