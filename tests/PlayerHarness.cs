@@ -33,7 +33,6 @@ public static class PlayerHarness
 
     public static string TempFile(string name) => Path.Combine(DataPath, name);
 
-    /// <summary>The path of a data file from tests/Data, copied beside the test assembly.</summary>
     /// <summary>Starts the scene and opens tests/Data/drawing.json (or the drawing at path, holding that
     /// many chambers) through File › Open, as a user would.</summary>
     public static void OpenFixture(string path = null, int chambers = 3)
@@ -46,6 +45,7 @@ public static class PlayerHarness
         Engine.Frames(5);
     }
 
+    /// <summary>The path of a data file from tests/Data, copied beside the test assembly.</summary>
     public static string Fixture(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
 
     /// <summary>Runs frames until the condition holds (coroutines waiting on I/O), at most a few seconds.</summary>

@@ -169,7 +169,7 @@ public class UndoRedoTests
         PlayerHarness.OpenFixture();
         ReferenceScript reference = Am.FindLineByCode("P1").GetComponentInChildren<ReferenceScript>();
         TMPro.TMP_Text text = reference.PipeReference.textComponent;
-        reference.PipeReference.Select();   // the scene gives the label no click target yet (issue 14)
+        Click(text);
         Run("press BoldButton");
         Assert.Equal((TMPro.FontStyles.Normal, "[Pipe Reference] Text Style Change"), (text.fontStyle, Am.undoList.Last().actionName));
         Run(Undo);
@@ -221,7 +221,7 @@ public class UndoRedoTests
     }
 
     [Fact]
-    public void AFreeLabelsTextEditIsOneStep_APipeReferenceClickGoesToTheTextEditor()
+    public void AFreeLabelsTextEditIsOneStep()
     {
         PlayerHarness.OpenFixture();
         LabelController label = Element<LabelController>(GlobalRefs.App.saveManager.LabelParent);
@@ -231,10 +231,5 @@ public class UndoRedoTests
         Assert.Equal(("Dig here", steps + 1), (label.TextField.text, Am.undoList.Count));
         Run(Undo);
         Assert.Equal("Crack here", Element<LabelController>(GlobalRefs.App.saveManager.LabelParent).TextField.text);
-
-        TMPro.TMP_Text reference = Am.FindLineByCode("P1").GetComponentInChildren<ReferenceScript>().PipeReference.textComponent;
-        Click(reference);
-        Run("press BoldButton");
-        Assert.Equal(TMPro.FontStyles.Normal, reference.fontStyle);   // bold in the file
     }
 }
