@@ -126,6 +126,10 @@ public class ChamberTests
 
         Undo();
         Assert.Equal(("ABBC", steps), (string.Concat(Pipes.SelectMany(p => p.dots).Select(d => d.code).OrderBy(x => x)), Steps));
+        Assert.True(Pipes.All(p => p.transform.parent.name == "Run 1") && Ch("B").LineControllers.Count == 2);
+        Key("LeftControl Y");
+        Assert.True(Ch("B") == null && Assert.Single(Pipes).dots.SequenceEqual(new[] { a, c }));
+        Undo();
 
         Click(At(a));
         Key("Delete");

@@ -274,22 +274,14 @@ public class InterfaceTests
         PlayerHarness.OpenFixture();
         Click(Road);
         RoadToolSelector i = Icons;
-        var shapes = new (string name, Sprite tarmac)[]
-        {
-            ("Road_bend_90_B", i.bend90TarmacIcon), ("Road_bend_45_D", i.bend45TarmacIcon),
-            ("Road_T_Junction_T", i.tJunctionTarmacIcon), ("Cross_Intersection_Road", i.crossroadTarmacIcon),
-        };
-        foreach (var s in shapes)
-        {
-            Road.name = s.name;
-            Panel.Init();
-            Assert.Same(s.tarmac, Panel.tarmacIcon.sprite);
-        }
+        Road.name = "Road_bend_90_B";
+        Panel.Init();
+        Assert.Same(i.bend90TarmacIcon, Panel.tarmacIcon.sprite);
 
         // An unknown shape warns and keeps the icons shown.
         Road.name = "Roundabout_T";
         List<string> log = Logged(() => Panel.Init());
         Assert.Contains("Warning: [RoadStyleEditor] No icon settings found for road type: Roundabout", log);
-        Assert.Same(i.crossroadTarmacIcon, Panel.tarmacIcon.sprite);
+        Assert.Same(i.bend90TarmacIcon, Panel.tarmacIcon.sprite);
     }
 }

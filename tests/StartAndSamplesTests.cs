@@ -8,16 +8,6 @@ public class StartAndSamplesTests
     static Text Output(string name) => GameObject.Find(name).GetComponent<Text>();
 
     [Fact]
-    public void StartAppliesThePerformanceSettings()
-    {
-        QualitySettings.vSyncCount = 1;
-        PlayerHarness.Start();
-        Assert.Equal(0, QualitySettings.vSyncCount);
-        Assert.Equal(60, Application.targetFrameRate);
-        Assert.True(Application.runInBackground);
-    }
-
-    [Fact]
     public void OpenTextShowsTheFileAndAFailedReadLeavesTheText()
     {
         PlayerHarness.Start();

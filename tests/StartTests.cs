@@ -6,11 +6,12 @@ using Xunit;
 public class StartTests
 {
     [Fact]
-    public void TheSceneStartsWithoutErrorsAndFillsGlobalRefs()
+    public void TheSceneStartsWithoutErrors_AppliesThePerformanceSettings_FillsGlobalRefs()
     {
         var lines = new List<string>();
         System.Action<string> previous = Engine.OnLog;
         Engine.OnLog = line => { lines.Add(line); previous?.Invoke(line); };
+        QualitySettings.vSyncCount = 1;
         try
         {
             PlayerHarness.Start();
@@ -22,6 +23,7 @@ public class StartTests
         }
 
         Assert.DoesNotContain(lines, l => l.StartsWith("Exception") || l.StartsWith("Error"));
+        Assert.Equal((0, 60, true), (QualitySettings.vSyncCount, Application.targetFrameRate, Application.runInBackground));
         Assert.True(GlobalRefs.IsReady);
         Assert.Equal(Object.FindFirstObjectByType<UIServiceHub>(), GlobalRefs.App);
         foreach (FieldInfo field in typeof(GlobalRefs).GetFields(BindingFlags.Public | BindingFlags.Static))

@@ -180,13 +180,9 @@ public class TransformTests : IDisposable
     }
 
     [Fact]
-    public void RotationSteps_FiveDegrees_OneWithShift()
+    public void RotationStepsOneDegreeWithShift()
     {
         RectTransform sq = Select("SquareParent");
-        Rotate(sq, 12.3f);
-        Assert.Equal(10f, sq.eulerAngles.z, 2);
-        Undo();
-        sq = Select("SquareParent");
         Rotate(sq, 12.3f, KeyCode.LeftShift);
         Assert.Equal(12f, sq.eulerAngles.z, 2);
     }

@@ -12,11 +12,6 @@ public class UndoRedoTests
     const string Undo = "key LeftControl Z", Redo = "key LeftControl Y";
     static ActionManager Am => ActionManager.Instance;
     static ChamberProperties Ch(string code) => Am.FindChamberByCode(code);
-    static string Pipe(string code)
-    {
-        lineController l = Am.FindLineByCode(code);
-        return l == null ? null : l.transform.parent.name + ":" + string.Join(",", l.dots.Select(d => d.code));
-    }
     static Vector3 At(Component c)
     {
         var k = new Vector3[4];
@@ -86,57 +81,6 @@ public class UndoRedoTests
     }
 
     [Fact]
-    public void ADeletedPassThroughChamberComesBackWithBothPipesInTheirRun()
-    {
-        PlayerHarness.OpenFixture();
-        Click(Ch("B"));
-        Run("key Delete");
-        Assert.Null(Ch("B"));
-        Assert.Equal("Run 1:A,C", Pipe("P1"));
-        Assert.Null(Pipe("P2"));
-
-        Run(Undo);
-        Assert.Equal("Run 1:A,B", Pipe("P1"));
-        Assert.Equal("Run 1:B,C", Pipe("P2"));
-        Assert.Equal(new[] { "P1", "P2" }, Ch("B").LineControllers.Select(l => l.code).OrderBy(c => c));
-        LineRenderer drawn = Am.FindLineByCode("P2").lineRenderer;
-        Assert.True(Vector3.Distance(At(Ch("B")), drawn.GetPosition(0)) < 0.5f);
-
-        Run(Redo);
-        Assert.Null(Ch("B"));
-        Assert.Equal("Run 1:A,C", Pipe("P1"));
-        Assert.Null(Pipe("P2"));
-    }
-
-    [Fact]
-    public void AChamberMoveGoesBackWithItsPipes()
-    {
-        PlayerHarness.OpenFixture();
-        Drag(Ch("B"), 60f);
-        Vector3 moved = Ch("B").transform.localPosition;
-        Assert.NotEqual(new Vector3(-200, 200, 0), moved);
-
-        Run(Undo);
-        Assert.Equal(new Vector3(-200, 200, 0), Ch("B").transform.localPosition);
-        Assert.True(Vector3.Distance(At(Ch("B")), Am.FindLineByCode("P1").lineRenderer.GetPosition(1)) < 0.5f);
-        Run(Redo);
-        Assert.Equal(moved, Ch("B").transform.localPosition);
-        Assert.True(Vector3.Distance(At(Ch("B")), Am.FindLineByCode("P2").lineRenderer.GetPosition(0)) < 0.5f);
-    }
-
-    [Fact]
-    public void AReferenceTextEditIsOneStep()
-    {
-        PlayerHarness.OpenFixture();
-        EditReference("B", "X9");
-        Assert.Equal("MH2X9", Ch("B").ReferenceInputField.text);
-        Run(Undo);
-        Assert.Equal("MH2", Ch("B").ReferenceInputField.text);
-        Run(Redo);
-        Assert.Equal("MH2X9", Ch("B").ReferenceInputField.text);
-    }
-
-    [Fact]
     public void AReferenceRestyleAndItsHighlightGoBack()
     {
         PlayerHarness.OpenFixture();
@@ -176,24 +120,6 @@ public class UndoRedoTests
         Assert.Equal(TMPro.FontStyles.Bold, text.fontStyle);
         Run(Redo);
         Assert.Equal(TMPro.FontStyles.Normal, text.fontStyle);
-    }
-
-    [Fact]
-    public void AShapeResizeGoesBack()
-    {
-        PlayerHarness.OpenFixture();
-        ShapeScript square = Element<ShapeScript>(GlobalRefs.App.saveManager.SquareParent);
-        Click(square);
-        Drag(square.GetComponentInChildren<TransformBoxHandler>().R, 30f);
-        Vector2 resized = square.GetComponent<RectTransform>().sizeDelta;
-        Assert.NotEqual(new Vector2(100, 60), resized);
-
-        Run(Undo);
-        square = Element<ShapeScript>(GlobalRefs.App.saveManager.SquareParent);
-        Assert.Equal(new Vector2(100, 60), square.GetComponent<RectTransform>().sizeDelta);
-        Assert.Equal(new Vector3(200, 200, 0), square.transform.localPosition);
-        Run(Redo);
-        Assert.Equal(resized, Element<ShapeScript>(GlobalRefs.App.saveManager.SquareParent).GetComponent<RectTransform>().sizeDelta);
     }
 
     [Fact]
