@@ -146,6 +146,9 @@ public class ScalePointScaler : MonoBehaviour
     /// </summary>
     private void ScaleOBJ(float anchorX, float anchorY, bool iscorner)
     {
+        if (chamber != null && chamber.ChamberScaleMode == DrainPlan.ScaleMode.Fixed)
+            return;   // a fixed-size chamber is not resized, as the transform box refuses it
+
         if (gameObject.tag == "Shape")
         {
             minScale = 3.6f * 2;

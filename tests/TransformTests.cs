@@ -137,6 +137,14 @@ public class TransformTests : IDisposable
         Near(new Vector2(14.4f, 7.2f), rect.sizeDelta);
         Drag(KeyCode.None, Pad(rect, "ScaleBR"), Pad(rect, "ScaleBR") - new Vector3(0f, 100f));
         Near(new Vector2(151.2f, 151.2f), rect.sizeDelta);   // corners give equal sides
+
+        foreach (string line in new[] { "press DrainTab", "press GullyButton", "click 500 700", "key Escape" })
+            Commands.Run(line);
+        rect = (RectTransform)GlobalRefs.App.saveManager.DotParent.GetChild(3);
+        Vector2 fixedSize = rect.sizeDelta;
+        Commands.Click(rect.position.x, rect.position.y);
+        Drag(KeyCode.None, Pad(rect, "ScaleBR"), Pad(rect, "ScaleBR") - new Vector3(0f, 100f));
+        Near(fixedSize, rect.sizeDelta);   // a fixed-size chamber keeps its size
     }
 
     [Fact]
