@@ -390,6 +390,10 @@ public class DrainageTool : MonoBehaviour
     /// </summary>
     public void EndCurrentRun(bool exitEditMode)
     {
+        // A hovered chamber's port buttons belong to the placement that is ending.
+        if (currentNode != null)
+            currentNode.HideAttachPointButtonsForExternalModeChange();
+
         previousNode = null;
         previousNodePort = ChamberBranchPort.Center;
         CurrentLine = null;

@@ -197,6 +197,10 @@ public class ChamberTests
         lineController pipe = Pipes.Single(p => p.dots.SequenceEqual(new[] { a, c }));
         Assert.Equal((ChamberBranchPort.AttachPointB, ChamberBranchPort.AttachPointA), (pipe.branchStartPort, pipe.branchEndPort));
         Assert.True(Near(pipe.lineRenderer.GetPosition(0), a.AttachPointB.transform.position) && !a.AttachPointA.GetComponent<Image>().enabled);
+
+        Move(At(a));
+        Key("Escape");   // leaving placement over a chamber takes its port buttons away
+        Assert.False(c.AttachPointA.GetComponent<Image>().enabled || a.AttachPointA.GetComponent<Image>().enabled);
     }
 
     [Fact]
