@@ -73,7 +73,6 @@ public class ReferenceScript : MonoBehaviour, IBeginDragHandler, IDragHandler, I
         // Material and Length. Selecting it hands its text style to the text editor.
         PipeReference.readOnly = true;
         PipeReference.onSelect.AddListener(_ => OnReferenceSelected());
-        PipeReference.onDeselect.AddListener(_ => recordLineRefStyleAction());
 
         // The text field fills the box and takes drags itself (for text selection), so its drags
         // are passed on here as well; drags on the box's border reach this object directly.
