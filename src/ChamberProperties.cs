@@ -916,7 +916,7 @@ public class ChamberProperties : MonoBehaviour
             if (drainTool.placementType == PlacementType.ConnectPipe)
             {
                 app.cursor.SetGridCursor(CursorManager.Mode.Add, 100f, true, true, CursorManager.FollowMode.Snapped);
-                app.drainToolbar.ConnectPipeHelpPrompts(false, false);
+                app.drainToolbar.ConnectPipeHelpPrompts(drainTool.connectFrom != null, false);
                 app.interfaceManager?.UpdateConnectPipeBar(drainTool.connectFrom, null);
                 return;
             }

@@ -95,7 +95,7 @@ public class DrainageTool : MonoBehaviour
     {
         if (chamber == null) return;
 
-        Vector3 position = GetSnappedMousePosition();
+        Vector3 position = GetMouseWorldPosition();
         position.z = 0f;
         chamber.transform.position = position;
 
@@ -144,27 +144,41 @@ public class DrainageTool : MonoBehaviour
     /// <summary>
     /// A left click while placing: on the empty drawing it places a chamber; on a hovered chamber it
     /// attaches there through the centre, unless the chamber shows its A / Centre / B buttons for the
-    /// click to choose one.
+    /// click to choose one. In Combine mode a click on a chamber that is not a combine node places a
+    /// combine node inside it. A run started on an existing chamber clears its selection visuals.
     /// </summary>
     private void HandleLeftClick()
     {
         if (app != null && app.penCanvas != null && app.penCanvas.ishovering)
             PlaceChamber();
+        else if (NodeHovering && currentNode != null && placementType == PlacementType.Combine && !currentNode.isCombineNode)
+            PlaceChamber(true);
         else if (NodeHovering && currentNode != null && !(currentNode.AttachPointA != null && currentNode.AttachPointA.GetComponent<Image>().enabled))
+        {
+            if (previousNode == null && JoinMode == PlacementType.Line)
+                currentNode.PrepareForBranchStart();
             AttachToNodeFromPort(currentNode, ChamberBranchPort.Center);
+        }
     }
+
+    /// <summary>
+    /// The mode a chamber is joined in: Combine mode joins as the mode that Shift left.
+    /// </summary>
+    private PlacementType JoinMode => placementType == PlacementType.Combine ? placementBeforeCombine : placementType;
 
     /// <summary>
     /// Places a chamber of the current style at the snapped cursor, built as a saved one is, with the
     /// style library's size and colour, as one "Place Chamber" Create step. A run joins it to its
     /// previous chamber by a pipe, connect-pipe takes it as the pipe's start or end, single nodes and
-    /// tanks stay alone. Combine mode places nothing.
+    /// tanks stay alone. Combine mode places only a combine node: a plain Node at the unsnapped
+    /// pointer, inside the hovered chamber, joined as the mode that Shift left joins a chamber.
     /// </summary>
-    private void PlaceChamber()
+    private void PlaceChamber(bool combineNode = false)
     {
-        DrainConfig config = styleLibrary != null ? styleLibrary.GetStyle(currentDrainStyle) : null;
+        DrainStyle style = combineNode ? DrainStyle.Node : currentDrainStyle;
+        DrainConfig config = styleLibrary != null ? styleLibrary.GetStyle(style) : null;
         Transform dots = app.saveManager != null ? app.saveManager.DotParent : null;
-        if (config == null || dots == null || placementType == PlacementType.Combine || SaveBuildManager.Instance == null) return;
+        if (config == null || dots == null || (placementType == PlacementType.Combine) != combineNode || SaveBuildManager.Instance == null) return;
 
         var info = new DotInfo
         {
@@ -175,8 +189,9 @@ public class DrainageTool : MonoBehaviour
             colorOpacity = config.styleColor.a,
             DrainSize = config.styleSizeMM,
             Sewertype = currentSewerType.ToString(),
-            chambertype = currentDrainStyle.ToString(),
-            position = dots.InverseTransformPoint(GetSnappedMousePosition())
+            chambertype = style.ToString(),
+            isCombineNode = combineNode,
+            position = dots.InverseTransformPoint(GetMouseWorldPosition(combineNode))
         };
         GameObject root = SaveBuildManager.Instance.InstantiateDotFromInfo(info, false, false);
         ChamberProperties chamber = root.GetComponent<ChamberProperties>();
@@ -188,7 +203,7 @@ public class DrainageTool : MonoBehaviour
         ActionManager.Instance?.AddAction("Place Chamber", ActionManager.ActionType.Create, JsonUtility.ToJson(payload), "Chamber");
         app.saveManager.hasUnsavedChanges = true;
 
-        if (placementType == PlacementType.Line || placementType == PlacementType.ConnectPipe)
+        if (JoinMode == PlacementType.Line || JoinMode == PlacementType.ConnectPipe)
             AttachToNodeFromPort(chamber, ChamberBranchPort.Center);
         if (connectFrom == chamber)
             connectFromWasPlaced = true;
@@ -221,7 +236,7 @@ public class DrainageTool : MonoBehaviour
 
         ClearPreviewAttachTargetPort();
 
-        if (placementType == PlacementType.ConnectPipe)
+        if (JoinMode == PlacementType.ConnectPipe)
         {
             if (connectFrom == null)
             {
@@ -245,7 +260,7 @@ public class DrainageTool : MonoBehaviour
             return;
         }
 
-        if (placementType == PlacementType.Combine || placementType == PlacementType.InsertNode)
+        if (JoinMode == PlacementType.InsertNode)
             return;
 
         if (previousNode != null && previousNode != chamber)
@@ -497,11 +512,11 @@ public class DrainageTool : MonoBehaviour
 
     #region Helpers
 
-    private Vector3 GetSnappedMousePosition()
+    private Vector3 GetMouseWorldPosition(bool unsnapped = false)
     {
         GridManager grid = app != null && app.gridManager != null ? app.gridManager : FindFirstObjectByType<GridManager>();
         if (grid != null)
-            return grid.GetMouseWorldPos(false, true);
+            return grid.GetMouseWorldPos(unsnapped, true);
 
         return Input.mousePosition;
     }
