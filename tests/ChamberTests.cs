@@ -97,19 +97,33 @@ public class ChamberTests
     public void CombineNodesInsideTheTurnedChamberMoveWithIt()
     {
         PlayerHarness.OpenFixture();
-        ChamberProperties a = Ch("A"), b = Ch("B"), c = Ch("C");
+        ChamberProperties b = Ch("B"), c = Ch("C");
         b.ApplyChamberSize(new Vector2(2000, 2000)); // 28.8 units square
-        b.SetRotationPreserveReference(45f);
         float s = b.transform.lossyScale.x;
-        a.isCombineNode = c.isCombineNode = true;
-        a.transform.position = b.transform.position + new Vector3(18, 0) * s;  // inside the turned square only
-        c.transform.position = b.transform.position + new Vector3(13, 13) * s; // inside the unturned square only
-        Vector3 aOffset = a.transform.position - b.transform.position, cAt = c.transform.position, from = At(b);
+        int pipes = Pipes.Length;
+        Menu("ConnectPipeButton");
+        Key("LeftShift");
+        Click(b.transform.position + new Vector3(13, 13) * s); // inside the unturned square only
+        ChamberProperties outside = App.drainageTool.connectFrom;
+        Key("Escape");
+        b.SetRotationPreserveReference(45f);
+
+        Menu("ConnectPipeButton"); // connect pipe, Shift, B, C: a combine node in each, one pipe between
+        Key("LeftShift");
+        Click(b.transform.position + new Vector3(18, 0) * s); // inside the turned square only
+        ChamberProperties inside = App.drainageTool.connectFrom;
+        Click(At(c));
+        ChamberProperties inC = App.drainageTool.currentNode;
+        Assert.True(outside.isCombineNode && inside.isCombineNode && inC.isCombineNode && Near(At(c), At(inC)));
+        Assert.True(Pipes.Length == pipes + 1 && Pipes.Last().dots.SequenceEqual(new[] { inside, inC }));
+        Key("Escape");
+
+        Vector3 offset = inside.transform.position - b.transform.position, outsideAt = outside.transform.position, from = At(b);
         Drag(from, new Vector3(80, 0));
-        Assert.True(!Near(from, b.transform.position) && Near(aOffset, a.transform.position - b.transform.position));
-        Assert.Equal(cAt, c.transform.position);
+        Assert.True(!Near(from, b.transform.position) && Near(offset, inside.transform.position - b.transform.position));
+        Assert.Equal(outsideAt, outside.transform.position);
         Undo();
-        Assert.True(Near(from + aOffset, a.transform.position));
+        Assert.True(Near(from + offset, inside.transform.position));
     }
 
     [Fact]
@@ -231,6 +245,37 @@ public class ChamberTests
         Commands.Run("press SaveAsButton");
         PlayerHarness.OpenFixture(path, 6);
         Assert.Equal((4, DrainStyle.MH_Circle_Filled), (Pipes.Length, Ch(placed).drainStyle));
+    }
+
+    [Fact]
+    public void ShiftPlacesACombineNodeInsideTheClickedChamberThatTheRunGoesThrough()
+    {
+        PlayerHarness.OpenFixture();
+        ChamberProperties b = Ch("B");
+        int steps = Steps;
+        Menu("MH_Circle_FilledButton");
+        Commands.Click(500, 750);
+        Key("LeftShift");
+        Commands.Click(600, 850); // the empty drawing is no target in Combine mode
+        Click(At(b) + new Vector3(0.5f, 0.5f));
+        ChamberProperties node = App.drainageTool.previousNode;
+        Assert.True(node.isCombineNode && node.drainStyle == DrainStyle.Node && Near(At(b) + new Vector3(0.5f, 0.5f), node.transform.position));
+        Key("LeftShift");
+        Commands.Click(600, 850);
+        lineController[] run = App.drainageTool.CurrentLine.transform.parent.GetComponentsInChildren<lineController>();
+        Assert.Equal("Chamber 4-Chamber 5 Chamber 5-Chamber 6", string.Join(" ", run.Select(p => string.Join("-", p.dots.Select(d => d.name)))));
+        Key("Escape");
+        Assert.Equal(new[] { "Place Chamber", "Place Chamber", "Connect Pipe", "Place Chamber", "Connect Pipe" }, ActionManager.Instance.undoList.Skip(steps).Select(r => r.actionName));
+
+        string path = PlayerHarness.TempFile("combined.drainage");
+        PlayerHarness.Answer(path);
+        Commands.Run("press FileButton");
+        Commands.Run("press SaveAsButton");
+        for (int i = 0; i < 5; i++) Undo();
+        Assert.Equal((3, 2), (App.saveManager.DotParent.childCount, Pipes.Length));
+        string code = node.code;
+        PlayerHarness.OpenFixture(path, 6);
+        Assert.True(Ch(code).isCombineNode && Ch(code).LineControllers.Count == 2);
     }
 
     [Fact]
