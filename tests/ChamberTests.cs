@@ -29,6 +29,8 @@ public class ChamberTests
     static void Key(string keys) => Commands.Run("key " + keys);
     static void Undo() => Key("LeftControl Z");
     static void Menu(string entry) { Commands.Run("press DrainTab"); Commands.Run("press " + entry); }
+    static string RunNames(lineController[] run) => string.Join(" ", run.Select(p => string.Join("-", p.dots.Select(d => d.name))));
+    static void SaveAs(string path) { PlayerHarness.Answer(path); Commands.Run("press FileButton"); Commands.Run("press SaveAsButton"); }
 
     [Fact]
     public void ClickSelectsAndACanvasClickDeselects()
@@ -226,7 +228,7 @@ public class ChamberTests
         foreach (var (x, y) in new[] { (500f, 750f), (600f, 750f), (600f, 850f) })
             Commands.Click(x, y);
         lineController[] run = App.drainageTool.CurrentLine.transform.parent.GetComponentsInChildren<lineController>();
-        Assert.Equal("Chamber 4-Chamber 5 Chamber 5-Chamber 6", string.Join(" ", run.Select(p => string.Join("-", p.dots.Select(d => d.name)))));
+        Assert.Equal("Chamber 4-Chamber 5 Chamber 5-Chamber 6", RunNames(run));
         Assert.True(run[0].dots.All(d => d.drainStyle == DrainStyle.MH_Circle_Filled && d.sewerType == SewerType.Foul));
         string placed = run[0].dots[0].code;
         Assert.Equal("Sewer Type: <b>Foul</b>   |   Node Type: <b><b>MH Circle</b></b>   |   Direction: <b>Forward</b>   |   Line Type: <b>Default</b>   |   Length: <b>25.00 m</b>", App.interfaceManager.runDataDisplayText.text);
@@ -240,9 +242,7 @@ public class ChamberTests
         Assert.Equal((6, 4), (App.saveManager.DotParent.childCount, Pipes.Length));
 
         string path = PlayerHarness.TempFile("placed.drainage");
-        PlayerHarness.Answer(path);
-        Commands.Run("press FileButton");
-        Commands.Run("press SaveAsButton");
+        SaveAs(path);
         PlayerHarness.OpenFixture(path, 6);
         Assert.Equal((4, DrainStyle.MH_Circle_Filled), (Pipes.Length, Ch(placed).drainStyle));
     }
@@ -263,14 +263,12 @@ public class ChamberTests
         Key("LeftShift");
         Commands.Click(600, 850);
         lineController[] run = App.drainageTool.CurrentLine.transform.parent.GetComponentsInChildren<lineController>();
-        Assert.Equal("Chamber 4-Chamber 5 Chamber 5-Chamber 6", string.Join(" ", run.Select(p => string.Join("-", p.dots.Select(d => d.name)))));
+        Assert.Equal("Chamber 4-Chamber 5 Chamber 5-Chamber 6", RunNames(run));
         Key("Escape");
         Assert.Equal(new[] { "Place Chamber", "Place Chamber", "Connect Pipe", "Place Chamber", "Connect Pipe" }, ActionManager.Instance.undoList.Skip(steps).Select(r => r.actionName));
 
         string path = PlayerHarness.TempFile("combined.drainage");
-        PlayerHarness.Answer(path);
-        Commands.Run("press FileButton");
-        Commands.Run("press SaveAsButton");
+        SaveAs(path);
         for (int i = 0; i < 5; i++) Undo();
         Assert.Equal((3, 2), (App.saveManager.DotParent.childCount, Pipes.Length));
         string code = node.code;
