@@ -798,11 +798,9 @@ public class ActionManager : MonoBehaviour
     private void HandleChamberUndo(ActionRecord r)
     {
         // A Move record with a delete-style payload ("dotJson" plus "lineJsons") is treated as a
-        // Delete. Without this, UndoChamberMove would parse it as a move and find no objectCode.
-        if (r.actionType == ActionType.Move &&
-            !string.IsNullOrWhiteSpace(r.jsonData) &&
-            r.jsonData.Contains("\"dotJson\"") &&
-            r.jsonData.Contains("\"lineJsons\""))
+        // Delete, here and in redo. Without this, UndoChamberMove would parse it as a move and find
+        // no objectCode.
+        if (IsDeletePayloadMove(r))
         {
             Debug.LogWarning("[Undo][Chamber] Move action contained delete payload. Routing as Delete undo instead.");
             CreateDotFromJson(r.jsonData);
@@ -822,8 +820,21 @@ public class ActionManager : MonoBehaviour
             case ActionType.Edit: UndoChamberEdit(r.jsonData); break;
         }
     }
+    private static bool IsDeletePayloadMove(ActionRecord r) =>
+        r.actionType == ActionType.Move &&
+        !string.IsNullOrWhiteSpace(r.jsonData) &&
+        r.jsonData.Contains("\"dotJson\"") &&
+        r.jsonData.Contains("\"lineJsons\"");
+
     private void HandleChamberRedo(ActionRecord r)
     {
+        // The redo of a delete payload recorded as Move deletes the recreated chamber again.
+        if (IsDeletePayloadMove(r))
+        {
+            RemoveDotFromJson(r.jsonData, false);
+            return;
+        }
+
         switch (r.actionType)
         {
             case ActionType.Create: CreateDotFromJson(r.jsonData); break;

@@ -134,6 +134,7 @@ public class ChamberProperties : MonoBehaviour
     private HashSet<ChamberProperties> affectedChambers;
     private bool isEditingConnectionDrag;
     private ChamberProperties targetChamberArea;
+    private RectTransform editAreaRect;
 
     private Dictionary<string, Vector3> initialPositions = new Dictionary<string, Vector3>();
     private Dictionary<string, Vector3> initialBlindLogicalPositions = new Dictionary<string, Vector3>();
@@ -271,6 +272,8 @@ public class ChamberProperties : MonoBehaviour
 
     private void OnDestroy()
     {
+        if (app != null && app.penCanvas != null)
+            app.penCanvas.OnPenCanvasLeftClickEvent -= HandlePenCanvasLeftClick;
         Deselect();
 
 
@@ -363,7 +366,8 @@ public class ChamberProperties : MonoBehaviour
         if (!isEditingConnectionDrag || targetChamberArea == null) return;
 
 
-        RectTransform areaRect = targetChamberArea.GetComponent<RectTransform>();
+        // The area the offset was taken in: an Aco's point area or the chamber's own rect.
+        RectTransform areaRect = editAreaRect;
 
         if (areaRect == null)
         {
@@ -764,6 +768,7 @@ public class ChamberProperties : MonoBehaviour
                     new KeyValuePair<Sprite,string>(app.helpText.LeftMouseButton,"Attach To Chamber"),
                     new KeyValuePair<Sprite,string>(app.helpText.Shift,"Combine Mode"),
                 });
+                app.helpText.active = false;
                 return;
             }
             else
@@ -1322,6 +1327,7 @@ public class ChamberProperties : MonoBehaviour
 
         Vector2 chamberLocal = areaRect.InverseTransformPoint(transform.position);
         editOffsetLocal = chamberLocal - mouseLocal;
+        editAreaRect = areaRect;
         isEditingConnectionDrag = true;
     }
 
@@ -1775,6 +1781,7 @@ public class ChamberProperties : MonoBehaviour
                 styleSizeMM = new Vector2(400, 400),
                 scaleMode = DrainPlan.ScaleMode.Fixed
             };
+            sewerType = config.sewerType;
         }
 
         if (StyleUsesShapeRenderer(config.drainStyle))
@@ -1995,9 +2002,10 @@ public class ChamberProperties : MonoBehaviour
 
     /// <summary>
     /// Collapses a pass-through manhole by joining its two pipe runs into one. Both runs must end
-    /// at this node, and both must share the same run container. On success lineA is kept and holds
-    /// the merged dots, lineB is destroyed, and this node ends up with no lines. Returns false
-    /// without changing anything when any check fails.
+    /// at this node, and both must share the same run container. On success lineA (the line that
+    /// ends at this node, where one does) is kept and holds the merged dots, lineB is destroyed,
+    /// and this node ends up with no lines. Returns false without changing anything when any check
+    /// fails.
     /// </summary>
     private bool TryDeletePassThroughNodeByMergingLines()
     {
@@ -2040,6 +2048,13 @@ public class ChamberProperties : MonoBehaviour
         
         if (!IsEndpointIndex(lineA, indexA) || !IsEndpointIndex(lineB, indexB))
             return false;
+
+        // The line that ends at this node goes first, so the merged pipe keeps the flow of both.
+        if (indexA == 0 && indexB != 0)
+        {
+            (lineA, lineB) = (lineB, lineA);
+            (indexA, indexB) = (indexB, indexA);
+        }
 
         // Example: lineA = [P, Q, this] and lineB = [this, R, S] give mergedDots = [P, Q, R, S].
         // Neither list keeps the deleted node.

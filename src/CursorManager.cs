@@ -49,6 +49,8 @@ public class CursorManager : MonoBehaviour
     private Mode prevMode;
     private FollowMode prevFollowMode;
     private Vector2 gridCursorSize = new Vector2(100, 100);
+    private bool gridAutoScale = true;
+    private bool gridShowMouseCursor = true;
     private readonly Vector2 defaultPivot = new Vector2(0.5f, 0.5f);
 
     void Awake()
@@ -115,6 +117,8 @@ public class CursorManager : MonoBehaviour
         // return to it after a temporary visual.
         followMode = modeFollow;
         gridCursorSize = new Vector2(size, size);
+        gridAutoScale = autoScale;
+        gridShowMouseCursor = showMouseCursor;
         gridCursorActive = true;
         currentMode = mode;
 
@@ -165,7 +169,7 @@ public class CursorManager : MonoBehaviour
             cursorImage.enabled = true;
         }
 
-        ApplyCursorVisibility();
+        ApplyCursorVisibility(!showMouseCursor);
     }
 
     public void ClearGridCursor()
@@ -238,8 +242,19 @@ public class CursorManager : MonoBehaviour
 
         worldCursor.gameObject.SetActive(gridCursorActive);
 
-        // 🔥 always restore original pivot
-        worldCursor.pivot = defaultPivot;
+        // The grid cursor gets back its own pivot, size and scaling; otherwise the centre pivot.
+        worldCursor.pivot = gridCursorActive && currentMode == Mode.Dimension ? new Vector2(0.5f, 0f) : defaultPivot;
+        if (gridCursorActive)
+        {
+            worldCursor.sizeDelta = gridCursorSize;
+            var scaler = worldCursor.GetComponent<MouseScaler>();
+            if (scaler != null)
+            {
+                scaler.enabled = gridAutoScale;
+                if (!gridAutoScale)
+                    worldCursor.localScale = new Vector3(0.2f, 0.2f, 0.2f);
+            }
+        }
 
         // 🔥 IMPORTANT: clean rotation leaking
         worldCursor.rotation = Quaternion.identity;
@@ -249,7 +264,7 @@ public class CursorManager : MonoBehaviour
             SetCursorSprite(currentMode);
         }
 
-        ApplyCursorVisibility();
+        ApplyCursorVisibility(gridCursorActive && !gridShowMouseCursor);
     }
 
     // ─────────────────────────────────────
@@ -292,6 +307,8 @@ public class CursorManager : MonoBehaviour
     public void AddMode(bool hideMouse = false)
     {
         ShowVisual(Mode.Add, hideMouse);
+        if (hideMouse)
+            SetSystemCursorVisible(false);
     }
     public void Pan()
     {
@@ -351,17 +368,17 @@ public class CursorManager : MonoBehaviour
             SetCursorSprite(currentMode);
         }
     }
-    void ApplyCursorVisibility()
+    void ApplyCursorVisibility(bool hideMouse = false)
     {
-        // The system cursor is hidden only for Pan, Zoom, Rotate and Scale. Every other mode, None
-        // included, leaves it visible.
+        // The system cursor is hidden for Pan, Zoom, Rotate and Scale, and where the caller asks
+        // (hideMouse). Every other mode, None included, leaves it visible.
         bool hide =
             currentMode == Mode.Pan ||
             currentMode == Mode.Zoom ||
             currentMode == Mode.Rotate ||
             currentMode == Mode.Scale;
 
-        SetSystemCursorVisible(!hide);
+        SetSystemCursorVisible(!hide && !hideMouse);
     }
     public void RefreshCursorState()
     {

@@ -132,6 +132,7 @@ public class InterfaceManager : MonoBehaviour
     readonly Dictionary<string, TMP_Text> hotkeyVariantMap = new Dictionary<string, TMP_Text>();
 
     private readonly Dictionary<TMP_Text, Coroutine> activeBumps = new Dictionary<TMP_Text, Coroutine>();
+    private readonly Dictionary<Image, Coroutine> activeImageAnims = new Dictionary<Image, Coroutine>();
 
     /// <summary>
     /// An idle row image sits at 0.08 and a highlighted one at 0.15; a pulse peaks at 0.17.
@@ -914,7 +915,7 @@ public class InterfaceManager : MonoBehaviour
     {
         if (img == null) return;
         // A fade-in always restarts from the base alpha, rising from 0.08 to 0.15 over 0.2 s.
-        StartCoroutine(FadeImage(img, IMAGE_BASE_ALPHA, IMAGE_ACTIVE_ALPHA, 0.2f));
+        RunImageAnim(img, FadeImage(img, IMAGE_BASE_ALPHA, IMAGE_ACTIVE_ALPHA, 0.2f));
     }
 
     void AnimateImageFadeOut(Image img)
@@ -922,13 +923,21 @@ public class InterfaceManager : MonoBehaviour
         if (img == null) return;
         // The fade-out starts from the current alpha, so it continues smoothly from a
         // half-finished fade-in.
-        StartCoroutine(FadeImage(img, img.color.a, IMAGE_BASE_ALPHA, IMAGE_ACTIVE_ALPHA));
+        RunImageAnim(img, FadeImage(img, img.color.a, IMAGE_BASE_ALPHA, IMAGE_ACTIVE_ALPHA));
     }
 
     void AnimateImagePulse(Image img)
     {
         if (img == null) return;
-        StartCoroutine(PulseImage(img));
+        RunImageAnim(img, PulseImage(img));
+    }
+
+    /// <summary>Only the latest fade or pulse per image runs, so an older one cannot overwrite it.</summary>
+    void RunImageAnim(Image img, IEnumerator anim)
+    {
+        if (activeImageAnims.TryGetValue(img, out var old) && old != null)
+            StopCoroutine(old);
+        activeImageAnims[img] = StartCoroutine(anim);
     }
 
     IEnumerator FadeImage(Image img, float from, float to, float duration)

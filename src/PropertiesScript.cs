@@ -229,18 +229,13 @@ public class PropertiesScript : MonoBehaviour
     #region Update
     public void Update()
     {
-        // Dragging ends on mouse up, but this frame still moves the label to the release point so
-        // that Drop records the final position.
+        // Dragging ends on mouse up: this frame still moves the label to the release point, then
+        // Drop records the final position (unless the event system's drop came first).
         if (isDragging)
         {
             // Outside Select mode the drag freezes in place and isDragging stays set.
             if (selectionManager != null && selectionManager.currentMode != SelectionManager.Mode.drag)
                 return;
-
-            if (Input.GetMouseButtonUp(0))
-            {
-                isDragging = false;
-            }
 
             // Get mouse position in world space
             Vector3 targetPos = Camera.main.ScreenToWorldPoint(Input.mousePosition);
@@ -263,6 +258,11 @@ public class PropertiesScript : MonoBehaviour
             }
             transform.position = targetPos;
             UpdateReferenceLeader();
+
+            if (Input.GetMouseButtonUp(0))
+            {
+                Drop();
+            }
         }
 
         // Check if any of the text boxes are focused to see if the Tab key has been pressed
@@ -330,6 +330,8 @@ public class PropertiesScript : MonoBehaviour
             return;
 
         bool hasContent = !string.IsNullOrWhiteSpace(RefInputField.text);
+        // Baseline for this edit's undo record, taken before any typing, empty field included.
+        editStartRef = RefInputField.text;
 
         if (!hasContent && cmproperties != null)
         {
@@ -350,8 +352,6 @@ public class PropertiesScript : MonoBehaviour
         }
 
         desiredActiveField = RefInputField;
-        // Baseline for this edit's undo record, taken before any typing.
-        editStartRef = RefInputField.text;
         isRefSelected = true;
         // Focusing selects all the text. OnInputSelectWhileFocused turns this off so a second
         // click places the caret instead.
@@ -429,6 +429,7 @@ public class PropertiesScript : MonoBehaviour
             return;
 
         bool hasContent = !string.IsNullOrWhiteSpace(ILInputField.text);
+        editStartIL = ILInputField.text;
 
         if (!hasContent && cmproperties != null)
         {
@@ -448,7 +449,6 @@ public class PropertiesScript : MonoBehaviour
         }
 
         desiredActiveField = ILInputField;
-        editStartIL = ILInputField.text;
         isILSelected = true;
         ILInputField.onFocusSelectAll = true;
 
@@ -1870,6 +1870,8 @@ public class PropertiesScript : MonoBehaviour
             textscript.SendInputField(to, rect);
         }
 
+        // The deselect handler skipped during the hop would bring back the destination's image.
+        StartCoroutine(EnableImageAfterDelay(to, 0.5f));
         switchingInputField = false;
     }
 

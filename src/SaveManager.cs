@@ -692,11 +692,6 @@ public class SaveManager : MonoBehaviour
             return;
         }
 
-        // The recent list is updated before the write, so it gains the entry even if the write
-        // below fails.
-        if (app.recentDrawingManager != null && !string.IsNullOrEmpty(filePath) && app.recentDrawingManager.LogParent != null)
-            app.recentDrawingManager.AddRecentDrawing(fileName, filePath);
-
         try
         {
             // The JSON is AES-encrypted with the key and IV from the fields, then Base64-encoded
@@ -707,6 +702,9 @@ public class SaveManager : MonoBehaviour
             Encoding.UTF8.GetBytes(keyString),
             Encoding.UTF8.GetBytes(ivString)));
             File.WriteAllText(filePath, encryptedData);
+            // The recent list gets the file once it is written.
+            if (app.recentDrawingManager != null && !string.IsNullOrEmpty(filePath) && app.recentDrawingManager.LogParent != null)
+                app.recentDrawingManager.AddRecentDrawing(fileName, filePath);
             if (display)
             {
                 UnityEngine.Debug.Log("Save File Path: " + filePath);
@@ -720,6 +718,8 @@ public class SaveManager : MonoBehaviour
         catch (Exception e)
         {
             UnityEngine.Debug.LogError("Error saving file: " + e.Message);
+            if (display)
+                app.prompt.SendPrompt($"Unable To Save '{fileName}': {e.Message}");
         }
     }
 

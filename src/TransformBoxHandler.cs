@@ -171,11 +171,9 @@ public class TransformBoxHandler : MonoBehaviour
         grid = FindFirstObjectByType<GridManager>();
         pan = FindFirstObjectByType<PanScript>();
 
-        insertedImage = targetRect.GetComponentInParent<InsertedImageScript>();
-
-
         // Auto-set targetRect if not assigned in the inspector
         if (!targetRect) { targetRect = this.rect; }
+        insertedImage = targetRect.GetComponentInParent<InsertedImageScript>();
         aco = this.targetRect.GetComponentInParent<AcoScript>();
         chamber = this.targetRect.GetComponentInParent<ChamberProperties>();
         textBox = targetRect.GetComponentInParent<TextBoxScript>();
@@ -624,7 +622,7 @@ public class TransformBoxHandler : MonoBehaviour
         {
             targetRect.rotation = Quaternion.Euler(0f, 0f, targetAngle);
             AcoScript _aco = targetRect.GetComponent<AcoScript>();
-            if (_aco != null)
+            if (_aco != null && _aco.Point != null)
             {
                 // The channel's point is turned back to identity each frame, so only the channel
                 // body rotates.
@@ -652,7 +650,7 @@ public class TransformBoxHandler : MonoBehaviour
         cursor.RotateCursor(MouseAngle() - 90);
 
         // Update the prompt for Shift
-        if (Input.GetKeyDown(KeyCode.LeftShift))
+        if (Input.GetKeyDown(KeyCode.LeftShift) && app.helpText != null)
             app.helpText.HighlightPrompt(app.helpText.Shift);
 
         // Update prompt text with angle
@@ -683,7 +681,7 @@ public class TransformBoxHandler : MonoBehaviour
             chamber.PopulateOverlays();
         }
 
-        if (objectType == ObjectType.Aco && aco != null)
+        if (objectType == ObjectType.Aco && aco != null && aco.Point != null)
         {
             aco.Point.Drop();
             aco.Point.PopulateOverlays();
@@ -710,7 +708,7 @@ public class TransformBoxHandler : MonoBehaviour
         
         // ----- record for AcoScript -----
         if (Mathf.Abs(newAngle - savedAngle) > 0.01f &&
-            aco != null &&
+            aco != null && aco.Point != null &&
             ActionManager.Instance != null)
         {
             var payload = new ActionManager.RotatePayload

@@ -153,6 +153,13 @@ public class ChamberTests
         Assert.Equal("BC", string.Concat(Assert.Single(Pipes).dots.Select(d => d.code)));
         Undo();
         Assert.Equal(2, Pipes.Length);
+        // With its run listing P2 before P1, B merges with the flow all the same: A to C.
+        string swapped = PlayerHarness.TempFile("swapped.json");
+        System.IO.File.WriteAllText(swapped, System.IO.File.ReadAllText(PlayerHarness.Fixture("drawing.json")).Replace("[\"P1\",\"P2\"]", "[\"P2\",\"P1\"]"));
+        PlayerHarness.OpenFixture(swapped);
+        Click(At(Ch("B")));
+        Key("Delete");
+        Assert.Equal("AC", string.Concat(Assert.Single(Pipes).dots.Select(d => d.code)));
     }
 
     [Fact]
@@ -356,6 +363,19 @@ public class ChamberTests
         Click(At(label.RefInputField));
         Key("Tab");
         Assert.True(label.ILInputField.isFocused);
+
+        // An edit of a field that undo emptied starts from the empty text.
+        Click(At(label.RefInputField));
+        Commands.Run("type \b\b\b");
+        foreach (string text in new[] { "X", "Y" })
+        {
+            Click(new Vector3(900, 300)); // ends the edit
+            Click(At(label.RefInputField));
+            Commands.Run("type " + text);
+            Click(new Vector3(900, 300));
+            Undo();
+        }
+        Assert.Equal("", label.RefInputField.text);
     }
 
     [Fact]

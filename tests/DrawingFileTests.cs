@@ -152,6 +152,11 @@ public class DrawingFileTests : IDisposable
         PlayerHarness.Answer(PlayerHarness.TempFile("Renamed"));
         Commands.Run("key LeftControl S");
         Assert.Equal("Renamed", (string)Decrypt(PlayerHarness.TempFile("Renamed.drainage"))["Drawinging"][0]["filename"]);
+
+        // A write that fails says so, and the recent list does not get the file.
+        SaveAs(PlayerHarness.TempFile("missing/Lost"));
+        Assert.Contains(log, l => l.StartsWith("[Prompt] Unable To Save 'Lost'"));
+        Assert.DoesNotContain("Lost", File.ReadAllText(Path.Combine(Application.persistentDataPath, RecentDrawingManager.RecentFileName)));
     }
 
     [Fact]

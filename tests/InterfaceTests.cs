@@ -231,6 +231,7 @@ public class InterfaceTests
             Assert.Equal(new Vector3(910, 311, 0), world.position);
             cursor.HideVisual();
             Assert.True(cursor.currentMode == Mode.Dimension && Cursor.visible);
+            Assert.Equal((new Vector2(0.5f, 0f), new Vector2(140, 140)), (world.pivot, world.sizeDelta)); // the grid cursor's own
         }
         cursor.RotateCursor(30f);
         Assert.Equal(30f, world.eulerAngles.z, 2);
