@@ -122,18 +122,8 @@ public class CursorManager : MonoBehaviour
         gridCursorActive = true;
         currentMode = mode;
 
-        worldCursor.sizeDelta = gridCursorSize;
         worldCursor.rotation = Quaternion.identity;
-        if (mode == Mode.Dimension)
-        {
-            // The Dimension cursor pivots at its bottom centre, so the grid point sits under the
-            // sprite's lower edge.
-            worldCursor.pivot = new Vector2(0.5f, 0f);
-        }
-        else
-        {
-            worldCursor.pivot = defaultPivot;
-        }
+        ApplyGridCursorLayout(mode);
         if (!worldCursor.gameObject.activeSelf)
             worldCursor.gameObject.SetActive(true);
 
@@ -144,17 +134,6 @@ public class CursorManager : MonoBehaviour
             Vector3 pos = grid.GetMouseWorldPos(modeFollow == FollowMode.Unsnapped, true);
             pos.z = 0;
             worldCursor.position = pos;
-        }
-
-        // With autoScale off, MouseScaler is disabled and the cursor is pinned at 0.2 scale. When
-        // there is no MouseScaler, the scale is left unchanged.
-        var scaler = worldCursor.GetComponent<MouseScaler>();
-        if (scaler != null)
-        {
-            scaler.enabled = autoScale;
-
-            if (!autoScale)
-                worldCursor.localScale = new Vector3(0.2f, 0.2f, 0.2f);
         }
 
         // Mode.None keeps the world cursor object active but draws no sprite.
@@ -170,6 +149,35 @@ public class CursorManager : MonoBehaviour
         }
 
         ApplyCursorVisibility(!showMouseCursor);
+    }
+
+    /// <summary>
+    /// The grid cursor's own size, pivot and scaling, as SetGridCursor stored them.
+    /// </summary>
+    void ApplyGridCursorLayout(Mode mode)
+    {
+        worldCursor.sizeDelta = gridCursorSize;
+        if (mode == Mode.Dimension)
+        {
+            // The Dimension cursor pivots at its bottom centre, so the grid point sits under the
+            // sprite's lower edge.
+            worldCursor.pivot = new Vector2(0.5f, 0f);
+        }
+        else
+        {
+            worldCursor.pivot = defaultPivot;
+        }
+
+        // With autoScale off, MouseScaler is disabled and the cursor is pinned at 0.2 scale. When
+        // there is no MouseScaler, the scale is left unchanged.
+        var scaler = worldCursor.GetComponent<MouseScaler>();
+        if (scaler != null)
+        {
+            scaler.enabled = gridAutoScale;
+
+            if (!gridAutoScale)
+                worldCursor.localScale = new Vector3(0.2f, 0.2f, 0.2f);
+        }
     }
 
     public void ClearGridCursor()
@@ -242,19 +250,11 @@ public class CursorManager : MonoBehaviour
 
         worldCursor.gameObject.SetActive(gridCursorActive);
 
-        // The grid cursor gets back its own pivot, size and scaling; otherwise the centre pivot.
-        worldCursor.pivot = gridCursorActive && currentMode == Mode.Dimension ? new Vector2(0.5f, 0f) : defaultPivot;
+        // The grid cursor gets back its own size, pivot and scaling; otherwise the centre pivot.
         if (gridCursorActive)
-        {
-            worldCursor.sizeDelta = gridCursorSize;
-            var scaler = worldCursor.GetComponent<MouseScaler>();
-            if (scaler != null)
-            {
-                scaler.enabled = gridAutoScale;
-                if (!gridAutoScale)
-                    worldCursor.localScale = new Vector3(0.2f, 0.2f, 0.2f);
-            }
-        }
+            ApplyGridCursorLayout(currentMode);
+        else
+            worldCursor.pivot = defaultPivot;
 
         // 🔥 IMPORTANT: clean rotation leaking
         worldCursor.rotation = Quaternion.identity;
