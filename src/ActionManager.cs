@@ -1231,8 +1231,7 @@ public class ActionManager : MonoBehaviour
         if (lineCtrl.dots.Count < 2)
         {
             // Store its snapshot for redo (so we can recreate it later)
-            string restoredLineJson = SaveBuildManager.Instance.SaveLineToJson(lineCtrl);
-            payload.restoredLineJson = restoredLineJson;
+            payload.restoredLineJson = SaveBuildManager.Instance.SaveLineToJson(lineCtrl);
 
             // Destroy it
             Destroy(lineCtrl.gameObject);
