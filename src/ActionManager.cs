@@ -1194,11 +1194,11 @@ public class ActionManager : MonoBehaviour
                 lc.dots[i].index = i;
         }
         
-        // Build the actual helper Line2D limb first.
+        // Build the actual helper LineRenderer limb first.
         lc.RebuildGeometryNow(false, false);
 
         // Then place blind helper points using positions/bridges stored in ChamberProperties,
-        // not from the now-empty Line2D geometry.
+        // not from the now-empty LineRenderer geometry.
         if (!lc.blindline)
             lc.RestoreBlindPointVisualPositions();
 
