@@ -3716,15 +3716,15 @@ public class ChamberProperties : MonoBehaviour
         }
 
         prevRunAwareEdit.newDotJson = newJson;
-        string objtag = this.gameObject.tag;
+        string objectTag = this.gameObject.tag;
 
         var dotInfo = JsonUtility.FromJson<DotInfo>(newJson);
         if (dotInfo != null && !string.IsNullOrEmpty(dotInfo.objTag))
         {
-            objtag = dotInfo.objTag;
+            objectTag = dotInfo.objTag;
         }
 
-        ActionManager.Instance.AddAction(label,ActionManager.ActionType.Edit,JsonUtility.ToJson(prevRunAwareEdit),objtag, null);
+        ActionManager.Instance.AddAction(label,ActionManager.ActionType.Edit,JsonUtility.ToJson(prevRunAwareEdit),objectTag, null);
 
         prevRunAwareEdit = null;
 
@@ -3762,13 +3762,13 @@ public class ChamberProperties : MonoBehaviour
             SetDrainHighlight(false);
         }
 
-        string oldJson = SaveBuildManager.Instance.SaveDotToJson(this.gameObject);
+        string dotJson = SaveBuildManager.Instance.SaveDotToJson(this.gameObject);
         if (wasSelected)
         {
             SetDrainHighlight(true);
             wasSelected = false;
         }
-        return oldJson;
+        return dotJson;
     }
 
     /// <summary>
