@@ -1856,10 +1856,8 @@ public class ChamberProperties : MonoBehaviour
         rectTransform.pivot = new Vector2(0.5f, 0.5f);
         float currentScale = rectTransform.localScale.x;
         
-        float unitsPerMeter = 14.4f;
-
-        float desiredWidthGameUnits = (sizeMM.x / 1000f) * unitsPerMeter / currentScale;
-        float desiredHeightGameUnits = (sizeMM.y / 1000f) * unitsPerMeter / currentScale;
+        float desiredWidthGameUnits = (sizeMM.x / 1000f) * UnitsPerMeter / currentScale;
+        float desiredHeightGameUnits = (sizeMM.y / 1000f) * UnitsPerMeter / currentScale;
 
         rectTransform.sizeDelta = new Vector2(desiredWidthGameUnits, desiredHeightGameUnits);
 
@@ -1895,10 +1893,8 @@ public class ChamberProperties : MonoBehaviour
         RectTransform acoRect = GetAcoRootRect();
         if (acoRect == null) return;
 
-        float unitsPerMeter = 14.4f;
-
-        float desiredWidth = (sizeMM.x / 1000f) * unitsPerMeter;
-        float desiredHeight = (sizeMM.y / 1000f) * unitsPerMeter;
+        float desiredWidth = (sizeMM.x / 1000f) * UnitsPerMeter;
+        float desiredHeight = (sizeMM.y / 1000f) * UnitsPerMeter;
 
         acoRect.sizeDelta = new Vector2(desiredWidth, desiredHeight);
     }
@@ -1923,8 +1919,8 @@ public class ChamberProperties : MonoBehaviour
         if (acoRect == null) return;
 
 
-        float widthMM = (acoRect.sizeDelta.x / 14.4f) * 1000f;
-        float heightMM = (acoRect.sizeDelta.y / 14.4f) * 1000f;
+        float widthMM = (acoRect.sizeDelta.x / UnitsPerMeter) * 1000f;
+        float heightMM = (acoRect.sizeDelta.y / UnitsPerMeter) * 1000f;
 
         chamberSize = new Vector2(widthMM, heightMM);
     }
@@ -1938,8 +1934,8 @@ public class ChamberProperties : MonoBehaviour
         if (rect == null) return;
 
         float scale = rect.localScale.x;
-        float widthMM = (rect.sizeDelta.x * scale / 14.4f) * 1000f;
-        float heightMM = (rect.sizeDelta.y * scale / 14.4f) * 1000f;
+        float widthMM = (rect.sizeDelta.x * scale / UnitsPerMeter) * 1000f;
+        float heightMM = (rect.sizeDelta.y * scale / UnitsPerMeter) * 1000f;
 
         chamberSize = new Vector2(widthMM, heightMM);
     }
