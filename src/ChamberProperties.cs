@@ -2896,9 +2896,9 @@ public class ChamberProperties : MonoBehaviour
     public void ApplyGlobalReferenceTextPresetIfEmpty()
     {
         bool referenceEmpty = ReferenceInputField == null || string.IsNullOrWhiteSpace(ReferenceInputField.text);
-        bool intermediateEmpty = ILInputField == null || string.IsNullOrWhiteSpace(ILInputField.text);
+        bool ilEmpty = ILInputField == null || string.IsNullOrWhiteSpace(ILInputField.text);
 
-        if (!referenceEmpty || !intermediateEmpty)
+        if (!referenceEmpty || !ilEmpty)
             return;
 
         ApplyGlobalReferenceTextPreset();
@@ -2914,11 +2914,11 @@ public class ChamberProperties : MonoBehaviour
             return;
 
         var settings = app.globalTextEditor;
-        float depthFontSize = settings.GetGlobalFontSize() * 10f;
-        float intermediateFontSize = depthFontSize * DepthFontScale;
+        float referenceFontSize = settings.GetGlobalFontSize() * 10f;
+        float ilFontSize = referenceFontSize * DepthFontScale;
 
-        ApplyTextStyleToInput(ReferenceInputField, settings, depthFontSize);
-        ApplyTextStyleToInput(ILInputField, settings, intermediateFontSize);
+        ApplyTextStyleToInput(ReferenceInputField, settings, referenceFontSize);
+        ApplyTextStyleToInput(ILInputField, settings, ilFontSize);
 
         ApplyReferenceHighlight(
             settings.GlobalIsHighlight,
