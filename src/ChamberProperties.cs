@@ -1506,7 +1506,7 @@ public class ChamberProperties : MonoBehaviour
 
         float centerX = (minX + maxX) * 0.5f;
 
-        bool onPipeOrCompactNode =
+        bool onChannelOrAco =
             drainStyle == DrainStyle.Channel ||
             GetComponentInParent<AcoScript>() != null;
 
@@ -1515,10 +1515,10 @@ public class ChamberProperties : MonoBehaviour
             drainStyle == DrainStyle.Point ||
             isBend ||
             ChamberBlind ||
-            onPipeOrCompactNode;
+            onChannelOrAco;
 
         float worldGap =
-            onPipeOrCompactNode ? 10f :
+            onChannelOrAco ? 10f :
             compact ? 2.5f :
             5f;
 
@@ -2346,7 +2346,7 @@ public class ChamberProperties : MonoBehaviour
             dotInfo.lineRunTypes.Clear();
         }
 
-        List<lineController> combinedLinesToRemove = new List<lineController>();
+        List<lineController> linesToRemove = new List<lineController>();
 
         //delete Lines
         foreach (var line in new List<lineController>(LineControllers))
@@ -2359,7 +2359,7 @@ public class ChamberProperties : MonoBehaviour
             {
                 if (line.blindline)
                 {
-                    combinedLinesToRemove.Add(line);
+                    linesToRemove.Add(line);
                 }
                 else
                 {
@@ -2371,15 +2371,15 @@ public class ChamberProperties : MonoBehaviour
 
             if (line.blindline)
             {
-                combinedLinesToRemove.Add(line);
+                linesToRemove.Add(line);
                 continue;
             }
 
-            combinedLinesToRemove.Add(line);
+            linesToRemove.Add(line);
         }
 
 
-        foreach (var line in combinedLinesToRemove)
+        foreach (var line in linesToRemove)
         {
             if (line == null) continue;
 
