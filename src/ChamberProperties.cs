@@ -1047,7 +1047,7 @@ public class ChamberProperties : MonoBehaviour
 
 
             app.panScript.InteractingObj = gameObject;
-            handleEditConnectionsDrag();
+            BeginEditConnectionDrag();
 
 
         }
@@ -1289,7 +1289,7 @@ public class ChamberProperties : MonoBehaviour
     /// Stores the offset between the chamber and the mouse in the area's local space, so the
     /// chamber does not jump to the cursor when the drag starts.
     /// </summary>
-    private void handleEditConnectionsDrag()
+    private void BeginEditConnectionDrag()
     {
         if (app.chamberPropertiesManager.CurrentChamber == null)
         {
