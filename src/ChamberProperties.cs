@@ -1207,8 +1207,7 @@ public class ChamberProperties : MonoBehaviour
 
             if (payload.objectCodes.Count > 0)
             {
-                string json = JsonUtility.ToJson(payload);
-                ActionManager.Instance.AddAction("Move Chamber(s)", ActionManager.ActionType.Move, json, "Chamber", null);
+                ActionManager.Instance.AddAction("Move Chamber(s)", ActionManager.ActionType.Move, JsonUtility.ToJson(payload), "Chamber", null);
 
                 if (app?.saveManager != null)
                 {
@@ -1652,16 +1651,14 @@ public class ChamberProperties : MonoBehaviour
     {
         string hex = ColorUtility.ToHtmlStringRGB(ReferenceInputField.textComponent.color);
 
-        string fullhex = "#" + hex;
-        return fullhex;
+        return "#" + hex;
     }
 
     public string GetILColourAsHex()
     {
         string hex = ColorUtility.ToHtmlStringRGB(ILInputField.textComponent.color);
 
-        string fullhex = "#" + hex;
-        return fullhex;
+        return "#" + hex;
     }
 
     public void SetRefColourFromHex(string hexcode)
@@ -1726,8 +1723,7 @@ public class ChamberProperties : MonoBehaviour
     public string GethighlightColAsHex()
     {
         string hex = ColorUtility.ToHtmlStringRGB(TextSelected.gameObject.GetComponent<Image>().color);
-        string fullhex = "#" + hex;
-        return fullhex;
+        return "#" + hex;
     }
 
     public float GetHighlightColOpacity()
@@ -1801,8 +1797,7 @@ public class ChamberProperties : MonoBehaviour
             // An Aco keeps its own sprite, so only its renderer mode changes.
             if (ChamberImage != null && !isAco)
             {
-                Sprite newSprite = app.chamberStyleManager.GetSpriteForStyle(config.drainStyle);
-                ChamberImage.sprite = newSprite;
+                ChamberImage.sprite = app.chamberStyleManager.GetSpriteForStyle(config.drainStyle);
             }
         }
 
