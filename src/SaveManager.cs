@@ -64,7 +64,7 @@ public class SaveManager : MonoBehaviour
 
     [Header("Drains")] public GameObject AcoPrefab;
 
-    //Encyption Key
+    //Encryption Key
     [Header("Encryption (32-char key, 16-char IV)")] [SerializeField]
     private string keyString = "0123456789ABCDEF0123456789ABCDEF"; // 32 chars
 
@@ -914,13 +914,13 @@ public class SaveManager : MonoBehaviour
     }
 
     //Active runs will have an associated base position last used. It's used as a reference point for all lines 
-    // Create drainage runs if required... (mostly usefull when loading old drawings / files that were created on a previous version)
+    // Create drainage runs if required... (mostly useful when loading old drawings / files that were created on a previous version)
     private Vector3 GetRunBasePosition(
     RunInfo runInfo,
     Dictionary<string, LineInfo> lineInfoByCode,
     Dictionary<string, ChamberProperties> dotMap)
     {
-        // Basizally traverse the line and retrieve the position of the first downstream dot - this is the base position for each associated run and line.
+        // Basically traverse the line and retrieve the position of the first downstream dot - this is the base position for each associated run and line.
         if (runInfo.lineCodes == null || runInfo.lineCodes.Count == 0)
             return Vector3.zero;
 
@@ -949,7 +949,7 @@ public class SaveManager : MonoBehaviour
         return firstDot.transform.position;
     }
 
-    // Compute drawings drainage run data (for backward compatability with legacy drawings)
+    // Compute drawings drainage run data (for backward compatibility with legacy drawings)
     private void ComputeRunListDataFromLineChains(
     List<DotInfo> dotList,
     List<LineInfo> lineList,
@@ -1541,7 +1541,7 @@ public class SaveManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Set imahe settings, scale, and rotation
+    /// Set image settings, scale, and rotation
     /// </summary>
     /// <param name="ImageScale"></param>
     /// <param name="ImageRotation"></param>
@@ -1698,7 +1698,7 @@ public class SaveManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Used to save GoogleMap data as bitmap/imge file...
+    /// Used to save GoogleMap data as bitmap/image file...
     /// </summary>
     /// <param name="rawImage"></param>
     /// <returns></returns>
@@ -2118,7 +2118,7 @@ public class SaveManager : MonoBehaviour
             yield break;
         }
 
-        // --- Sync: decrypt + JSON parse with a yieldgap between (both are fast but
+        // --- Sync: decrypt + JSON parse with a yield between (both are fast but
         //     together can block on large inline-image files) ---
         ProgressPrompt.SafeUpdate(0.25f, "Decrypting data...");
         yield return null;
@@ -2531,7 +2531,7 @@ public class SaveManager : MonoBehaviour
     }
 
     /// <summary>
-    /// small sheets load on the same frame - therefore small sheets dont lag as muchas big ones...
+    /// small sheets load on the same frame - therefore small sheets dont lag as much as big ones...
     /// </summary>
     /// <param name="DotListData"></param>
     /// <param name="LineListData"></param>
