@@ -348,9 +348,9 @@ public class SaveManager : MonoBehaviour
             if (asset.gameObject.activeSelf)
             {
                 ShapeScript sc = asset.gameObject.GetComponent<ShapeScript>();
-                AssetInfo da = new AssetInfo(asset.GetComponent<Image>().sprite.name, asset.gameObject.transform.localPosition,
+                AssetInfo data = new AssetInfo(asset.GetComponent<Image>().sprite.name, asset.gameObject.transform.localPosition,
                 (Vector3)asset.GetComponent<RectTransform>().sizeDelta, asset.transform.rotation.eulerAngles, false, sc.code, sc.sortingOrder);
-                AssetListData.Add(da);
+                AssetListData.Add(data);
             }
         }
 
@@ -522,13 +522,13 @@ public class SaveManager : MonoBehaviour
         {
             if (text.gameObject.activeSelf)
             {
-                TextBoxScript table = text.GetComponent<TextBoxScript>();
+                TextBoxScript textBox = text.GetComponent<TextBoxScript>();
 
-                TextBoxInfo data = new TextBoxInfo(table.code, table.TextBoxField.text,
+                TextBoxInfo data = new TextBoxInfo(textBox.code, textBox.TextBoxField.text,
                 text.gameObject.transform.localPosition,
                 (Vector3)text.gameObject.GetComponent<RectTransform>().sizeDelta, text.gameObject.transform.rotation.eulerAngles,
-                table.HasBold(), table.HasItalic(), table.HasUnderline(), table.HasHighlight(), table.GetHighlightColasHex(),
-                table.TextBoxField.gameObject.GetComponent<Image>().color.a, table.GetHexColor(), table.GetTextAlpha(), table.GetFontSize());
+                textBox.HasBold(), textBox.HasItalic(), textBox.HasUnderline(), textBox.HasHighlight(), textBox.GetHighlightColasHex(),
+                textBox.TextBoxField.gameObject.GetComponent<Image>().color.a, textBox.GetHexColor(), textBox.GetTextAlpha(), textBox.GetFontSize());
                 TextBoxListData.Add(data);
             }
         }
@@ -664,7 +664,7 @@ public class SaveManager : MonoBehaviour
             legendSaveData = app.legendScript.ExportLegendData();
         }
 
-        Serializablelist slis = new Serializablelist
+        Serializablelist serializableList = new Serializablelist
         {
             saveVersion = app.updateManager.GetCurrentVersion(),
             Dots = DotListData,
@@ -685,7 +685,7 @@ public class SaveManager : MonoBehaviour
             return;
         }
 
-        string serializedData = UnityEngine.JsonUtility.ToJson(slis, true);
+        string serializedData = UnityEngine.JsonUtility.ToJson(serializableList, true);
         if (string.IsNullOrEmpty(serializedData))
         {
             UnityEngine.Debug.LogWarning("Serialized data is empty.");
