@@ -1637,47 +1637,47 @@ public class SaveManager : MonoBehaviour
             // Each toggle's first child is shown when the setting is off and its second when on.
             if (!gridStatus)
             {
-                GameObject onState = app.gridController.GridShowToggle.transform.GetChild(0).gameObject;
-                GameObject OffState = app.gridController.GridShowToggle.transform.GetChild(1).gameObject;
-                onState.SetActive(true);
-                OffState.SetActive(false);
+                GameObject offState = app.gridController.GridShowToggle.transform.GetChild(0).gameObject;
+                GameObject onState = app.gridController.GridShowToggle.transform.GetChild(1).gameObject;
+                offState.SetActive(true);
+                onState.SetActive(false);
             }
             else
             {
-                GameObject onState = app.gridController.GridShowToggle.transform.GetChild(0).gameObject;
-                GameObject OffState = app.gridController.GridShowToggle.transform.GetChild(1).gameObject;
-                onState.SetActive(false);
-                OffState.SetActive(true);
+                GameObject offState = app.gridController.GridShowToggle.transform.GetChild(0).gameObject;
+                GameObject onState = app.gridController.GridShowToggle.transform.GetChild(1).gameObject;
+                offState.SetActive(false);
+                onState.SetActive(true);
             }
 
             if (!gridSnap)
             {
-                GameObject onState = app.gridController.GridsnapToggle.transform.GetChild(0).gameObject;
-                GameObject OffState = app.gridController.GridsnapToggle.transform.GetChild(1).gameObject;
-                onState.SetActive(true);
-                OffState.SetActive(false);
+                GameObject offState = app.gridController.GridsnapToggle.transform.GetChild(0).gameObject;
+                GameObject onState = app.gridController.GridsnapToggle.transform.GetChild(1).gameObject;
+                offState.SetActive(true);
+                onState.SetActive(false);
             }
             else
             {
-                GameObject onState = app.gridController.GridsnapToggle.transform.GetChild(0).gameObject;
-                GameObject OffState = app.gridController.GridsnapToggle.transform.GetChild(1).gameObject;
-                onState.SetActive(false);
-                OffState.SetActive(true);
+                GameObject offState = app.gridController.GridsnapToggle.transform.GetChild(0).gameObject;
+                GameObject onState = app.gridController.GridsnapToggle.transform.GetChild(1).gameObject;
+                offState.SetActive(false);
+                onState.SetActive(true);
             }
 
             if (!guideLines)
             {
-                GameObject onState = app.gridController.GridGuideToggle.transform.GetChild(0).gameObject;
-                GameObject OffState = app.gridController.GridGuideToggle.transform.GetChild(1).gameObject;
-                onState.SetActive(true);
-                OffState.SetActive(false);
+                GameObject offState = app.gridController.GridGuideToggle.transform.GetChild(0).gameObject;
+                GameObject onState = app.gridController.GridGuideToggle.transform.GetChild(1).gameObject;
+                offState.SetActive(true);
+                onState.SetActive(false);
             }
             else
             {
-                GameObject onState = app.gridController.GridGuideToggle.transform.GetChild(0).gameObject;
-                GameObject OffState = app.gridController.GridGuideToggle.transform.GetChild(1).gameObject;
-                onState.SetActive(false);
-                OffState.SetActive(true);
+                GameObject offState = app.gridController.GridGuideToggle.transform.GetChild(0).gameObject;
+                GameObject onState = app.gridController.GridGuideToggle.transform.GetChild(1).gameObject;
+                offState.SetActive(false);
+                onState.SetActive(true);
             }
 
             app.gridManager.LoadSettings();
