@@ -349,7 +349,7 @@ public class SaveManager : MonoBehaviour
             {
                 ShapeScript sc = asset.gameObject.GetComponent<ShapeScript>();
                 AssetInfo data = new AssetInfo(asset.GetComponent<Image>().sprite.name, asset.gameObject.transform.localPosition,
-                (Vector3)asset.GetComponent<RectTransform>().sizeDelta, asset.transform.rotation.eulerAngles, false, sc.code, sc.sortingOrder);
+                asset.GetComponent<RectTransform>().sizeDelta, asset.transform.rotation.eulerAngles, false, sc.code, sc.sortingOrder);
                 AssetListData.Add(data);
             }
         }
@@ -374,7 +374,7 @@ public class SaveManager : MonoBehaviour
             AssetInfo data = new AssetInfo(
                 item.gameObject.name,
                 item.transform.localPosition,
-                (Vector3)item.GetComponent<RectTransform>().sizeDelta,
+                item.GetComponent<RectTransform>().sizeDelta,
                 item.transform.rotation.eulerAngles,
                 hasEnclosure,
                 road.code,
@@ -446,7 +446,7 @@ public class SaveManager : MonoBehaviour
 
                 ShapeInfo data = new ShapeInfo(ss.code, ss.getShapeID(), ss.sortingOrder, square.gameObject.name,
                 square.gameObject.transform.localPosition,
-                (Vector3)square.gameObject.GetComponent<RectTransform>().sizeDelta, square.gameObject.transform.rotation.eulerAngles,
+                square.gameObject.GetComponent<RectTransform>().sizeDelta, square.gameObject.transform.rotation.eulerAngles,
                 ss.IsOutLine(), ss.GetOutLineColourAsHex(), ss.GetOutLineOpacity(), ss.GetOutlineThickness(), ss.GetInfilColourAsHex(), ss.GetInfilOpacity());
                 SquareListData.Add(data);
             }
@@ -462,7 +462,7 @@ public class SaveManager : MonoBehaviour
                 ShapeScript cs = circle.GetComponent<ShapeScript>();
                 ShapeInfo data = new ShapeInfo(cs.code, cs.getShapeID(), cs.sortingOrder, circle.gameObject.name,
                 circle.gameObject.transform.localPosition,
-                (Vector3)circle.gameObject.GetComponent<RectTransform>().sizeDelta, circle.gameObject.transform.rotation.eulerAngles,
+                circle.gameObject.GetComponent<RectTransform>().sizeDelta, circle.gameObject.transform.rotation.eulerAngles,
                 cs.IsOutLine(), cs.GetOutLineColourAsHex(), cs.GetOutLineOpacity(), cs.GetOutlineThickness(), cs.GetInfilColourAsHex(), cs.GetInfilOpacity());
                 CircleListData.Add(data);
             }
@@ -526,7 +526,7 @@ public class SaveManager : MonoBehaviour
 
                 TextBoxInfo data = new TextBoxInfo(textBox.code, textBox.TextBoxField.text,
                 text.gameObject.transform.localPosition,
-                (Vector3)text.gameObject.GetComponent<RectTransform>().sizeDelta, text.gameObject.transform.rotation.eulerAngles,
+                text.gameObject.GetComponent<RectTransform>().sizeDelta, text.gameObject.transform.rotation.eulerAngles,
                 textBox.HasBold(), textBox.HasItalic(), textBox.HasUnderline(), textBox.HasHighlight(), textBox.GetHighlightColasHex(),
                 textBox.TextBoxField.gameObject.GetComponent<Image>().color.a, textBox.GetHexColor(), textBox.GetTextAlpha(), textBox.GetFontSize());
                 TextBoxListData.Add(data);
