@@ -627,8 +627,7 @@ public class SaveManager : MonoBehaviour
                 ? script.ContentText.placeholder.GetComponent<TextMeshProUGUI>().text
                 : script.ContentText.text;
             
-            BlockData blockScript = new BlockData(headerText, contentText);
-            TitleBlockData.Add(blockScript);
+            TitleBlockData.Add(new BlockData(headerText, contentText));
         }
 
         // enviroInfoList always holds one entry by this point, so this condition is never true.
@@ -846,8 +845,7 @@ public class SaveManager : MonoBehaviour
                     app.prompt.SendPrompt("No Internet Connection! Loading Google Map Data as image...", false);
                     app.prompt.SendPrompt("Please reconnect to internet to make changes to map!", false);
 
-                    Texture2D loadedTexture = LoadTextureFromBase64(overlayImgString);
-                    app.googleMapScript.Display.texture = loadedTexture;
+                    app.googleMapScript.Display.texture = LoadTextureFromBase64(overlayImgString);
                     app.overlayManager.SetOverlayViewer(app.googleMapScript.GetMapAsTexture());
                     app.mapManager.SetReconnectButton();
                 }
@@ -1690,8 +1688,7 @@ public class SaveManager : MonoBehaviour
         UnityEngine.Debug.Log("Saving Image!");
         if (texture != null && texture is Texture2D image)
         {
-            byte[] imageBytes = image.EncodeToPNG();
-            return Convert.ToBase64String(imageBytes);
+            return Convert.ToBase64String(image.EncodeToPNG());
         }
 
         return null;
@@ -2520,8 +2517,7 @@ public class SaveManager : MonoBehaviour
 
             for (int i = 0; i < lc.dots.Count; i++)
             {
-                Vector3 pos = GetLoadedLineDotPosition(lc.dots[i], lc);
-                lc.lineRenderer.SetPosition(i, pos);
+                lc.lineRenderer.SetPosition(i, GetLoadedLineDotPosition(lc.dots[i], lc));
             }
         }
 
@@ -2647,8 +2643,7 @@ public class SaveManager : MonoBehaviour
             lc.lineRenderer.positionCount = lc.dots.Count;
             for (int i = 0; i < lc.dots.Count; i++)
             {
-                Vector3 pos = GetLoadedLineDotPosition(lc.dots[i], lc);
-                lc.lineRenderer.SetPosition(i, pos);
+                lc.lineRenderer.SetPosition(i, GetLoadedLineDotPosition(lc.dots[i], lc));
             }
         }
     }
