@@ -1750,8 +1750,8 @@ public class PropertiesScript : MonoBehaviour
                 var rt = cmproperties.GetComponent<RectTransform>();
                 if (rt != null) exclude.Add(rt);
 
-                var rectEng = target.GetComponent<RectTransform>();
-                textscript.SendInputField(target, rectEng, exclude);
+                var targetRect = target.GetComponent<RectTransform>();
+                textscript.SendInputField(target, targetRect, exclude);
 
                 if (helperTextScript != null && !cmproperties.isdragging)
                 {
