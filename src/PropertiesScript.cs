@@ -1138,8 +1138,8 @@ public class PropertiesScript : MonoBehaviour
         bool isRef = input == RefInputField;
         TMP_Text text = input.textComponent;
 
-        FontStyles fs = text.fontStyle;
-        float fs_size = text.fontSize;
+        FontStyles styles = text.fontStyle;
+        float size = text.fontSize;
         Color col = text.color;
         Color highlightCol = highlightImg.color;
         bool highlightEnabled = highlightImg.enabled;
@@ -1154,8 +1154,8 @@ public class PropertiesScript : MonoBehaviour
         bool prevHighlightEnabledLocal = prevHighlightEnabled;
 
         bool changed =
-            prevStyles != fs ||
-            Mathf.Abs(prevSize - fs_size) > Mathf.Epsilon ||
+            prevStyles != styles ||
+            Mathf.Abs(prevSize - size) > Mathf.Epsilon ||
             prevColor != col ||
             prevHighlightCol != highlightCol ||
             prevHighlightEnabledLocal != highlightEnabled;
@@ -1168,10 +1168,10 @@ public class PropertiesScript : MonoBehaviour
             fieldType = isRef ? "Reference" : "IL",
 
             prevFontStyles = prevStyles,
-            newFontStyles = fs,
+            newFontStyles = styles,
 
             prevFontSize = prevSize,
-            newFontSize = fs_size,
+            newFontSize = size,
 
             prevFontColor = prevColor,
             newFontColor = col,
@@ -1193,14 +1193,14 @@ public class PropertiesScript : MonoBehaviour
         // Moves the baselines forward so the next comparison starts from the style just recorded.
         if (isRef)
         {
-            prevRefFontStyles = fs;
-            prevRefFontSize = fs_size;
+            prevRefFontStyles = styles;
+            prevRefFontSize = size;
             prevRefFontColor = col;
         }
         else
         {
-            prevILFontStyles = fs;
-            prevILFontSize = fs_size;
+            prevILFontStyles = styles;
+            prevILFontSize = size;
             prevILFontColor = col;
         }
 
