@@ -119,7 +119,7 @@ public class PropertiesScript : MonoBehaviour
     private Vector3 prevRefPos;
     private PlotTool plottool;
     private SelectionManager selectionManager;
-    private InterfaceManager InterfaceManager;
+    private InterfaceManager interfaceManager;
 
 
 
@@ -164,7 +164,7 @@ public class PropertiesScript : MonoBehaviour
         helperTextScript = GlobalRefs.IsReady ? GlobalRefs.HelperTextScript : FindFirstObjectByType<HelperTextScript>();
         plottool = GlobalRefs.IsReady ? GlobalRefs.PlotTool : FindFirstObjectByType<PlotTool>();
         selectionManager = GlobalRefs.IsReady ? GlobalRefs.SelectionManager : FindFirstObjectByType<SelectionManager>();
-        InterfaceManager = GlobalRefs.IsReady ? GlobalRefs.InterfaceManager : FindFirstObjectByType<InterfaceManager>();
+        interfaceManager = GlobalRefs.IsReady ? GlobalRefs.InterfaceManager : FindFirstObjectByType<InterfaceManager>();
 
         if (cmproperties == null)
             cmproperties = GetComponentInParent<ChamberProperties>();
@@ -788,7 +788,7 @@ public class PropertiesScript : MonoBehaviour
         panScript.InteractingObj = cmproperties.gameObject;
         panScript.isObjectDragging = true;
         panScript.isPanning = false;
-        InterfaceManager.ExitMenu();
+        interfaceManager.ExitMenu();
         cursorManager.Default();
 
         // make sure the user can't edit text while dragging & close the editor.
@@ -823,7 +823,7 @@ public class PropertiesScript : MonoBehaviour
         // make sure the Chamber properties are closed
         if (cmproperties != null)
         {
-            InterfaceManager.ExitMenu();                  // Close Chamber Properties UI
+            interfaceManager.ExitMenu();                  // Close Chamber Properties UI
 
             if (cmproperties.Borders != null)
                 cmproperties.Borders.SetActive(true);     // show all bounds
