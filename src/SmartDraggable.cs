@@ -102,14 +102,14 @@ public class SmartDraggable : MonoBehaviour, IPointerDownHandler, IDragHandler, 
 
         if (chamber != null)
         {
-            //Redraws the chamber background to acommodate for double back arrows
+            //Redraws the chamber background to accommodate for double back arrows
 
             if (chamber.shapeRenderer != null)
             {
                 chamber.shapeRenderer.SetVerticesDirty();
             }
 
-            //Refreshes the lines to acommodate for the curved connection
+            //Refreshes the lines to accommodate for the curved connection
 
             chamber.NotifyConnectedLineGeometry(false);
         }
