@@ -1,3 +1,4 @@
+using SaveBuildManagerNamespace;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -174,7 +175,6 @@ public class SmartDraggable : MonoBehaviour, IPointerDownHandler, IDragHandler, 
         // Converts the offset from the current chamber using 14.4 units for every 100 in the
         // result. For example, 28.8 units becomes 200.
         Vector2 localPos = transform.position - app.chamberPropertiesManager.CurrentChamber.transform.position;
-        float px = 14.4f;
-        Vector2 cm = localPos / px * 100;
+        Vector2 cm = localPos / SaveBuildManager.UnitsPerMeter * 100;
     }
 }
