@@ -44,7 +44,7 @@ public class ScalePointScaler : MonoBehaviour
 
     private Vector2 prevSize;
 
-    private Vector3 initialLocalPosition;
+    private Vector3 dragStartWorld;
     private float lastrectx;
     private float lastrecty;
     /// <summary>
@@ -179,12 +179,12 @@ public class ScalePointScaler : MonoBehaviour
         isScaling = true;
 
         //Changes the corner of the scaling object based on the points calls
-        Vector2 newPivot = new Vector2(anchorX - rect.pivot.x, anchorY - rect.pivot.y);
+        Vector2 pivotOffset = new Vector2(anchorX - rect.pivot.x, anchorY - rect.pivot.y);
 
         // Calculate the offset to maintain visual position
         Vector3 offset = new Vector3(
-            newPivot.x * rect.rect.width * transform.lossyScale.x,
-            newPivot.y * rect.rect.height * transform.lossyScale.y,
+            pivotOffset.x * rect.rect.width * transform.lossyScale.x,
+            pivotOffset.y * rect.rect.height * transform.lossyScale.y,
             0f
         );
 
@@ -199,7 +199,7 @@ public class ScalePointScaler : MonoBehaviour
 
 
         // The mouse delta is measured from where the press happened, not from the last frame.
-        Vector3 localDelta = (grid.GetMouseWorldPos(false, true)) - initialLocalPosition;
+        Vector3 localDelta = (grid.GetMouseWorldPos(false, true)) - dragStartWorld;
 
 
         // Dividing by the world (lossy) scale turns world travel into sizeDelta units. A zero scale
@@ -443,7 +443,7 @@ public class ScalePointScaler : MonoBehaviour
     //Called when a scaling point starts dragging to store the object's initial state
     private void pointDrag()
     {
-        initialLocalPosition = grid.GetMouseWorldPos(false, true);
+        dragStartWorld = grid.GetMouseWorldPos(false, true);
         lastrectx = rect.sizeDelta.x;
         lastrecty = rect.sizeDelta.y;
         panscript.InteractingObj = gameObject;
@@ -489,7 +489,7 @@ public class ScalePointScaler : MonoBehaviour
         BottomDragging = false;
         BottomLeftDragging = false;
         LeftDragging = false;
-        initialLocalPosition = grid.GetMouseWorldPos(false, true);
+        dragStartWorld = grid.GetMouseWorldPos(false, true);
         isScaling = false;
 
 
