@@ -53,7 +53,7 @@ public class ScalePointScaler : MonoBehaviour
     /// </summary>
     private float minScale = 3.6f * 2;
 
-    private bool istextbox;
+    private bool textBoxAutoSizing;
 
     private bool TopLeftDragging;
     private bool TopDragging;
@@ -169,11 +169,11 @@ public class ScalePointScaler : MonoBehaviour
         }
 
         //Sets the textboxes to world space units rather than scaling the text when scaling the box
-        if (gameObject.tag == "TextBox" && !istextbox)
+        if (gameObject.tag == "TextBox" && !textBoxAutoSizing)
         {
             textboxscript.TextBoxField.textComponent.enableAutoSizing = true;
             textboxscript.TextBoxField.textComponent.enableWordWrapping = false;
-            istextbox = true;
+            textBoxAutoSizing = true;
         }
 
         isScaling = true;
@@ -509,7 +509,7 @@ public class ScalePointScaler : MonoBehaviour
             textboxscript.SetTextFontsize();
             textboxscript.UpdateSize();
             textboxscript.SendToEditor();
-            istextbox = false;
+            textBoxAutoSizing = false;
 
             // A text box or shape records undo only if its size changed. A road always records
             // undo when released.
