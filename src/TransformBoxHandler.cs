@@ -747,7 +747,7 @@ public class TransformBoxHandler : MonoBehaviour
         if (pivotImage != null) pivotImage.enabled = false;
     }
 
-    // _anchorX/_anchorY: 1 = right/top,  0.5 = centre,
+    // anchorX/anchorY: 1 = right/top,  0.5 = centre,
     void StartScale(float anchorX, float anchorY, bool isCorner)
     {
         // A fixed-size chamber, an active drawing tool or a non-selection mode leaves scaling
