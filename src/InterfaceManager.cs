@@ -1076,14 +1076,14 @@ public class InterfaceManager : MonoBehaviour
         }
     }
 
-    public void UpdateEditModeDrainageBar(bool resetMeteres = false)
+    public void UpdateEditModeDrainageBar(bool resetMeters = false)
     {
         if (app == null || app.drainageTool == null) return;
         // Connect-pipe mode has its own bar, so this leaves the text untouched. A missing preset
         // also leaves the previous text.
         if (app.drainageTool.placementType == DrainPlan.PlacementType.ConnectPipe) return;
 
-        if (resetMeteres)
+        if (resetMeters)
         {
             currentRunLengthMeters = 0f;
         }
