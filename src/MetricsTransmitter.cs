@@ -912,7 +912,7 @@ public sealed class MetricsTransmitter : MonoBehaviour
     private static string CreatePrivacyHash(string prefix, string value)
     {
         // Null becomes empty and whitespace is trimmed, so " KEY " and "KEY" hash the same.
-        string source = prefix + String(value).Trim();
+        string source = prefix + NullToEmpty(value).Trim();
 
         using (SHA256 sha256 = SHA256.Create())
         {
@@ -930,7 +930,7 @@ public sealed class MetricsTransmitter : MonoBehaviour
         }
     }
 
-    private static string String(object value)
+    private static string NullToEmpty(object value)
     {
         return value == null ? string.Empty : value.ToString();
     }
