@@ -39,7 +39,7 @@ public static class GlobalRefs
         ChamberStyleManager = app.chamberStyleManager;
         // RoadTool is found in the scene rather than read from the hub, and only when the hub has
         // a drainage tool. Otherwise it is null.
-        RoadTool = app.drainageTool != null ? FindFromApp<RoadTool>() : null;
+        RoadTool = app.drainageTool != null ? FindInScene<RoadTool>() : null;
         ActionManager = app.actionManager;
         SortingManager = app.sortingManager;
         InterfaceManager = app.interfaceManager;
@@ -48,7 +48,7 @@ public static class GlobalRefs
         IsReady = true;
     }
 
-    static T FindFromApp<T>() where T : Object
+    static T FindInScene<T>() where T : Object
     {
         // Returns the first active loaded object of type T, or null if there is none.
         return Object.FindFirstObjectByType<T>();
