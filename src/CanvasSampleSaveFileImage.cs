@@ -20,21 +20,21 @@ public class CanvasSampleSaveFileImage : MonoBehaviour, IPointerDownHandler
         int width = 100;
         int height = 100;
 
-        Texture2D txt = new Texture2D(width, height, TextureFormat.RGB24, false);
+        Texture2D texture = new Texture2D(width, height, TextureFormat.RGB24, false);
 
         for (int x = 0; x < width; x++)
         {
             for (int y = 0; y < height; y++)
             {
-                txt.SetPixel(x, y, Color.red);
+                texture.SetPixel(x, y, Color.red);
             }
         }
 
-        txt.Apply();
+        texture.Apply();
 
-        _textureBytes = txt.EncodeToPNG();
+        _textureBytes = texture.EncodeToPNG();
         // Only the PNG bytes are kept, so the texture is destroyed once it has been encoded.
-        Destroy(txt);
+        Destroy(texture);
     }
 
     public void OnPointerDown(PointerEventData eventData) { }
