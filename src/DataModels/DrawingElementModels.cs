@@ -1130,7 +1130,7 @@ namespace DataModels
             float _drawingZoom,
             bool _isGmapEnabled,
 
-            float _lat, float _lon, int _gmapzoon, string _maptype, float _gmapopacity, Vector2 _mapsize,
+            float _lat, float _lon, int _gmapZoom, string _maptype, float _gmapopacity, Vector2 _mapsize,
 
             List<LabelInfo> _labels,
 
@@ -1167,7 +1167,7 @@ namespace DataModels
 
             lat = _lat;
             lon = _lon;
-            GmapZoom = _gmapzoon;
+            GmapZoom = _gmapZoom;
             maptype = _maptype;
             GmapOpacity = _gmapopacity;
 
