@@ -50,8 +50,7 @@ public class MeshClickHandler : MaskableGraphic, IPointerClickHandler
 
     public void OnPointerClick(PointerEventData eventData)
     {
-        RectTransform rect = rectTransform;
-        if (!RectTransformUtility.ScreenPointToWorldPointInRectangle(rect, eventData.position, eventData.pressEventCamera, out Vector3 world))
+        if (!RectTransformUtility.ScreenPointToWorldPointInRectangle(rectTransform, eventData.position, eventData.pressEventCamera, out Vector3 world))
             return;
         if (!ContainsPoint(world))
             return;
