@@ -147,12 +147,12 @@ public class TextEditor : MonoBehaviour
     /// </summary>
     private void MarkEdited()
     {
-        PropertiesScript reference = currentField.GetComponentInParent<PropertiesScript>();
+        PropertiesScript chamberReference = currentField.GetComponentInParent<PropertiesScript>();
         ReferenceScript pipeReference = currentField.GetComponentInParent<ReferenceScript>();
-        if (reference != null)
+        if (chamberReference != null)
         {
-            reference.ResizeRectTransform(true);
-            reference.recordChamberRefStyleAction(currentField);
+            chamberReference.ResizeRectTransform(true);
+            chamberReference.recordChamberRefStyleAction(currentField);
         }
         else if (pipeReference != null)
         {
