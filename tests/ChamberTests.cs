@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 11-21 and 31: chambers, their reference labels and their placement, on the fixture A-B-C (B passes pipe P1 into P2).</summary>
+/// <summary>Chambers, their reference labels and their placement, on the fixture A-B-C (B passes pipe P1 into P2).</summary>
 public class ChamberTests
 {
     static UIServiceHub App => GlobalRefs.App;

@@ -8,7 +8,7 @@ using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 6–9: saving, opening and auto-saving drawing files, time since last save, the map.</summary>
+/// <summary>Saving, opening and auto-saving drawing files, time since last save, the map.</summary>
 public class DrawingFileTests : IDisposable
 {
     readonly List<string> log = new List<string>();

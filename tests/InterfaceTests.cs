@@ -8,7 +8,7 @@ using UnityEngine.UI;
 using Xunit;
 using Mode = CursorManager.Mode;
 
-/// <summary>Jobs 24-26: edit mode and the interface, the cursor, the road style panel.</summary>
+/// <summary>Edit mode and the interface, the cursor, the road style panel.</summary>
 public class InterfaceTests
 {
     static UIServiceHub App => GlobalRefs.App;

@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 22–23 (issue 9): the transform box and the scale points, on tests/Data/drawing.json
+/// <summary>The transform box and the scale points, on tests/Data/drawing.json
 /// opened from a file. Its grid has 72-unit squares: steps of 36 (½), 18 (¼, Ctrl), 7.2 (1/10, Alt).</summary>
 public class TransformTests : IDisposable
 {

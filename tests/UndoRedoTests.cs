@@ -4,7 +4,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// Job 10: undo and redo on the fixture drawing (chambers A-B-C, pipes P1 A-B and P2 B-C in "Run 1"),
+/// Undo and redo on the fixture drawing (chambers A-B-C, pipes P1 A-B and P2 B-C in "Run 1"),
 /// driven through Ctrl+Z / Ctrl+Y and the Undo/Redo buttons.
 /// </summary>
 public class UndoRedoTests
