@@ -84,7 +84,7 @@ public static class SceneBuilder
         saveBuildManager.styleLibrary = styleLibrary;
         ScenePrefabs.WireElementPrefabs(saveManager, saveBuildManager, templatesRoot, chamberPrefab);
 
-        // The first commit's interface classes.
+        // The interface classes.
         ScenePrefabs.BuildWorldCursor(hub, managers.Drawing);
         InterfaceManager interfaceManager = ScenePrefabs.BuildInterfaceManager(hub, root, managers, tools);
         ScenePrefabs.BuildActionManager(hub);

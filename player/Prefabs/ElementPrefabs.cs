@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// The drawing elements' prefabs (helper P2's classes), as inactive templates under templatesRoot:
+/// The drawing elements' prefabs, as inactive templates under templatesRoot:
 /// squares, circles, foliage, roads, text boxes, line shapes, plots, site boundaries, inserted
 /// images, labels, dimension parts and the Aco channel. Each template is made inactive before any
 /// component is added, so no Awake runs on a template; instances are activated by whoever makes

@@ -5,7 +5,7 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 
 /// <summary>
-/// The scene objects of the first commit's own classes: SaveManager with the drawing's element
+/// The scene objects of these classes: SaveManager with the drawing's element
 /// parents, the world cursor with CursorManager, ActionManager, InterfaceManager with its edit-mode
 /// pill, bars, hotkey legend, context title, export button and top-bar layout parts, the licence
 /// information panel with LicenseManager, UpdateManager and MetricsTransmitter, and the plots' lock

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// The tools and panels of the scene (helper P5's classes): the tool components on the hub object,
+/// The tools and panels of the scene: the tool components on the hub object,
 /// the UI they point at, and the style library data. BuildTools expects the hub object to be
 /// inactive while it is wired (UIServiceHub.Awake publishes the hub through GlobalRefs when the
 /// object is activated), and the canvas to be the 1920x1080 screen-space overlay canvas.
