@@ -65,19 +65,19 @@ public static partial class ScenePrefabs
         drawing.localScale = new Vector3(0.65f, 0.65f, 1f);   // the whole sheet in view at start
         parts.Drawing = drawing;
 
-        RawImage mapDisplay = P4.Raw("MapDisplay", drawing, Vector2.zero, new Vector2(1440f, 1440f));
+        RawImage mapDisplay = ManagerBuilders.Raw("MapDisplay", drawing, Vector2.zero, new Vector2(1440f, 1440f));
         mapDisplay.gameObject.SetActive(false);
 
-        RawImage overlayImage = P4.Raw("OverlayImage", drawing, Vector2.zero, DrawingSize);
+        RawImage overlayImage = ManagerBuilders.Raw("OverlayImage", drawing, Vector2.zero, DrawingSize);
         overlayImage.color = new Color(1f, 1f, 1f, 0.5f);
 
         RectTransform grid = Rect("Grid", drawing, Vector2.zero, DrawingSize);
-        RawImage gridSquares = P4.Raw("GridSquares", grid, Vector2.zero, Vector2.zero);
+        RawImage gridSquares = ManagerBuilders.Raw("GridSquares", grid, Vector2.zero, Vector2.zero);
         Stretch(gridSquares.rectTransform);
-        RawImage gridDots = P4.Raw("GridDots", grid, Vector2.zero, Vector2.zero);
+        RawImage gridDots = ManagerBuilders.Raw("GridDots", grid, Vector2.zero, Vector2.zero);
         Stretch(gridDots.rectTransform);
         gridDots.gameObject.SetActive(false);
-        RawImage gridLines = P4.Raw("GridLines", grid, Vector2.zero, Vector2.zero);
+        RawImage gridLines = ManagerBuilders.Raw("GridLines", grid, Vector2.zero, Vector2.zero);
         Stretch(gridLines.rectTransform);
 
         // Title block: bottom right of the sheet.
@@ -85,7 +85,7 @@ public static partial class ScenePrefabs
             new Vector2(DrawingSize.x / 2f - 160f, -DrawingSize.y / 2f + 190f), new Vector2(300f, 360f));
         titleBlockImage.color = new Color(1f, 1f, 1f, 0.95f);
         parts.TitleBlock = titleBlockImage.rectTransform;
-        GameObject blockTemplate = P4.TitleBlockTemplate(templatesRoot);
+        GameObject blockTemplate = ManagerBuilders.TitleBlockTemplate(templatesRoot);
 
         // ---------------------------------------------------------------- top bar
         RectTransform topBar = Rect("TopBar", canvas, Vector2.zero, new Vector2(0f, 50f));
@@ -99,39 +99,39 @@ public static partial class ScenePrefabs
         topBarImage.color = new Color(0.16f, 0.18f, 0.22f, 1f);
         parts.TopBar = topBar;
 
-        RectTransform nameBg = P4.LeftAnchored(Panel("DrawingNameBg", topBar, Vector2.zero, new Vector2(320f, 50f)).rectTransform, 300f);
+        RectTransform nameBg = ManagerBuilders.LeftAnchored(Panel("DrawingNameBg", topBar, Vector2.zero, new Vector2(320f, 50f)).rectTransform, 300f);
         nameBg.GetComponent<Image>().color = new Color(0.2f, 0.22f, 0.27f, 1f);
         nameBg.GetComponent<Image>().raycastTarget = false;
         parts.TopBarBackground = nameBg;
 
-        RectTransform fileMenuContainer = P4.LeftAnchored(Rect("FileMenuContainer", topBar, Vector2.zero, new Vector2(300f, 50f)), 0f);
+        RectTransform fileMenuContainer = ManagerBuilders.LeftAnchored(Rect("FileMenuContainer", topBar, Vector2.zero, new Vector2(300f, 50f)), 0f);
         parts.FileMenuContainer = fileMenuContainer;
         parts.FileButton = Button("FileButton", fileMenuContainer, new Vector2(-112.5f, 0f), new Vector2(70f, 36f), "File");
         parts.EditButton = Button("EditButton", fileMenuContainer, new Vector2(-37.5f, 0f), new Vector2(70f, 36f), "Edit");
         parts.ViewButton = Button("ViewButton", fileMenuContainer, new Vector2(37.5f, 0f), new Vector2(70f, 36f), "View");
         parts.HelpButton = Button("HelpButton", fileMenuContainer, new Vector2(112.5f, 0f), new Vector2(70f, 36f), "Help");
 
-        RectTransform drawingNameContainer = P4.LeftAnchored(Rect("DrawingNameContainer", topBar, Vector2.zero, new Vector2(320f, 50f)), 300f);
+        RectTransform drawingNameContainer = ManagerBuilders.LeftAnchored(Rect("DrawingNameContainer", topBar, Vector2.zero, new Vector2(320f, 50f)), 300f);
         parts.DrawingNameContainer = drawingNameContainer;
         RectTransform currentDrawing = Rect("CurrentDrawing", drawingNameContainer, Vector2.zero, new Vector2(300f, 40f));
-        TMP_InputField drawingName = P4.InputField("DrawingName", currentDrawing, Vector2.zero, new Vector2(300f, 36f), "Drawing name");
+        TMP_InputField drawingName = ManagerBuilders.InputField("DrawingName", currentDrawing, Vector2.zero, new Vector2(300f, 36f), "Drawing name");
 
         // Drop-down menus hang under the top bar's left end.
-        Image fileMenu = P4.Menu("FileMenu", topBar, 0f, new Vector2(260f, 470f));
-        TMP_InputField fileName = P4.InputField("FileName", fileMenu.transform, new Vector2(0f, 205f), new Vector2(240f, 34f), "File name");
+        Image fileMenu = ManagerBuilders.Menu("FileMenu", topBar, 0f, new Vector2(260f, 470f));
+        TMP_InputField fileName = ManagerBuilders.InputField("FileName", fileMenu.transform, new Vector2(0f, 205f), new Vector2(240f, 34f), "File name");
         Button openButton = Button("OpenButton", fileMenu.transform, new Vector2(0f, 160f), new Vector2(240f, 36f), "Open");
         Button saveButton = Button("SaveButton", fileMenu.transform, new Vector2(0f, 118f), new Vector2(240f, 36f), "Save");
         Button saveAsButton = Button("SaveAsButton", fileMenu.transform, new Vector2(0f, 76f), new Vector2(240f, 36f), "Save As");
         Label("RecentLabel", fileMenu.transform, new Vector2(0f, 40f), new Vector2(240f, 24f), "Recent Drawings");
         RectTransform recentList = Rect("RecentDrawings", fileMenu.transform, new Vector2(0f, -70f), new Vector2(240f, 190f));
-        GameObject recentTemplate = P4.RecentEntryTemplate(templatesRoot);
+        GameObject recentTemplate = ManagerBuilders.RecentEntryTemplate(templatesRoot);
         TextMeshProUGUI drawingInfo = Label("DrawingInfo", fileMenu.transform, new Vector2(0f, -200f), new Vector2(240f, 60f), "");
         parts.FileMenu = fileMenu.gameObject;
 
-        Image editMenu = P4.Menu("EditMenu", topBar, 75f, new Vector2(200f, 100f));
+        Image editMenu = ManagerBuilders.Menu("EditMenu", topBar, 75f, new Vector2(200f, 100f));
         parts.EditMenu = editMenu.gameObject;
 
-        Image viewMenu = P4.Menu("ViewMenu", topBar, 150f, new Vector2(200f, 100f));
+        Image viewMenu = ManagerBuilders.Menu("ViewMenu", topBar, 150f, new Vector2(200f, 100f));
         Button centreButton = Button("CenterButton", viewMenu.transform, new Vector2(0f, 22f), new Vector2(180f, 36f), "Centre Drawing");
         Button focusButton = Button("FocusButton", viewMenu.transform, new Vector2(0f, -22f), new Vector2(180f, 36f), "Focus Drawing");
         // Scene wiring: View › Centre / Focus call the interface manager, as the scene's buttons do.
@@ -139,7 +139,7 @@ public static partial class ScenePrefabs
         focusButton.onClick.AddListener(() => { if (services != null && services.interfaceManager != null) services.interfaceManager.FocusDrawing(); });
         parts.ViewMenu = viewMenu.gameObject;
 
-        Image helpMenu = P4.Menu("HelpMenu", topBar, 225f, new Vector2(200f, 100f));
+        Image helpMenu = ManagerBuilders.Menu("HelpMenu", topBar, 225f, new Vector2(200f, 100f));
         parts.HelpMenu = helpMenu.gameObject;
 
         // ---------------------------------------------------------------- side panels
@@ -153,39 +153,39 @@ public static partial class ScenePrefabs
         Image gridPanel = Panel("GridSettingsPanel", side, new Vector2(0f, 295f), new Vector2(300f, 300f));
         parts.GridSettingsPanel = gridPanel.gameObject;
         Label("GridShowLabel", gridPanel.transform, new Vector2(-60f, 120f), new Vector2(160f, 30f), "Show Grid");
-        Button gridShowToggle = P4.OnOffToggle("GridShowToggle", gridPanel.transform, new Vector2(90f, 120f));
+        Button gridShowToggle = ManagerBuilders.OnOffToggle("GridShowToggle", gridPanel.transform, new Vector2(90f, 120f));
         Label("GridSnapLabel", gridPanel.transform, new Vector2(-60f, 82f), new Vector2(160f, 30f), "Snap to Grid");
-        Button gridSnapToggle = P4.OnOffToggle("GridSnapToggle", gridPanel.transform, new Vector2(90f, 82f));
+        Button gridSnapToggle = ManagerBuilders.OnOffToggle("GridSnapToggle", gridPanel.transform, new Vector2(90f, 82f));
         Label("GridGuideLabel", gridPanel.transform, new Vector2(-60f, 44f), new Vector2(160f, 30f), "Guide Lines");
-        Button gridGuideToggle = P4.OnOffToggle("GridGuideToggle", gridPanel.transform, new Vector2(90f, 44f));
+        Button gridGuideToggle = ManagerBuilders.OnOffToggle("GridGuideToggle", gridPanel.transform, new Vector2(90f, 44f));
         Button standardButton = Button("GridStandardButton", gridPanel.transform, new Vector2(-95f, 0f), new Vector2(88f, 32f), "Standard");
         Button fineButton = Button("GridFineButton", gridPanel.transform, new Vector2(0f, 0f), new Vector2(88f, 32f), "Fine");
         Button ultraFineButton = Button("GridUltraFineButton", gridPanel.transform, new Vector2(95f, 0f), new Vector2(88f, 32f), "Ultra Fine");
         Button squareGridButton = Button("SquareGridButton", gridPanel.transform, new Vector2(-70f, -44f), new Vector2(130f, 32f), "Squares");
         Button dotGridButton = Button("DotGridButton", gridPanel.transform, new Vector2(70f, -44f), new Vector2(130f, 32f), "Dots");
         Label("GridOpacityLabel", gridPanel.transform, new Vector2(0f, -84f), new Vector2(260f, 24f), "Grid Opacity");
-        Slider gridSlider = P4.Slider("GridOpacitySlider", gridPanel.transform, new Vector2(0f, -114f), new Vector2(260f, 20f), 0.9f);
+        Slider gridSlider = ManagerBuilders.Slider("GridOpacitySlider", gridPanel.transform, new Vector2(0f, -114f), new Vector2(260f, 20f), 0.9f);
 
         // View layers
         Image layersPanel = Panel("ViewLayersPanel", side, new Vector2(0f, 95f), new Vector2(300f, 80f));
         parts.ViewLayersPanel = layersPanel.gameObject;
-        Toggle drainageToggle = P4.Toggle("DrainageLayerToggle", layersPanel.transform, new Vector2(0f, 0f), "Drainage");
+        Toggle drainageToggle = ManagerBuilders.Toggle("DrainageLayerToggle", layersPanel.transform, new Vector2(0f, 0f), "Drainage");
 
         // Reference map
         Image mapPanel = Panel("ReferenceMapPanel", side, new Vector2(0f, -200f), new Vector2(300f, 480f));
         parts.ReferenceMapPanel = mapPanel.gameObject;
-        RawImage overlayViewer = P4.Raw("OverlayViewer", mapPanel.transform, new Vector2(0f, 110f), new Vector2(260f, 240f));
+        RawImage overlayViewer = ManagerBuilders.Raw("OverlayViewer", mapPanel.transform, new Vector2(0f, 110f), new Vector2(260f, 240f));
         overlayViewer.gameObject.SetActive(false);
 
         RectTransform googleMapsTab = Rect("GoogleMapsTab", mapPanel.transform, new Vector2(0f, -110f), new Vector2(280f, 180f));
         Label("MapOpacityLabel", googleMapsTab, new Vector2(0f, 60f), new Vector2(260f, 24f), "Map Opacity");
-        Slider mapOpacitySlider = P4.Slider("MapOpacitySlider", googleMapsTab, new Vector2(0f, 30f), new Vector2(260f, 20f), 1f);
+        Slider mapOpacitySlider = ManagerBuilders.Slider("MapOpacitySlider", googleMapsTab, new Vector2(0f, 30f), new Vector2(260f, 20f), 1f);
         Button reconnectButton = Button("ReconnectButton", googleMapsTab, new Vector2(0f, -20f), new Vector2(200f, 36f), "Reconnect");
         googleMapsTab.gameObject.SetActive(false);
 
         RectTransform customMapTab = Rect("CustomMapTab", mapPanel.transform, new Vector2(0f, -110f), new Vector2(280f, 180f));
         Label("ImageOpacityLabel", customMapTab, new Vector2(0f, 60f), new Vector2(260f, 24f), "Image Opacity");
-        Slider imageOpacitySlider = P4.Slider("ImageOpacitySlider", customMapTab, new Vector2(0f, 30f), new Vector2(260f, 20f), 0.5f);
+        Slider imageOpacitySlider = ManagerBuilders.Slider("ImageOpacitySlider", customMapTab, new Vector2(0f, 30f), new Vector2(260f, 20f), 0.5f);
         customMapTab.gameObject.SetActive(false);
 
         // ---------------------------------------------------------------- prompts
@@ -328,7 +328,7 @@ public static partial class ScenePrefabs
     }
 
     /// <summary>Small builders for the managers' scene objects.</summary>
-    private static class P4
+    private static class ManagerBuilders
     {
         /// <summary>Anchored and pivoted at its parent's left middle, x from the left edge.</summary>
         public static RectTransform LeftAnchored(RectTransform rect, float x)

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 using TMPro;
 
 /// <summary>
-/// Helper P3's part of the scene. The pipe prefab and the pipe overlay prefab, as inactive
+/// The pipe prefab and the pipe overlay prefab, as inactive
 /// templates. Pipe: lineController + LineRenderer, with children Arrows (ArrowLineRenderer) and
 /// Overlays (AddOverlaysScript) holding OverlayLine → Reference (ReferenceScript) → ReferenceBox →
 /// PipeReference (TMP_InputField) → Text. BuildChamberServices adds the chamber services and their
@@ -186,10 +186,10 @@ public static partial class ScenePrefabs
 
         manager.ChamberPropertiesUI = panel.gameObject;
         manager.titleText = title;
-        manager.styleInput = P3InputRow("Style", root, 80f);
-        manager.widthInput = P3InputRow("Width", root, 40f);
-        manager.heightInput = P3InputRow("Height", root, 0f);
-        manager.colourInput = P3InputRow("Colour", root, -40f);
+        manager.styleInput = InputRow("Style", root, 80f);
+        manager.widthInput = InputRow("Width", root, 40f);
+        manager.heightInput = InputRow("Height", root, 0f);
+        manager.colourInput = InputRow("Colour", root, -40f);
         manager.editConnectionsButton = Button("EditConnectionsButton", root, new Vector2(-85f, -110f), new Vector2(160f, 40f), "Edit Connections");
         manager.closeButton = Button("ClosePropertiesButton", root, new Vector2(85f, -110f), new Vector2(160f, 40f), "Close");
         manager.styleLibrary = styleLibrary;
@@ -199,7 +199,7 @@ public static partial class ScenePrefabs
     }
 
     /// <summary>A caption on the left and an input field named &lt;caption&gt;Input on the right.</summary>
-    private static TMP_InputField P3InputRow(string caption, Transform parent, float y)
+    private static TMP_InputField InputRow(string caption, Transform parent, float y)
     {
         TextMeshProUGUI label = Label(caption + "Label", parent, new Vector2(-110f, y), new Vector2(100f, 30f), caption);
         label.color = Color.white;
