@@ -960,7 +960,7 @@ public class InterfaceManager : MonoBehaviour
     /// </summary>
     IEnumerator PulseImage(Image img)
     {
-        float duration = 0.25f;
+        float duration = highlightDuration;
         float t = 0f;
 
         while (t < 1f)
